@@ -1,0 +1,10 @@
+namespace XForms.Classes
+{
+    public class ResourceFactory
+    {
+        public string GetGoogleApiKey()
+        {
+            return "";
+        }
+    }
+}

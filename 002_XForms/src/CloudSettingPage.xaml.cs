@@ -1,0 +1,235 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Linq;
+using PCLStorage;
+using Xamarin.Forms;
+using XForms.Classes;
+using XForms.DAL;
+using XForms.Model;
+using ChildItem = Google.Apis.Drive.v3.Data.File;
+namespace XForms
+{
+
+	public partial class CloudSettingPage : ContentPage
+	{
+		private string _GalleryId;
+		private string _GalleryName;
+		private GalleryVo gallery;
+		private DataService DAL;
+	    private CloudService cloudService;
+	    private object chosenOne;
+	    private ObservableCollection<object> dataList;
+
+
+	    public CloudSettingPage(string GalleryName, string GalleryId, bool NewGallery)
+		{
+			
+			var CloudAccount = CloudService.GetCloudAccountByGallery(GalleryId, GalleryName);
+			var CloudAccountList = CloudService.GetCloudAccountList();
+
+			if (CloudAccount != null)
+				cloudService = new CloudService(CloudAccount);
+			InitializeComponent();
+			BindingContext = this;
+
+
+			DAL = new DataService();
+			_GalleryName = GalleryName;
+			_GalleryId = GalleryId;
+			gallery = getGallery();
+			Wifi.IsToggled = gallery.WifiConnection;
+			Cellular.IsToggled = gallery.CellularConnection;
+			CloudSyncIm.IsToggled = gallery.CloudSynByImmediately;
+			ScheduleTime.Time = gallery.CloudSynSchedule;
+			GTitle.Text = GalleryName + " - " + GTitle.Text;
+			if (NewGallery)
+				btnSelectFiles.IsVisible = true;
+			if (gallery.Cloud != null)
+			{
+				CloudAccountName.Text = gallery.Cloud.accountEmail;
+			}
+
+			MessagingCenter.Subscribe<CloudService, CloudAccountVo>(this, "UpdateAccount", (sender, arg) =>
+			{
+				ResourceVo resourceVo = App.ResourceVo;
+				LocalService.GetResourceVo();
+				List<GalleryVo> galleries = resourceVo.Galleries;
+				GalleryVo galleryVo = galleries.FirstOrDefault(x => x.Name == _GalleryName && x.GalleryId == _GalleryId);
+				if (galleryVo.Cloud == null)
+				{
+					galleryVo.Cloud = arg;
+					LocalService.SetResourceVo(resourceVo);
+				}
+				CloudAccountName.Text = arg.accountEmail;
+
+				if (SelectedcloundAccount == null)
+				{
+					if (galleries.Count() == 1)
+					{
+						CloudAccountList.Clear();
+					}
+					var temp = new cloundAccount
+					{
+						accountEmail = arg.accountEmail,
+						accountName = arg.accountName,
+					};
+					CloudAccountName.Text = temp.accountEmail;
+					
+				}
+				cloudService = new CloudService(arg);
+				ChildItem folder = cloudService.CreateGallery(_GalleryName, _GalleryName);
+				if (folder!=null)
+				{
+					var gallery = SetCloudAccount(arg, folder);
+					MessagingCenter.Send(this, "UpdateGalleryList", gallery);
+				}
+				
+			},null);
+		}
+		
+		public object SelectedcloundAccount
+		{
+			get { return chosenOne; }
+			set
+			{
+				if (chosenOne == value)
+					return;
+				chosenOne = value;
+
+
+				SwitchCloudAccount((cloundAccount)chosenOne);
+				OnPropertyChanged("SelectedcloundAccount");
+			}
+		}
+
+		public ObservableCollection<object> cloundAccountList
+		{
+			get { return dataList; }
+			set
+			{
+				dataList = value;
+				OnPropertyChanged("cloundAccountList");
+			}
+		}
+		private void SwitchCloudAccount(cloundAccount CloudAcccount)
+		{
+			if (CloudAcccount == null)
+				return;
+			var resourceVo = App.ResourceVo;
+			var galleries = resourceVo.Galleries;
+			var gallery = galleries.FirstOrDefault(x => x.Name == _GalleryName && x.GalleryId == _GalleryId);
+
+			if (gallery.Cloud != null && gallery.Cloud.accountEmail == CloudAcccount.accountEmail)
+				return;
+			foreach (var gV in galleries)
+			{
+				if (gV.Cloud != null && gV.Cloud.accountEmail == CloudAcccount.accountEmail)
+				{
+					gallery.Cloud = gV.Cloud;
+					DAL.UpdateGalleryCloudAccount(gallery, gV.Cloud);
+					break;
+	
+				}
+			}
+
+			LocalService.SetResourceVo(resourceVo);
+		}
+		protected override async void OnAppearing()
+		{
+			base.OnAppearing();
+		}
+
+		private GalleryVo getGallery()
+		{
+			var resourceVo = App.ResourceVo;
+			var loadRst = LocalService.GetResourceVo();
+			return resourceVo.Galleries.FirstOrDefault(x => x.Name == _GalleryName && x.GalleryId == _GalleryId);
+		}
+
+		private GalleryVo SetCloudAccount(CloudAccountVo CloudAcccount, ChildItem cfolder)
+		{
+			var resourceVo = App.ResourceVo;
+			LocalService.GetResourceVo();
+			var galleries = resourceVo.Galleries;
+			var gallery = galleries.FirstOrDefault(x => x.Name == _GalleryName && x.GalleryId == _GalleryId);
+
+			if (gallery != null)
+			{
+				gallery.Cloud = CloudAcccount;
+				gallery.FolderId = cfolder.Id;
+			}
+			DAL.UpdateGalleryCloudAccount(gallery, CloudAcccount);
+			foreach (var gV in galleries)
+			{
+				if (gV.Cloud != null && gV.Cloud.accountEmail == CloudAcccount.accountEmail)
+				{
+					gV.Cloud = CloudAcccount;
+					DAL.UpdateGalleryCloudAccount(gV, CloudAcccount);
+				}
+			}
+			LocalService.SetResourceVo(resourceVo);
+			return gallery;
+		}
+
+		private async void OnCloudSettingClicked(object sender, EventArgs e)
+		{
+			DependencyService.Get<IFileInterface>().GoogleAccountSelection(_GalleryName);
+		}
+
+		private async void OnSelectFilesClicked(object sender, EventArgs e)
+		{
+			IProgressInterface PG = DependencyService.Get<IProgressInterface>();
+
+			PG.showDialog("Test","Please wait...Loading....");
+
+			var page = new FolderSettingPage(_GalleryId, _GalleryName);
+			await App.NavPage.PopAsync(true);
+			await App.NavPage.PushAsync(page, false);
+			PG.hideDialog();
+
+		}
+		private async void OnCancelFilesClicked(object sender, EventArgs e)
+		{
+			await App.NavPage.PopAsync(true);
+		}
+
+		protected void swWifi_Toggled(object sender, ToggledEventArgs e)
+		{
+			gallery.WifiConnection = e.Value;
+			DAL.UpdateGalleryInfo(gallery, false);
+		}
+		protected void swCellular_Toggled(object sender, ToggledEventArgs e)
+		{
+			gallery.CellularConnection = e.Value;
+			DAL.UpdateGalleryInfo(gallery, false);
+		}
+		protected void swCloudSyncIm_Toggled(object sender, ToggledEventArgs e)
+		{
+			gallery.CloudSynByImmediately = e.Value;
+			DAL.UpdateGalleryInfo(gallery, false);
+		}
+
+		private void ScheduleTimeChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
+		{
+			if (propertyChangedEventArgs.PropertyName == "Time")
+			{
+				gallery.CloudSynSchedule = ScheduleTime.Time;
+				DAL.UpdateGalleryInfo(gallery, false);
+				var timestamp = DateTime.Today;
+				timestamp = timestamp.AddHours(ScheduleTime.Time.Hours);
+				timestamp = timestamp.AddMinutes(ScheduleTime.Time.Minutes);
+				timestamp = timestamp.AddSeconds(ScheduleTime.Time.Seconds);
+				DAL.SetGallerySchedule(gallery.GalleryId, timestamp);
+			}
+		}
+
+		protected override void OnDisappearing()
+		{
+			MessagingCenter.Unsubscribe<CloudService,CloudAccountVo>(this, "UpdateAccount");
+			base.OnDisappearing();
+			GC.Collect();
+		}
+	}
+}

@@ -1,0 +1,603 @@
+namespace XForms.DAL
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Threading.Tasks;
+    using PCLStorage;
+
+    using Xamarin.Forms;
+    using Xamarin.Forms.Xaml;
+    using SQLiteNetExtensions.Extensions;
+    using SQLite.Net;
+
+    using XForms.Classes;
+
+    public class DataService
+    {
+        public SQLiteConnection db;  // database
+        private static object collisionLock = new object();
+
+
+        public DataService()
+        {
+
+        }
+
+        ///* *** DATABASE CREATE/CLOSE CONNECTION *** *////
+        private void CreateConnection()
+        {
+            db = DependencyService.Get<IDatabaseConnection>().DbConnection();
+        }
+        private void CloseConnection()
+        {
+            if (db != null)
+            {
+                db.Close();
+                db.Dispose();
+            }
+        }
+
+
+        ///* *** LOAD DATA FROM DATABASE *****////
+        public ResourceVo GetResource()
+        {
+            ResourceVo rv = new ResourceVo();
+            rv.Galleries = ListAllGallery();
+            rv.SelectedFiles = new List<FileVo>();
+            return rv;
+        }
+
+        public void CleanUp(){
+            try {
+                CreateConnection ();
+                db.DropTable<Filedb> ();
+                db.DropTable<Groupdb> ();
+                db.DropTable<TaskProcess> ();
+                db.DropTable<GallerySchedule> ();
+                db.DropTable<Gallery> ();
+                db.DropTable<SelectedFile> ();
+                db.DropTable<CloudAccount> ();
+                db.DropTable<LinkedCloudAccount> ();
+
+                db.CreateTable<Filedb> ();
+                db.CreateTable<Groupdb> ();
+                db.CreateTable<TaskProcess> ();
+                db.CreateTable<GallerySchedule> ();
+                db.CreateTable<Gallery> ();
+                db.CreateTable<SelectedFile> ();
+                db.CreateTable<CloudAccount> ();
+                db.CreateTable<LinkedCloudAccount> ();
+                db.DeleteAll<SelectedFile> ();
+                db.DeleteAll<Gallery> ();
+                db.DeleteAll<CloudAccount> ();
+                db.DeleteAll<Groupdb> ();
+                CloseConnection ();
+            } catch (Exception e) {
+                CloseConnection();
+            }
+        }
+
+        public void SetUp()
+        {
+            try {
+                CreateConnection ();
+
+                db.DropTable<Filedb> ();
+                db.DropTable<Groupdb> ();
+                db.DropTable<TaskProcess> ();
+                db.DropTable<GallerySchedule> ();
+                db.DropTable<Gallery> ();
+                db.DropTable<SelectedFile> ();
+                db.DropTable<CloudAccount> ();
+                db.DropTable<LinkedCloudAccount> ();
+
+                db.CreateTable<Filedb> ();
+                db.CreateTable<Groupdb> ();
+                db.CreateTable<TaskProcess> ();
+                db.CreateTable<GallerySchedule> ();
+                db.CreateTable<Gallery> ();
+                db.CreateTable<SelectedFile> ();
+                db.CreateTable<CloudAccount> ();
+                db.CreateTable<LinkedCloudAccount> ();
+
+                db.DeleteAll<SelectedFile> ();
+                db.DeleteAll<Gallery> ();
+                db.DeleteAll<CloudAccount> ();
+                db.DeleteAll<Groupdb> ();
+
+                TaskProcess tp = new TaskProcess ();
+                tp.TaskId = "SyncTask";
+                tp.TaskName = "SyncTask";
+                tp.TaskStatus = TaskRunStatus.None;
+                db.Insert (tp);
+
+                CloseConnection ();
+            } catch (Exception e) {
+                CloseConnection();
+            }
+        }
+
+
+        public byte[] GetThumb(string Id){
+            byte[] data = null;
+            try {
+                CreateConnection();
+                data  = System.Convert.FromBase64String(db.Table<Filedb>().Where(x => x.Id == Id).FirstOrDefault().ImageBase64);
+                CloseConnection ();
+            } catch (Exception e) {
+                CloseConnection();
+                return null;
+            }
+            return data;
+        }
+
+        public String GetThumbBase64(string Id){
+            String imgData = null;
+            try {
+                CreateConnection();
+                imgData  = db.Table<Filedb>().Where(x => x.Id == Id).FirstOrDefault().ImageBase64;
+                CloseConnection ();
+            } catch (Exception e) {
+                CloseConnection();
+                return null;
+            }
+            return imgData;
+        }
+
+        public byte[] GetGroupThumb(List<FileVo> ImagesFile){
+            IFileInterface fInter = DependencyService.Get<IFileInterface> ();
+            List<byte[]> data = new List<Byte[]> ();
+            try {
+                CreateConnection();
+                foreach (FileVo fvo in ImagesFile) {
+                    Filedb fd = db.Table<Filedb> ().Where (x => x.Id == fvo.Id).FirstOrDefault ();
+                    if (fd != null)
+                        data.Add (System.Convert.FromBase64String (fd.ImageBase64));
+                }
+                return fInter.mergeMultiple (data, 12);
+            } catch (Exception e) {
+                CloseConnection();
+                return null;
+            }
+        }
+
+        public byte[] GetGroupThumb(string path, int Year, int Month){
+
+            try {
+                CreateConnection();
+                Groupdb gdb = db.Table<Groupdb> ().Where (x => x.Path == path && x.year==Year && x.month == Month).FirstOrDefault ();
+                CloseConnection ();
+                return  System.Convert.FromBase64String(gdb.ImageBase64);
+            } catch (Exception e) {
+                CloseConnection();
+                return null;
+            }
+        }
+
+        public void CreateGroupThumbs(){
+            try {
+                CreateConnection();
+                IFileInterface fInter = DependencyService.Get<IFileInterface> ();
+                List<FileVo> ImagesFile = fInter.GetDCIMFilesList ();
+                string Camera = fInter.DirectoryDcim ();
+                var groupedImages = ImagesFile.GroupBy (e => new {e.LastModified.Year , e.LastModified.Month}).OrderByDescending (g=>g.Key.Year);
+                foreach (var cFile in groupedImages) {
+                    int Year = cFile.Key.Year;
+                    int Month = cFile.Key.Month;
+                    byte[] data = GetGroupThumb (cFile.ToList ());
+                    Groupdb gdb = new Groupdb () {
+                        Id = Camera + ":" + Year + "_" + Month, Path = Camera, year = Year, month = Month,
+                        ImageBase64 = System.Convert.ToBase64String (data),
+                    };
+                    db.Insert (gdb);
+                }
+                CloseConnection();
+            } catch (Exception e) {
+                CloseConnection();
+            }
+        }
+
+        public void CreateThumbs(){
+            try {
+                CreateConnection ();
+                IFileInterface fInter = DependencyService.Get<IFileInterface> ();
+                string[] files = fInter.GetDCIMFiles ();
+                string Camera = fInter.DirectoryDcim () + "\\Camera";
+                foreach (string str in files) {
+                    byte[] data = fInter.GetThumbnailBytes (str, 100, 100);               
+                    Filedb fd = new Filedb {Id = str, Path = Camera, ImageBase64 = System.Convert.ToBase64String (data)};
+                    db.Insert (fd);
+                }
+                CloseConnection ();
+            } catch (Exception e) {
+                CloseConnection();
+            }
+        }
+
+
+        public TaskProcess GetTask(string TaskId){
+            try {
+                CreateConnection ();
+                TaskProcess tp = db.Table<TaskProcess>().Where(x=>x.TaskId == TaskId).FirstOrDefault();
+                CloseConnection ();
+                return tp;
+            } catch (Exception e) {
+                CloseConnection();
+                return null;
+            }
+        }
+        public TaskProcess SetTaskStatus(string TaskId, TaskRunStatus status){
+            try {
+                CreateConnection ();
+                TaskProcess v = db.Table<TaskProcess>().Where(x=>x.TaskId == TaskId).FirstOrDefault();
+                v.TaskStatus = status;
+                v.LastRunTime = DateTime.Now;
+                db.Update (v);
+                CloseConnection ();
+                return v;
+            } catch (Exception e) {
+                CloseConnection();
+                return null;
+            }
+        }
+
+        public GallerySchedule SetGallerySchedule(string GalleryId, DateTime datetime){
+            try {
+                CreateConnection ();
+                var query = db.Table<GallerySchedule>().Where(x=>x.GalleryId == GalleryId).FirstOrDefault();
+                if(query==null){
+                    GallerySchedule gSchedule = new GallerySchedule() {
+                        GalleryId = GalleryId,
+                        Name = GalleryId,
+                        NextScheduleTime = Utils.DateTimeSQLite(datetime)
+                    };
+                    db.Insert (gSchedule);
+                }else{
+                    query.NextScheduleTime = Utils.DateTimeSQLite(datetime);
+                    db.Update (query);
+                }
+                GallerySchedule rtn = db.Table<GallerySchedule> ().Where (x => x.GalleryId == GalleryId).FirstOrDefault ();
+                CloseConnection ();
+                return rtn;
+            } catch (Exception e) {
+                CloseConnection();
+                return null;
+            }
+        }
+
+        public GallerySchedule GetGallerySchedule(string GalleryId){
+            try {
+                CreateConnection ();
+                GallerySchedule rtn = db.Table<GallerySchedule> ().Where (x => x.GalleryId == GalleryId).FirstOrDefault ();
+                CloseConnection ();
+                return rtn;
+            } catch (Exception e) {
+                CloseConnection();
+                return null;
+            }
+        }
+
+
+        //When a selected file is uploaded to the cloud, update the cloudId for the file in the db
+        public void UpdateUploadedSelectedFolder_Gallery(GalleryVo gv, string Id, string Name, string CloudId){
+            try{
+                CreateConnection();
+                Gallery gFromDB = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                if (gFromDB != null) {
+                    db.GetChildren<Gallery> (gFromDB);
+                    SelectedFile sFile = db.GetAllWithChildren<SelectedFile> ().Where (x => x.GalleryId==gFromDB.GalleryId && x.Id == Id && x.Name == Name).FirstOrDefault ();
+                    if (sFile != null) {
+                        sFile.cId = CloudId;
+                        sFile.LastUploaded = DateTime.Now;
+                        db.Update (sFile);
+                        db.UpdateWithChildren (gFromDB);
+                        Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                        if (v != null)
+                            db.GetChildren<Gallery> (v);
+                    }
+                }
+                CloseConnection();
+            } catch (Exception e) {
+                CloseConnection();
+            }
+        }
+        public void UpdateUploadedSelectedFile_Gallery(GalleryVo gv, FileVo f){
+            try{
+                CreateConnection();
+                Gallery gFromDB = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                if (gFromDB != null) {
+                    db.GetChildren<Gallery> (gFromDB);
+                    SelectedFile sFile = db.GetAllWithChildren<SelectedFile> ().Where (x => x.GalleryId==gFromDB.GalleryId && x.Id == f.Id && x.Name == f.Name).FirstOrDefault ();
+                    if (sFile != null) {
+                        sFile.cId = f.cId;
+                        sFile.LastUploaded = DateTime.Now;
+                        db.Update (sFile);
+                        db.UpdateWithChildren (gFromDB);
+                        Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                        if (v != null)
+                            db.GetChildren<Gallery> (v);
+                    }
+                }
+                CloseConnection();
+            } catch (Exception e) {
+                CloseConnection();
+            }
+        }
+
+        //Add a seleected file under the gallery
+        public void AddSelectedFile_Gallery(GalleryVo gv, FileVo f){
+            try{
+                CreateConnection();
+                Gallery gFromDB = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                db.GetChildren<Gallery> (gFromDB);
+                if (gFromDB != null) {
+                    if (gFromDB.SelectedFiles == null)
+                        gFromDB.SelectedFiles = new List<SelectedFile> ();
+                    if (db.Table<SelectedFile> ().Where (x => x.Id == f.Id && x.GalleryId == gv.GalleryId).FirstOrDefault () == null) {
+                        SelectedFile fDb = new SelectedFile () {GalleryId=gFromDB.GalleryId, Id = f.Id, Index = f.Index, GId=f.GId, isGroup=f.isGroup, isFolder=f.isFolder, Name = f.Name, GroupName=f.GroupName, Path=f.Path, ImgUrl=f.ImgUrl};
+                        gFromDB.SelectedFiles.Add (fDb);
+                        db.Insert (fDb);
+                        db.UpdateWithChildren (gFromDB);
+                    }
+                    Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                    if (v != null)
+                        db.GetChildren<Gallery> (v);
+                }
+                CloseConnection();
+            } catch (Exception e) {
+                CloseConnection();
+            }
+        }
+
+        public void RemoveSelectedFile_Gallery(GalleryVo gv, FileVo f){
+            try{
+                CreateConnection();
+                Gallery gFromDB = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                if (gFromDB != null) {
+                    db.GetChildren<Gallery> (gFromDB);
+                    SelectedFile sFile = db.GetAllWithChildren<SelectedFile> ().Where (x => x.GalleryId==gFromDB.GalleryId && x.Id == f.Id && x.Name == f.Name && x.Index == f.Index).FirstOrDefault ();
+                    if (sFile != null) {
+                        gFromDB.SelectedFiles.Remove (sFile);
+                        db.Delete (sFile);
+                        db.UpdateWithChildren (gFromDB);
+                        Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                        if (v != null)
+                            db.GetChildren<Gallery> (v);
+                    }
+                }
+                CloseConnection();
+            } catch (Exception e) {
+                CloseConnection();
+            }
+        }
+
+        public void UpdateGalleryInfo(GalleryVo gv, bool NewGallery){
+            
+            try {
+                CreateConnection ();
+                Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                if (v != null) {
+                    if (v.Name != gv.Name) {
+                        v.Name = gv.Name;
+                    }
+                    if (v.FolderId != gv.FolderId) {
+                        v.FolderId = gv.FolderId;
+                    }
+                    if (v.Path != gv.Path) {
+                        v.Path = gv.Path;
+                    }
+                    if (v.WifiConnection != gv.WifiConnection) {
+                        v.WifiConnection = gv.WifiConnection;
+                    }
+                    if (v.CellularConnection != gv.CellularConnection) {
+                        v.CellularConnection = gv.CellularConnection;
+                    }
+                    if (v.CloudSynByImmediately != gv.CloudSynByImmediately) {
+                        v.CloudSynByImmediately = gv.CloudSynByImmediately;
+                    }
+                    if (v.CloudSynSchedule != gv.CloudSynSchedule) {
+                        v.CloudSynSchedule = gv.CloudSynSchedule;
+                    }
+                    db.Update(v);
+                }
+                Gallery v3 = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                if (v3 != null)
+                    db.GetChildren<Gallery> (v3);
+                CloseConnection ();
+            } catch (Exception e) {
+                CloseConnection();
+            }
+        }
+
+
+        public bool UpdateGalleryStatus(GalleryVo gv, bool Start){
+            
+            bool start = false;
+            try {
+                CreateConnection ();
+                var query = db.Table<Gallery>();
+                Gallery gFromDB = query.Where(x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault();
+                if (gFromDB != null) {
+                    if (gFromDB.Start != Start) {
+                        gFromDB.Start = Start;
+                    }
+                    db.Update (gFromDB);
+                }
+                Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                if (v != null)
+                    db.GetChildren<Gallery> (v);
+                start = true;
+                CloseConnection ();
+            } catch (Exception e) {
+                CloseConnection();
+            }
+            return start;
+        }
+
+
+        public void UpdateGalleryCloudAccount(GalleryVo gv, CloudAccountVo cv){
+            try {
+                CreateConnection ();
+                Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                if (v != null) {
+                    db.GetChildren<Gallery> (v);
+                    if (v.FolderId != gv.FolderId)
+                        v.FolderId = gv.FolderId;
+                    if (v.Cloud != null) {
+                        CloudAccount CA = v.Cloud;
+                        if (CA.accountType != cv.accountType) {
+                            CA.accountType = cv.accountType;
+                        }
+                        if (CA.accountName != cv.accountName) {
+                            CA.accountName = cv.accountName;
+                        }
+                        if (CA.accountEmail != cv.accountEmail) {
+                            CA.accountEmail = cv.accountEmail;
+                        }
+                        if (CA.r_token != cv.r_token) {
+                            CA.r_token = cv.r_token;
+                        }
+                        if (CA.a_token != cv.a_token) {
+                            CA.a_token = cv.a_token;
+                        }
+                        db.Update (CA);
+                    } 
+                    else{
+                        CloudAccount CA = new CloudAccount () {
+                            GalleryId = gv.GalleryId,
+                            CloudId = gv.GalleryId+ new Random().Next().ToString(),
+                            accountType = cv.accountType,
+                            accountName = cv.accountName,
+                            accountEmail = cv.accountEmail,
+                            r_token = cv.r_token,
+                            a_token = cv.a_token
+                        };
+                        v.Cloud = CA;
+                        db.Insert (CA);
+                        db.UpdateWithChildren (v);
+                    }
+                    Gallery gFromDB = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault();
+                    if (gFromDB != null) {
+                        db.GetChildren<Gallery> (gFromDB);
+                    }
+                }
+                CloseConnection ();
+            } catch (Exception e) {
+                CloseConnection();
+            }
+        }
+
+        public Gallery AddGallery(GalleryVo gv){
+            try {
+                CreateConnection ();
+                Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                if (v == null) {
+                    Gallery gFromVo = new Gallery () {GalleryId=gv.GalleryId, Name = gv.Name, FolderId = gv.FolderId, Path = gv.Path};
+                    db.Insert (gFromVo);
+                    gFromVo.SelectedFiles = new List<SelectedFile>();
+                    foreach (FileVo f in gv.SelectedFiles)
+                    {
+                        SelectedFile fDb = new SelectedFile () {
+                            GalleryId=gFromVo.GalleryId, Id = f.Id, 
+                            Index = f.Index, isFolder=f.isFolder, Name = f.Name, Path=f.Path, ImgUrl=f.ImgUrl };
+                            gFromVo.SelectedFiles.Add (fDb);
+                        db.Insert (fDb);
+                        db.UpdateWithChildren (gFromVo);
+                    }
+                    if (gv.Cloud != null) {
+                        CloudAccount CA = new CloudAccount () {
+                            GalleryId = gFromVo.GalleryId,
+                            CloudId = gFromVo.GalleryId + new Random ().Next ().ToString (),
+                            accountType = gv.Cloud.accountType,
+                            accountName = gv.Cloud.accountName,
+                            accountEmail = gv.Cloud.accountEmail,
+                            r_token = gv.Cloud.r_token,
+                            a_token = gv.Cloud.a_token };
+                        gFromVo.Cloud = CA;
+                        db.Insert (CA);
+                        db.UpdateWithChildren (gFromVo);
+                    }
+                }
+                Gallery gFromDB = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                if (gFromDB != null) {
+                    db.GetChildren<Gallery> (gFromDB);
+                }
+                CloseConnection ();
+                return gFromDB;
+            } catch (Exception e) {
+                CloseConnection();
+                return null;
+            }
+        }
+
+        public void DeleteGallery(string GalleryId, string GalleryName){  
+            try {
+                CreateConnection ();
+                Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == GalleryId && x.Name == GalleryName).FirstOrDefault ();
+                if (v != null) {
+                    db.Delete (v);
+                }
+                CloseConnection ();
+            } catch (Exception e) {
+                CloseConnection();
+            }
+        }
+
+        public List<GalleryVo> ListAllGallery()
+        {  
+            List<GalleryVo> gvList = new List<GalleryVo>();
+            try {
+                CreateConnection ();
+                List<Gallery> Galleries = db.Table<Gallery>().ToList<Gallery>();
+                foreach (Gallery v in Galleries)
+                {
+                    GalleryVo gFromVo = new GalleryVo() {
+                        GalleryId=v.GalleryId,
+                        Name=v.Name, 
+                        FolderId=v.FolderId, 
+                        Path=v.Path, 
+                        WifiConnection = v.WifiConnection,
+                        CellularConnection = v.CellularConnection,
+                        CloudSynByImmediately = v.CloudSynByImmediately,
+                        CloudSynSchedule = v.CloudSynSchedule,
+                        Start=v.Start, 
+                        SelectedFiles=new List<FileVo>()};
+                    db.GetChildren<Gallery> (v);
+                    foreach (SelectedFile f in v.SelectedFiles)
+                    {
+                        gFromVo.SelectedFiles.Add (new FileVo () {
+                            Id = f.Id,
+                            Index = f.Index,              
+                            isFolder = f.isFolder,
+                            isGroup = f.isGroup,
+                            Name = f.Name,
+                            GroupName = f.GroupName,
+                            Path = f.Path,
+                            ImgUrl = f.ImgUrl,
+                            LastModified = f.LastModified,
+                            LastUploaded = f.LastUploaded
+                        });
+                    }
+                    if (v.Cloud != null) {                        
+                        gFromVo.Cloud = new CloudAccountVo () {
+                            accountType = v.Cloud.accountType,
+                            accountName = v.Cloud.accountName,
+                            accountEmail = v.Cloud.accountEmail,
+                            r_token = v.Cloud.r_token,
+                            a_token = v.Cloud.a_token
+                        };                        
+                    }
+                    gvList.Add (gFromVo);
+                }
+                CloseConnection ();
+            } catch (Exception e) {
+                CloseConnection();
+            }
+            return gvList;
+        }
+
+
+    }
+
+}

@@ -1,0 +1,16 @@
+/*
+ * Declares how shared code gets the SQLite connection to the local database.
+ */
+using SQLite.Net;
+
+namespace XForms
+{
+
+	public interface IDatabaseConnection
+	{
+		/// <summary>
+		/// Returns the SQLite Connection Object.
+		/// </summary>
+		SQLiteConnection DbConnection();
+	}
+}
