@@ -13,7 +13,7 @@ using XForms.Model;
 using XLabs;
 using XLabs.Ioc;
 using XLabs.Platform.Services.Media;
-using GalleryVo = XForms.Classes.GalleryVo;
+using GalleryVo = XForms.GalleryVo;
 
 namespace XForms
 {

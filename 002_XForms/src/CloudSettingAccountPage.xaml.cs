@@ -119,7 +119,7 @@ namespace XForms
         }
         public void StartFlow(string responseType, string scope)
         {
-            var authorizeRequest = new IdentityModel.Client.AuthorizeRequest("https://accounts.google.com/o/oauth2/auth");
+            var authorizeRequest = new IdentityModel.Client.RequestUrl("https://accounts.google.com/o/oauth2/auth");
 
             Dictionary<string, string> dic = new Dictionary<string, string>();
             dic.Add("client_id" ,client_id);

@@ -7,7 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
-using SQLite.Net.Attributes;
+using SQLite;
 using SQLiteNetExtensions.Attributes;
 using Xamarin.Forms;
 using System.IO;

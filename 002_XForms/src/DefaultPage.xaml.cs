@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using XForms.Classes.Resources;
-using XForms.Controls.GalleryList;
-using XForms.Controls.Search;
+using static XForms.Classes.Resources;
 using XForms.Controls.UsbManager;
 using FormsPopup;
 

@@ -11,7 +11,7 @@ using XForms.DAL;
 using XForms.Classes;
 using XForms.Model;
 using DLToolkit.Forms.Controls;
-using XForms.Classes.Resources;
+using static XForms.Classes.Resources;
 
 namespace XForms
 {

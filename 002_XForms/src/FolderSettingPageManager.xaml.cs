@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using XForms.Classes;
-using XForms.Classes.Resources;
+using static XForms.Classes.Resources;
 
 namespace XForms
 {

@@ -17,9 +17,7 @@ using Xamarin.Forms.Xaml;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using XForms.Model;
-using XForms.Classes.Data;
 using XForms.Classes;
-using XForms.Classes.Shared;
 
 namespace XForms
 {

@@ -1,7 +1,7 @@
 /*
  * Declares how shared code gets the SQLite connection to the local database.
  */
-using SQLite.Net;
+using SQLite;
 
 namespace XForms
 {

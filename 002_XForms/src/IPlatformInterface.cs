@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using XForms.Classes.Resources;
+using static XForms.Classes.Resources;
 
 namespace XForms
 {
@@ -32,16 +32,16 @@ namespace XForms
 
         string GetRoot();
 
-        bool IsFolderExists(string Name, List<string> PathList, DeviceStorageType storageType, string driveName);
-        bool CreateFolder(string Name, List<string> PathList, DeviceStorageType storageType, string driveName);
+        bool IsFolderExists(string Name, List<string> PathList, DeviceStorageType storageType, string driveName = "");
+        bool CreateFolder(string Name, List<string> PathList, DeviceStorageType storageType, string driveName = "");
         bool Copy(List<FileVo> from, List<string> PathList, DeviceStorageType storageType, string driveName);
         bool Move(List<FileVo> from, List<string> PathList, DeviceStorageType storageType, string driveName);
         bool MoveFile(string from, List<string> PathList, DeviceStorageType storageType, string driveName);
         void CopyDirectory(String Source, List<String> Destination, DeviceStorageType storageType, string driveName);
-        bool RenameFolder(string Name, string newName, List<string> PathList, DeviceStorageType storageType, string driveName);
+        bool RenameFolder(string Name, string newName, List<string> PathList, DeviceStorageType storageType, string driveName = "");
         bool CopyFile(string Id, List<string> Destination, DeviceStorageType storageType, string driveName);
-        bool RenameFile(string Name, string newName, List<string> PathList, DeviceStorageType storageType, string driveName);
-        bool IsFileExists(string Name, List<string> PathList, DeviceStorageType storageType, string driveName);
+        bool RenameFile(string Name, string newName, List<string> PathList, DeviceStorageType storageType, string driveName = "");
+        bool IsFileExists(string Name, List<string> PathList, DeviceStorageType storageType, string driveName = "");
         bool DeleteFile(string Id, Boolean Permanent);
         bool DeleteFolder(string Id, Boolean Permanent);
         void EmptyFolder(List<string> PathList, DeviceStorageType storageType, string driveName);

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using XForms.Classes;
 using XForms.DAL;
-using XForms.Models;
 using XForms.ViewModels;
 
 namespace XForms
@@ -150,7 +149,7 @@ namespace XForms
         }
         public void StartFlow(string responseType, string scope)
         {
-            var authorizeRequest = new IdentityModel.Client.AuthorizeRequest("https://accounts.google.com/o/oauth2/auth");
+            var authorizeRequest = new IdentityModel.Client.RequestUrl("https://accounts.google.com/o/oauth2/auth");
 
             Dictionary<string, string> dic = new Dictionary<string, string>();
             dic.Add("client_id" ,client_id);

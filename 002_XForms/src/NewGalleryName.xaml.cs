@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using Xamarin.Forms;
 using XForms.Classes;
-using XForms.Common;
 using XForms.DAL;
 
 namespace XForms

@@ -24,7 +24,6 @@ using XLabs.Platform.Services.Media;
 
 using FFImageLoading;
 using FFImageLoading.Forms;
-using FFImageLoading.Work;
 
 
 namespace XForms

@@ -9,7 +9,7 @@ namespace XForms.DAL
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
     using SQLiteNetExtensions.Extensions;
-    using SQLite.Net;
+    using SQLite;
 
     using XForms.Classes;
 
