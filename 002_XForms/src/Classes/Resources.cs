@@ -1,6 +1,7 @@
 /*
  * App-wide constants and kinds shared by the pages and the platform code: where a file lives
- * (DeviceStorageType), how many files a list loads at a time, and the device's storage figures.
+ * (DeviceStorageType), how many files a list loads at a time, the device's storage figures, and
+ * PreProcess, which builds the DCIM thumbnail caches.
  */
 using System;
 using System.Collections.Generic;
@@ -16,6 +17,14 @@ namespace XForms.Classes
 
         public const int FilesLoadSize = 30;
         public const int CloudFilesLoadSize = 30;
+
+        // Fills the thumbnail cache of the DCIM pictures, then the month group thumbnails made from it.
+        public static void PreProcess()
+        {
+            DataService ds = new DataService();
+            ds.CreateThumbs();
+            ds.CreateGroupThumbs();
+        }
 
         public class DeviceInformation
         {
