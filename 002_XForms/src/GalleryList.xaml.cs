@@ -103,7 +103,7 @@ namespace XForms
             {
                 var cloudInfo = new Cloud.Classes.CloudServicev2(new Cloud.Classes.CloudAccountVo
                 {
-                    accountType = CloudAccountType.Google,
+                    accountType = Cloud.Classes.CloudAccountType.Google,
                     accountName = cloudaccount.accountName,
                     accountEmail = cloudaccount.accountEmail,
                     accountNote = cloudaccount.accountNote,

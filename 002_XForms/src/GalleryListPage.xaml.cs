@@ -18,6 +18,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using XForms.Model;
 using XForms.Classes;
+using XForms.Controls.UsbManager;
 
 namespace XForms
 {
