@@ -413,7 +413,7 @@ namespace XForms
                Selected = isSelected,
                Name = XForms.Classes.Utils.GetAbbrTitle(f.Name),
                Id = f.Id,
-               ImgUrl = (PathList.Last().ToUpper() == ".SKY_THUMB" && Index == 1) ? f.Id : XForms.Classes.Utils.GetThumbImageUrlFromPath(f.Id),
+               ImgUrl = (PathList.Count() > 0 && PathList.Last().ToUpper() == ".SKY_THUMB" && Index == 1) ? f.Id : XForms.Classes.Utils.GetThumbImageUrlFromPath(f.Id),
                PathList = PathList,
                ItemWidth = ItemWidth,
                ItemHeight = "120",
