@@ -180,8 +180,9 @@ namespace Android.Host
             var all = new List<Page>();
             if (main != null) { All(main, all); foreach (var m in main.Navigation.ModalStack) All(m, all); }
             foreach (var p in all) if (!p.IsPlatformEnabled) p.IsPlatformEnabled = true;
+            if (!(Host.CurrentActivity is Xamarin.Forms.Platform.Android.FormsApplicationActivity)) return;
             var now = new List<Page>();
-            if (main != null && Host.CurrentActivity is Xamarin.Forms.Platform.Android.FormsApplicationActivity) Chain(main.Navigation.ModalStack.LastOrDefault() ?? main, now);
+            if (main != null) Chain(main.Navigation.ModalStack.LastOrDefault() ?? main, now);
             var old = shown;
             shown = now;
             foreach (var p in old.Where(p => !now.Contains(p))) p.SendDisappearing();
