@@ -17,7 +17,7 @@ namespace Android.Host
     public static class Screen
     {
         class Popup { public string Text; public string[] Choices; public Func<string, bool> Answer; public object Source; }
-        class Target { public Element El; public object Owner; public Cell Cell; public int Group = -1, Index; }
+        class Target { public Element El; public Cell Cell; public int Group = -1, Index; }
 
         public static readonly List<string> Toasts = new List<string>(), Dialogs = new List<string>(), Intents = new List<string>(), Log = new List<string>();
         /// <summary>Answers for the next action sheet / alert / prompt / sign-in / dialog: a choice's text or number; "" cancels.</summary>
