@@ -18,7 +18,6 @@ using Android.Gms.Common;
 using Android.Gms.Drive;
 using Xamarin.Forms.Platform.Android;
 using XForms.Classes;
-using XForms.Vo;
 
 namespace XForms.Droid
 {
@@ -208,6 +207,7 @@ namespace XForms.Droid
         {
             var test = Xamarin.Forms.DependencyService.Get<IFileInterface>();
             test.ShowMessage("Ooops.. please restart the page.");
+            e.Handled = true;
         }
 
         public void getAuthCode()
@@ -233,7 +233,7 @@ namespace XForms.Droid
                     Token tk = await service.GetAccessToken(authCode);
 
                     CloudAccountVo vo = new CloudAccountVo();
-                    vo.accountType = CloudAccountType.GOOGLE_DRIVE;
+                    vo.accountType = CloudAccountType.Google;
                     vo.accountName = acct.Email;
                     vo.accountEmail = acct.Email;
                     vo.r_token = tk.RefreshToken;

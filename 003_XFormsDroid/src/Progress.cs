@@ -2,7 +2,9 @@ using System;
 using Android.App;
 using Android.Runtime;
 using Xamarin.Forms;
-using XForms.Classes.Resources;
+using static XForms.Classes.Resources;
+
+[assembly: Dependency(typeof(XForms.Droid.Progress))]
 
 namespace XForms.Droid
 {

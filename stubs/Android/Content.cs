@@ -123,7 +123,7 @@ namespace Android.Content.PM
 
 namespace Android.Net
 {
-    public partial class Uri
+    public partial class Uri : Android.OS.IParcelable
     {
         public static Uri FromFile(Java.IO.File file) => Parse("file://" + file.AbsolutePath);
     }

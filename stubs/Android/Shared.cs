@@ -13,7 +13,7 @@ namespace Android.Runtime
 
 namespace Android.Net
 {
-    public class Uri
+    public partial class Uri
     {
         readonly System.Uri uri;
         readonly string text;

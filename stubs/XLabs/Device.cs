@@ -1,5 +1,5 @@
 // Stand-in for XLabs.Platform: the device (display, network, media picker) and its media types.
-// The picker asks the screen for a file path through MediaPicker.Ask; it copies nothing.
+// The picker asks the host screen (Android stand-in) for a file path through MediaPicker.Ask; it copies nothing.
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -51,7 +51,7 @@ namespace XLabs.Platform.Services.Media
     public class MediaPicker : IMediaPicker
     {
         // Set by the host: shows the prompt and returns a file path, or empty when cancelled.
-        public static Func<string, string> Ask;
+        public static Func<string, string> Ask = Android.Host.Screen.Ask;
 
         public Task<MediaFile> TakePhotoAsync() => Pick("Camera: path of the photo taken");
         public Task<MediaFile> SelectPhotoAsync() => Pick("Gallery: path of the photo to select");
