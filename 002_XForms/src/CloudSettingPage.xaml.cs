@@ -27,7 +27,7 @@ namespace XForms
 		{
 			
 			var CloudAccount = CloudService.GetCloudAccountByGallery(GalleryId, GalleryName);
-			var CloudAccountList = CloudService.GetCloudAccountList();
+			var CloudAccountList = cloundAccountList = new ObservableCollection<object>(CloudService.GetCloudAccountList());
 
 			if (CloudAccount != null)
 				cloudService = new CloudService(CloudAccount);

@@ -133,7 +133,7 @@ namespace XForms
 
             // Takes each gallery's cloud account and drops repeats with Distinct, so
             // GetAccountInfo runs once for each distinct account entry.
-            var cloudAccounts = resourceVo.Galleries.Select(x => x.Cloud).Distinct().ToList();
+            var cloudAccounts = resourceVo.Galleries.Where(x => x.Cloud != null).Select(x => x.Cloud).Distinct().ToList();
 
             foreach (var cloud in cloudAccounts)
             {
@@ -160,7 +160,7 @@ namespace XForms
                 // Each model is matched back to its gallery by name alone, and then to a queried
                 // account by email.
                 var gallery = resourceVo.Galleries.FirstOrDefault(x => x.Name == g.Name);
-                var _cloud = cloudAccounts.FirstOrDefault(x => x.accountEmail == gallery.Cloud.accountEmail);
+                var _cloud = cloudAccounts.FirstOrDefault(x => x.accountEmail == gallery?.Cloud?.accountEmail);
                 if (_cloud != null)
                 {
                     g.CloudBytesTotal = _cloud.CloudBytesTotal.HasValue ? _cloud.CloudBytesTotal : 0;

@@ -36,7 +36,7 @@ namespace XForms
             _GalleryName = GalleryName;
             _GalleryId = GalleryId;
             Title.Text =  GalleryName +" - "+ Title.Text;
-            wvLogin.Source = "https://accounts.google.com/Logout";
+            wvLogin.Source = Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/Logout");
             wvLogin.Navigated += WvLogin_Navigated;
             dataservice = new DataService();
         }
@@ -48,7 +48,7 @@ namespace XForms
 
             requestPost.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
             var client = new HttpClient();
-            var response_string = await (await client.PostAsync("https://accounts.google.com/o/oauth2/token", requestPost)).Content.ReadAsStringAsync();
+            var response_string = await (await client.PostAsync(Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/o/oauth2/token"), requestPost)).Content.ReadAsStringAsync();
            return await ExtractAccessToken(response_string);
 
         }
@@ -78,10 +78,10 @@ namespace XForms
 
                     requestPost.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
                     var client = new HttpClient();
-                    var response_string = await (await client.PostAsync("https://accounts.google.com/o/oauth2/token", requestPost)).Content.ReadAsStringAsync();
+                    var response_string = await (await client.PostAsync(Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/o/oauth2/token"), requestPost)).Content.ReadAsStringAsync();
                     _Token = await ExtractAccessToken(response_string);
 
-                    string info_url = "https://www.googleapis.com/oauth2/v1/userinfo?access_token=" + _Token.AccessToken;
+                    string info_url = Cloud.Classes.GoogleHosts.Url("https://www.googleapis.com/oauth2/v1/userinfo?access_token=" + _Token.AccessToken);
                     var str = await client.GetStringAsync(info_url);
                     var user = ExtractUser(str);
                     CloudAccountVo cloudaccountvo = new CloudAccountVo {
@@ -143,13 +143,13 @@ namespace XForms
         }
         async void ClearCache()
         {
-            var urlSignout = "https://accounts.google.com/Logout?continue=https://accounts.google.com/ServiceLogin?sacu=1&il=true&zx=icxpgruz0yao";
+            var urlSignout = Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/Logout?continue=https://accounts.google.com/ServiceLogin?sacu=1&il=true&zx=icxpgruz0yao");
             HttpClient clientPostlogout = new HttpClient();
             await clientPostlogout.PostAsync(urlSignout, new StringContent(""));
         }
         public void StartFlow(string responseType, string scope)
         {
-            var authorizeRequest = new IdentityModel.Client.RequestUrl("https://accounts.google.com/o/oauth2/auth");
+            var authorizeRequest = new IdentityModel.Client.RequestUrl(Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/o/oauth2/auth"));
 
             Dictionary<string, string> dic = new Dictionary<string, string>();
             dic.Add("client_id" ,client_id);

@@ -76,7 +76,7 @@ namespace XForms
                 Msg.Text = "Maximum 3 Galleries are allowed.";
                 return false;
             }
-            if (this.gName.Text == null)
+            if (string.IsNullOrWhiteSpace(this.gName.Text))
             {
                 Msg.Text = "Gallery name can't be Empty.";
                 return false;

@@ -22,7 +22,7 @@ namespace Cloud.Classes
         public CloudServicev2(CloudAccountVo cv)
         {
             cloudAccount = cv;
-            var flow = new GoogleAuthorizationCodeFlow(new GoogleAuthorizationCodeFlow.Initializer
+            var flow = new GoogleAuthorizationCodeFlow(new GoogleHosts.FlowInitializer
             {
                 ClientSecrets = new ClientSecrets { ClientId = ClientId, ClientSecret = ClientSecret },
                 Scopes = new[] { DriveService.Scope.Drive, DriveService.Scope.DriveFile }
@@ -35,6 +35,7 @@ namespace Cloud.Classes
             service = new DriveService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = credential,
+                BaseUri = GoogleHosts.Url("https://www.googleapis.com/drive/v3/"),
                 ApplicationName = "CloudSuper",
                 DefaultExponentialBackOffPolicy = Google.Apis.Http.ExponentialBackOffPolicy.Exception | Google.Apis.Http.ExponentialBackOffPolicy.UnsuccessfulResponse503
             });

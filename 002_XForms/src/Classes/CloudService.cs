@@ -15,9 +15,10 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(XForms.Classes.CloudService))]
 namespace XForms.Classes
 {
-    public class CloudService
+    public class CloudService : ICloudInterface
     {
 
        
@@ -35,9 +36,14 @@ namespace XForms.Classes
        
         public CloudService(CloudAccountVo cv)
         {
+            Initial(cv);
+        }
+
+        public void Initial(CloudAccountVo cv)
+        {
             cloudAccount = cv;
 
-            var flow = new GoogleAuthorizationCodeFlow(new GoogleAuthorizationCodeFlow.Initializer
+            var flow = new GoogleAuthorizationCodeFlow(new Cloud.Classes.GoogleHosts.FlowInitializer
             {
                 ClientSecrets = new ClientSecrets
                 {
@@ -55,6 +61,7 @@ namespace XForms.Classes
             service = new DriveService(new BaseClientService.Initializer()
             {
                 HttpClientInitializer = credential,
+                BaseUri = Cloud.Classes.GoogleHosts.Url("https://www.googleapis.com/drive/v3/"),
                 ApplicationName = "CloudSuper",
                 DefaultExponentialBackOffPolicy = Google.Apis.Http.ExponentialBackOffPolicy.Exception | Google.Apis.Http.ExponentialBackOffPolicy.UnsuccessfulResponse503
             });
@@ -73,7 +80,7 @@ namespace XForms.Classes
                  "&client_secret=" + ClientSecret + "&grant_type=refresh_token");
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
                 HttpClient httpclient = new HttpClient();
-                HttpResponseMessage tokenResponse = await httpclient.PostAsync("https://accounts.google.com/o/oauth2/token", content);
+                HttpResponseMessage tokenResponse = await httpclient.PostAsync(Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/o/oauth2/token"), content);
                 var stringResponse = await tokenResponse.Content.ReadAsStringAsync();
                 var token = await ExtractAccessToken(stringResponse);
                 return token.AccessToken;
@@ -325,9 +332,6 @@ namespace XForms.Classes
             Google.Apis.Drive.v3.Data.File body = new Google.Apis.Drive.v3.Data.File();
             body.Name = _name;
             body.Description = _description;
-            List<string> pmt = new List<string>();
-            pmt.Add(_parent);
-            body.Parents = pmt;
             try
             {
                 service.Files.Update(body, _fileId,  new MemoryStream(byteArray),""
@@ -644,7 +648,7 @@ namespace XForms.Classes
                  "&client_secret=" + ClientSecret + "&redirect_uri=" + redirect_uri + "&grant_type=authorization_code");
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
                 HttpClient httpclient = new HttpClient();
-                HttpResponseMessage tokenResponse = await httpclient.PostAsync("https://accounts.google.com/o/oauth2/token", content);
+                HttpResponseMessage tokenResponse = await httpclient.PostAsync(Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/o/oauth2/token"), content);
                 //HTTP POST
                 var stringResponse = await tokenResponse.Content.ReadAsStringAsync();
                 var token = await ExtractAccessToken(stringResponse);
@@ -653,6 +657,86 @@ namespace XForms.Classes
         public void UpdateAccount(CloudAccountVo cloudAccount)
         {
             MessagingCenter.Send<CloudService, CloudAccountVo>(this, "UpdateAccount", cloudAccount);
+        }
+        public About GetAccountInfo()
+        {
+            var request = service.About.Get();
+            request.Fields = "storageQuota, user";
+            return request.Execute();
+        }
+        public string CreateFile(string _name, string _description, string _parent, string filePath, DateTime LastModified)
+        {
+            return CreateFile(_name, _description, _parent, System.IO.File.ReadAllBytes(filePath), LastModified);
+        }
+        public Google.Apis.Drive.v3.Data.File CreateDirectory(string _name, string _description, string _parent)
+        {
+            return service.Files.Create(new Google.Apis.Drive.v3.Data.File { Name = _name, Description = _description, MimeType = "application/vnd.google-apps.folder", Parents = new List<string> { _parent } }).Execute();
+        }
+        public List<Google.Apis.Drive.v3.Data.File> GetFilesInRoot()
+        {
+            return GetFiles("", "root", FileType.ALL);
+        }
+        public Google.Apis.Drive.v3.Data.File Move(string fileId, string folderId)
+        {
+            var get = service.Files.Get(fileId);
+            get.Fields = "parents";
+            var request = service.Files.Update(new Google.Apis.Drive.v3.Data.File(), fileId);
+            request.RemoveParents = string.Join(",", get.Execute().Parents ?? new List<string>());
+            request.AddParents = folderId;
+            return request.Execute();
+        }
+        public Google.Apis.Drive.v3.Data.File Copy(string originFileId, string folderId)
+        {
+            return service.Files.Copy(new Google.Apis.Drive.v3.Data.File { Parents = new List<string> { folderId } }, originFileId).Execute();
+        }
+        public Boolean Move(List<FileVo> lst, string folderId)
+        {
+            try
+            {
+                foreach (var x in lst)
+                    Move(x.Id, folderId);
+                return true;
+            }
+            catch (Exception e)
+            {
+                return false;
+            }
+        }
+        public Boolean Copy(List<FileVo> lst, string folderId)
+        {
+            try
+            {
+                foreach (var x in lst)
+                {
+                    // Drive copies no folders: make the folder under folderId and copy its children into it
+                    if (x.isFolder)
+                    {
+                        string name = service.Files.Get(x.Id).Execute().Name;
+                        Copy(GetFiles("", x.Id, FileType.ALL).Select(g => new FileVo { isFolder = g.MimeType == "application/vnd.google-apps.folder", Id = g.Id }).ToList(), CreateDirectory(name, name, folderId).Id);
+                    }
+                    else
+                        Copy(x.Id, folderId);
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                return false;
+            }
+        }
+        public Boolean ClearRevisions(string fileId)
+        {
+            try
+            {
+                var revisions = service.Revisions.List(fileId).Execute().Revisions;
+                foreach (var r in revisions.Take(revisions.Count - 1))
+                    service.Revisions.Delete(fileId, r.Id).Execute();
+                return true;
+            }
+            catch (Exception e)
+            {
+                return false;
+            }
         }
     }
 

@@ -444,6 +444,7 @@ namespace XForms.DAL
                     db.GetChildren<Gallery> (v);
                     if (v.FolderId != gv.FolderId)
                         v.FolderId = gv.FolderId;
+                    db.Update (v);
                     if (v.Cloud != null) {
                         CloudAccount CA = v.Cloud;
                         if (CA.accountType != cv.accountType) {
