@@ -53,8 +53,8 @@ namespace XForms.Droid
                 b.SetRequiredNetworkType(NetworkType.Unmetered);
             if (check_me)
                 b.SetRequiredNetworkType(NetworkType.Any);
-            b.SetRequiresDeviceIdle(false);
-            b.SetRequiresCharging(false);
+            b.SetRequiresDeviceIdle(requiresIdle);
+            b.SetRequiresCharging(requiresCharging);
 
             JobInfo jobInfo = b.Build();
 
