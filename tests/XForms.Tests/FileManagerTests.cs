@@ -117,6 +117,19 @@ namespace XForms.Tests
             Assert.NotNull(level);
             Assert.Equal(new[] { "DCIM" }, level.PathList);
             Until(() => level.FileOrFolderSettings.Any(x => x.Name == "cam.jpg"), "DCIM's file not listed");
+
+            var inner = Path.Combine(Root, "internal");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(inner, "Docs")).FullName, "in.txt"), "in");
+            page = Open(() => new FolderSettingPageManager(DeviceStorageType.Internal));
+            Assert.Equal(new[] { "Docs" }, Names(page));
+            Answer("Create Folder");
+            Click(page, "Add");
+            Type(Named<Entry>(page, "folderNameEntry"), "Fresh");
+            Click(page, "Create");
+            Assert.True(Directory.Exists(Path.Combine(inner, "Fresh")));
+            OnLoop(() => Item(page, "Docs").ShowFolderCommand.Execute(null));
+            level = (FolderSettingPageLevelManager)Host.Run(() => Screen.CurrentPage);
+            Until(() => level.FileOrFolderSettings.Any(x => x.Name == "in.txt"), "internal folder's file not listed");
         }
 
         [Fact]
@@ -199,7 +212,8 @@ namespace XForms.Tests
             File.WriteAllText(Path.Combine(t, "t1.txt"), "1");
             File.WriteAllText(Path.Combine(t, "t2.txt"), "2");
             Dir("T", "TD");
-            var bin = Path.Combine(Sd, "Recycle Bin");
+            var bin = Dir("Recycle Bin");
+            File.WriteAllText(Path.Combine(bin, "old.txt"), "old");
             Start();
             var page = Browse("T");
             Select(page, "t1.txt", "TD");
@@ -215,10 +229,10 @@ namespace XForms.Tests
 
             var inBin = Browse("Recycle Bin");
             Assert.True(Host.Run(() => Named<Button>(inBin, "btnEmpty").IsVisible));
-            Select(inBin, "t1.txt");
+            Select(inBin, "t1.txt", "TD");
             Click(inBin, "Delete");
             Assert.Null(Screen.Pending);
-            Assert.False(File.Exists(Path.Combine(bin, "t1.txt")));
+            Assert.Equal(new[] { "old.txt" }, Directory.GetFileSystemEntries(bin).Select(Path.GetFileName));
             Click(inBin, "Empty Recycle Bin");
             Assert.Empty(Directory.GetFileSystemEntries(bin));
             Until(() => inBin.FileOrFolderSettings.Count == 0, "emptied Recycle Bin still listed");
