@@ -1155,7 +1155,7 @@ namespace XForms
                 {
                     popup2.Hide();
                 });
-                FileVo newfile = FI.GetFileInfo(folderNameEntry_.Text.Trim(), PathList);
+                FileVo newfile = FI.GetFileInfo(folderNameEntry_.Text.Trim(), PathList, driveRoot);
                 FileOrFolderSetting finfo = FileOrFolderSettings.FirstOrDefault(x => x.Name == fName.Text && !x.Folder);
                 if (finfo != null)
                 {
