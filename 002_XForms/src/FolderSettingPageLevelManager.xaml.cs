@@ -189,8 +189,8 @@ namespace XForms
             {
                 if (arg.Index == Index)
                 {
-                    fName.Text = arg.Name;
-                    folderNameEntry_.Text = arg.Name;
+                    fName.Text = Utils.GetNameFromPath(arg.Id);
+                    folderNameEntry_.Text = fName.Text;
                     isFolder.Text = arg.Folder.ToString();
                     Device.BeginInvokeOnMainThread(() =>
                     {
@@ -1142,7 +1142,7 @@ namespace XForms
                     popup2.Hide();
                 });
                 FileVo newfile = FI.GetDirectoryInfo(folderNameEntry_.Text.Trim(), PathList, driveRoot);
-                FileOrFolderSetting finfo = FileOrFolderSettings.FirstOrDefault(x => x.Name == fName.Text && x.Folder);
+                FileOrFolderSetting finfo = FileOrFolderSettings.FirstOrDefault(x => Utils.GetNameFromPath(x.Id) == fName.Text && x.Folder);
                 if (finfo != null)
                 {
                     finfo.Id = newfile.Id;
@@ -1156,7 +1156,7 @@ namespace XForms
                     popup2.Hide();
                 });
                 FileVo newfile = FI.GetFileInfo(folderNameEntry_.Text.Trim(), PathList, driveRoot);
-                FileOrFolderSetting finfo = FileOrFolderSettings.FirstOrDefault(x => x.Name == fName.Text && !x.Folder);
+                FileOrFolderSetting finfo = FileOrFolderSettings.FirstOrDefault(x => Utils.GetNameFromPath(x.Id) == fName.Text && !x.Folder);
                 if (finfo != null)
                 {
                     finfo.Id = newfile.Id;

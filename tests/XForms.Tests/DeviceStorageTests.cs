@@ -44,7 +44,7 @@ namespace XForms.Tests
         List<string> Names(Page page) => OnLoop(() => ((IEnumerable<FileOrFolderSetting>)page.GetType().GetProperty("FileOrFolderSettings").GetValue(page)).Select(x => x.Name).ToList());
 
         FileOrFolderSetting Item(Page page, string name) =>
-            OnLoop(() => ((IEnumerable<FileOrFolderSetting>)page.GetType().GetProperty("FileOrFolderSettings").GetValue(page)).First(x => x.Name == name));
+            OnLoop(() => ((IEnumerable<FileOrFolderSetting>)page.GetType().GetProperty("FileOrFolderSettings").GetValue(page)).First(x => x.Id.EndsWith("/" + name)));
 
         void Option(Page page, string name, string choice) { var i = Item(page, name); Answer(choice); OnLoop(() => i.OptionCommand.Execute(null)); }
 
@@ -93,14 +93,14 @@ namespace XForms.Tests
         public void RenameInfoAndShareFilesAndFolders()
         {
             var dir = Path.Combine(Sd, "Pictures");
-            Img(Path.Combine(dir, "a.jpg"));
+            Img(Path.Combine(dir, "IMG_20240310_123456.jpg"));
             Img(Path.Combine(dir, "b.jpg"));
             Directory.CreateDirectory(Path.Combine(dir, "Old"));
             Start();
             var page = Browse("Pictures");
             Rename(page, "Old", "New");
-            Rename(page, "a.jpg", "c.jpg");
-            Assert.True(Directory.Exists(Path.Combine(dir, "New")) && File.Exists(Path.Combine(dir, "c.jpg")) && !File.Exists(Path.Combine(dir, "a.jpg")));
+            Rename(page, "IMG_20240310_123456.jpg", "c.jpg");
+            Assert.True(Directory.Exists(Path.Combine(dir, "New")) && File.Exists(Path.Combine(dir, "c.jpg")) && !File.Exists(Path.Combine(dir, "IMG_20240310_123456.jpg")));
             Assert.Equal(Path.Combine(dir, "c.jpg"), Item(page, "c.jpg").Id);
             Option(page, "c.jpg", "Info");
             Assert.Equal("c.jpg", Label(page, "info_Name"));
@@ -256,6 +256,16 @@ namespace XForms.Tests
             Answer("Delete the files Permanently");
             Click(root, "Delete");
             Assert.False(File.Exists(Path.Combine(drive, "c.jpg")));
+            Answer("Create Folder");
+            Click(root, "Add");
+            Type(Named<Entry>(root, "folderNameEntry"), "Trips");
+            Click(root, "Create");
+            Assert.True(Directory.Exists(Path.Combine(drive, "Trips")));
+            Img(Path.Combine(drive, "dog.jpg"));
+            Click(root, "Filter");
+            Type(Named<Entry>(root, "searchEntry"), "a");
+            Click(root, "Search");
+            Assert.Equal(new[] { "photos", "Trips", "a.jpg" }, Names(root));
         }
 
         [Fact]
