@@ -136,6 +136,7 @@ namespace XForms.Tests
             Assert.Equal(new[] { "dog.jpg", "cat_a.jpg", "cat_b.jpg" }, Names(page));
             var month = Open(() => new FolderSettingPageLevelManager(new List<string> { "DCIM" }, 2, DeviceStorageType.SD, 2024, 3, ""));
             Assert.Equal(new[] { "cat_a.jpg" }, Names(month));
+            Assert.Equal("Device Storage SD - DCIM - March, 2024", Label(month, "breadcrumbs"));
         }
 
         [Fact]
@@ -178,6 +179,7 @@ namespace XForms.Tests
             pdf.AddPage();
             Directory.CreateDirectory(Path.Combine(Sd, "Docs"));
             pdf.Save(Path.Combine(Sd, "Docs", "report.pdf"));
+            for (int i = 0; i < FilesLoadSize; i++) Text(Path.Combine(Sd, "Docs", "t" + i + ".dat"), Old);
             Start();
             var page = Open(() => Task.Run(() => new Search()).Result);
             Assert.True(OnLoop(() => Named<FormsPopup.Popup>(page, "popup4").IsVisible));
@@ -191,6 +193,11 @@ namespace XForms.Tests
             Assert.Equal(new[] { "report.pdf" }, Names(page));
             Criteria(page, "o", new DateTime(2000, 1, 1), "ckAll");
             Assert.Equal(new[] { "report.pdf", "old.png" }, Names(page));
+            Criteria(page, "", new DateTime(2000, 1, 1), "ckAll");
+            Assert.Equal(FilesLoadSize, Names(page).Count);
+            Screen.Render();
+            Idle();
+            Assert.Equal(FilesLoadSize + 4, Names(page).Count);
         }
 
         [Fact]
@@ -293,6 +300,9 @@ namespace XForms.Tests
             Assert.Equal("Same file name.", Label(page, "messageLabel_"));
             Answer("Take Picture", "");
             Click(page, "Add");
+            Answer("Select Picture", Path.Combine(Root, "none.jpg"));
+            Click(page, "Add");
+            Assert.Equal("process failed", Screen.Toasts.Last());
             Click(page, "Share");
             Assert.Contains("Dialog: Alert: no files selected.  1) OK", Screen.Dialogs);
             Assert.Empty(Screen.Intents);
