@@ -21,10 +21,10 @@ namespace XForms.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var bmp = new SKBitmap(40, 30))
-            using (var data = bmp.Encode(SKEncodedImageFormat.Jpeg, 80))
             {
                 bmp.Erase(SKColors.Teal);
-                File.WriteAllBytes(path, data.ToArray());
+                using (var data = bmp.Encode(SKEncodedImageFormat.Jpeg, 80))
+                    File.WriteAllBytes(path, data.ToArray());
             }
             if (when != null) File.SetLastWriteTime(path, when.Value);
             return path;
