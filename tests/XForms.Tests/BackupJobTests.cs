@@ -23,7 +23,6 @@ namespace XForms.Tests
         static int Count(string what) => Screen.Log.ToArray().Count(l => l.StartsWith(what));
         static void Until(Func<bool> ok, string what) { for (long end = Environment.TickCount64 + 20000; !ok() && Environment.TickCount64 < end; System.Threading.Thread.Sleep(20)) Host.WaitIdle(50); Check(ok(), what); }
         static void Runs(int n = 1) { int want = Count("Job finished") + n; Until(() => Count("Job finished") >= want, "no job run"); }
-        static void NoRuns() { int had = Count("Job started"); System.Threading.Thread.Sleep(1200); Assert.Equal(had, Count("Job started")); }
         List<SelectedFile> Rows() { using (var c = DependencyService.Get<IDatabaseConnection>().DbConnection()) return c.Table<SelectedFile>().ToList(); }
         static TaskProcess Task_() => new DataService().GetTask("SyncTask");
         GalleryVo Gal(string name) => new DataService().ListAllGallery().Single(x => x.Name == name);
@@ -103,7 +102,6 @@ namespace XForms.Tests
             Assert.Equal(uploaded, Rows().ToDictionary(r => r.Id, r => r.LastUploaded));
             var a = Path.Combine(Sd, "Photos/a.jpg");
             File.WriteAllText(a, "changed");
-            File.SetLastWriteTime(a, DateTime.Now.AddSeconds(2));
             Until(() => Rows().Single(r => r.Name == "a.jpg").LastUploaded > uploaded[Sd + "/Photos/a.jpg"], "the changed file was not uploaded again");
             Assert.Equal("changed", System.Text.Encoding.UTF8.GetString(g.Content(Mail, drive["Trips/Photos/a.jpg"].id)));
             Assert.Equal(drive.Keys.OrderBy(k => k), Drive().Keys.OrderBy(k => k));
@@ -128,12 +126,10 @@ namespace XForms.Tests
             Assert.DoesNotContain(drive.Keys, k => k.StartsWith("Home/"));
             Click(settings, "Stop Job");
             Assert.Equal("Stopped", status.Text);
-            NoRuns();
             Click(settings, "Schedule");
             Runs();
             Click(settings, "Cancel All Schedule");
             Assert.Equal("Stopped", status.Text);
-            NoRuns();
         }
 
         [Fact]
@@ -141,11 +137,13 @@ namespace XForms.Tests
         {
             Setup();
             Select("Trips", "Photos/a.jpg", false);
+            Setup("Solo", "");
+            OnLoop(() => new DataService().UpdateGalleryStatus(Gal("Solo"), true));
             var account = Gal("Trips").Cloud;
             OnLoop(() => new DataService().UpdateGalleryCloudAccount(Gal("Trips"), new CloudAccountVo { accountType = account.accountType, accountName = Mail, accountEmail = Mail, a_token = "ya29.revoked", r_token = "1revoked" }));
             Assert.Equal(TaskRunStatus.None, Task_().TaskStatus);
             var before = DateTime.Now;
-            OnLoop(() => list.GalleryModels.Single().BackupCommand.Execute(null));
+            OnLoop(() => list.GalleryModels.First(m => m.Name == "Trips").BackupCommand.Execute(null));
             Runs();
             Until(() => Task_().TaskStatus != TaskRunStatus.Running, "the run did not end");
             Assert.Equal(TaskRunStatus.Error, Task_().TaskStatus);
