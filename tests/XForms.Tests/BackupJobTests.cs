@@ -8,7 +8,6 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Android.Host;
 using Xamarin.Forms;
-using XForms.Classes;
 using XForms.DAL;
 using Xunit;
 
