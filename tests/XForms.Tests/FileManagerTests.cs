@@ -68,6 +68,18 @@ namespace XForms.Tests
             Check(false, what);
         }
 
+        // the page reloads on a pool thread: wait until its list has stopped changing
+        void Settle(FolderSettingPageManager page)
+        {
+            string last = null;
+            for (int same = 0, i = 0; same < 20 && i < 1000; i++, Thread.Sleep(10))
+            {
+                var now = string.Join("|", Names(page));
+                same = now == last ? same + 1 : 0;
+                last = now;
+            }
+        }
+
         static string Text(Page page, string name) => Host.Run(() => Named<Label>(page, name).Text ?? "");
 
         [Fact]
@@ -77,6 +89,7 @@ namespace XForms.Tests
             Image(Path.Combine(Dir("DCIM"), "cam.jpg"), SKColors.Red);
             Start();
             var page = Open(() => new FolderSettingPageManager(DeviceStorageType.SD));
+            Settle(page);
             var names = Names(page);
             Assert.Equal(new[] { "dcim", "download", "movies", "music", "pictures", "recycle bin" }, names.Take(6).Select(n => n.ToLower()).OrderBy(n => n));
             Assert.Contains("Aaa", names.Skip(6));
@@ -87,6 +100,7 @@ namespace XForms.Tests
             Type(Named<Entry>(page, "folderNameEntry"), "New");
             Click(page, "Create");
             Until(() => page.FileOrFolderSettings.Any(x => x.Name == "New"), "created folder not listed");
+            Settle(page);
             Assert.True(Directory.Exists(Path.Combine(Sd, "New")));
 
             Answer("Rename");
