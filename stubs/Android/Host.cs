@@ -188,7 +188,9 @@ namespace Android.Host
             services.Clear();
             Android.Runtime.AndroidEnvironment.Reset();
             Screen.Unsubscribe();
-            typeof(Xamarin.Forms.MessagingCenter).GetMethod("ClearSubscribers", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(Xamarin.Forms.MessagingCenter.Instance, null);
+            var clear = typeof(Xamarin.Forms.MessagingCenter).GetMethod("ClearSubscribers", BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                ?? throw new MissingMethodException("MessagingCenter.ClearSubscribers");
+            clear.Invoke(clear.IsStatic ? null : Xamarin.Forms.MessagingCenter.Instance, null);
         }
 
         /// <summary>Runs on the main loop and waits. An exception goes to AndroidEnvironment.UnhandledExceptionRaiser as on a phone; if unhandled the program ends and it is rethrown here.</summary>
