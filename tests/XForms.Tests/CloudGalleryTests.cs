@@ -8,6 +8,7 @@ using Android.Host;
 using Xamarin.Forms;
 using XForms.Classes;
 using XForms.DAL;
+using XForms.Model;
 using Xunit;
 
 namespace XForms.Tests
@@ -18,26 +19,78 @@ namespace XForms.Tests
 
         GalleryListPage List() { g = Google(); Start(); return Open(() => new GalleryListPage()); }
         List<GalleryVo> Db() => OnLoop(() => new DataService().ListAllGallery());
+        GalleryVo Gal(string name) => Db().Single(x => x.Name == name);
         ResourceVo Res() => OnLoop(() => LocalService.GetResourceVo());
+        GalleryModel Model(GalleryListPage list, string name) => list.GalleryModels.Single(m => m.Name == name);
+        static int Jobs => ((Android.App.Job.JobScheduler)Android.App.Application.Context.GetSystemService("jobscheduler")).AllPendingJobs.Count;
+        static void Until(Func<bool> ok, string what) { for (int i = 0; i < 500 && !ok(); i++) System.Threading.Thread.Sleep(20); Check(ok(), what); }
+        void Back() => OnLoop(() => App.NavPage.PopAsync(false));
 
-        // A gallery made through the new-gallery page and signed in as email.
-        GalleryListPage NewGallery(string name, string email)
+        string Upload(GalleryVo gv, string name, string parent, int size = 10)
         {
-            var list = List();
+            var file = Path.Combine(Root, name);
+            File.WriteAllBytes(file, new byte[size]);
+            return OnLoop(() => new CloudService(gv.Cloud).CreateFile(name, name, parent, file, DateTime.Now));
+        }
+
+        // The WebView account page as a browser drives it: the logout page loads, then the authorize URL (with login_hint
+        // added, fetched without following redirects) gives the redirect URL, which is handed back; redirect edits that URL.
+        string SignInPage(Page page, string email, Func<string, string> redirect = null)
+        {
+            var wv = Host.Run(() => Views(page).OfType<WebView>().Single());
+            string Src() => Host.Run(() => ((UrlWebViewSource)wv.Source).Url);
+            void Loaded(string url) => OnLoop(() => wv.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, wv.Source, url, WebNavigationResult.Success)));
+            Loaded(Src());
+            var auth = Src();
+            Assert.True(auth.Contains("state="), auth + "\n" + string.Join("\n", Screen.Log));
+            using var http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false });
+            var to = http.GetAsync(auth + "&login_hint=" + Uri.EscapeDataString(email)).Result.Headers.Location.ToString();
+            Loaded((redirect ?? (u => u))(to));
+            return auth;
+        }
+
+        // Next with a good name: signs in as email ("" cancels) and waits for the cloud settings or the "Canceled" dialog.
+        void Next(Page page, string email)
+        {
+            int d = Screen.Dialogs.Count;
+            Answer(email);
+            Click(page, "Next");
+            Until(() => Screen.CurrentPage is CloudSettingPage || Screen.Dialogs.Count > d, "sign-in did not end");
+            Idle();
+        }
+
+        // Adds a gallery through the new-gallery page, signing in as email ("" cancels), and comes back to the list.
+        void Add(GalleryListPage list, string name, string email)
+        {
             Click(list, "New Gallery");
             var page = (NewGalleryName)Screen.CurrentPage;
             Type(Named<Entry>(page, "gName"), name);
-            Answer(email);
-            Click(page, "Next");
-            return list;
+            Next(page, email);
+            while (Screen.CurrentPage != list) Back();
+        }
+
+        [Fact]
+        public void GalleryListShowsQuotaOfTheAccount()
+        {
+            Environment.SetEnvironmentVariable("XFORMS_GOOGLE_QUOTA", (1L << 30).ToString());
+            var list = List();
+            Add(list, "Trips", "a@b.c");
+            Assert.NotEmpty(Upload(Gal("Trips"), "one.bin", "root", 1 << 20));
+            var again = Open(() => new GalleryListPage());
+            Until(() => Model(again, "Trips").AccountInfo != null, "no quota line");
+            Assert.Equal(".1% Used of 1 GB", Model(again, "Trips").AccountInfo);
         }
 
         [Fact]
         public void NewGalleryCreatesDriveFolderAndOpensCloudSettings()
         {
-            var list = NewGallery("Trips", "a@b.c");
+            var list = List();
+            Click(list, "New Gallery");
+            var page = (NewGalleryName)Screen.CurrentPage;
+            Type(Named<Entry>(page, "gName"), " Trips ");
+            Next(page, "a@b.c");
             var folder = g.Files("a@b.c").Single(f => f.name == "Trips");
-            var db = Db().Single();
+            var db = Gal("Trips");
             Assert.Equal(folder.id, db.FolderId);
             Assert.Equal("a@b.c", db.Cloud.accountEmail);
             Assert.Equal(folder.id, Res().Galleries.Single().FolderId);
@@ -45,5 +98,136 @@ namespace XForms.Tests
             Assert.IsType<CloudSettingPage>(Screen.CurrentPage);
             Assert.Null(Screen.Progress);
         }
+
+        [Fact]
+        public void NewGalleryValidatesNameAndCancelledSignInKeepsNoAccount()
+        {
+            var list = List();
+            Click(list, "New Gallery");
+            var page = (NewGalleryName)Screen.CurrentPage;
+            var msg = Named<Label>(page, "Msg");
+            Click(page, "Next");
+            Assert.Equal("Gallery name can't be Empty.", msg.Text);
+            Type(Named<Entry>(page, "gName"), "A");
+            Next(page, "");
+            Assert.Contains(Screen.Dialogs, d => d.Contains("Canceled"));
+            Assert.Null(Screen.Progress);
+            Assert.Null(Gal("A").Cloud);
+            Assert.Same(page, Screen.CurrentPage);
+            Click(page, "Next");
+            Assert.Equal("Gallery name already Exists.", msg.Text);
+            foreach (var n in new[] { "B", "C", "D" }) { Type(Named<Entry>(page, "gName"), n); Next(page, ""); }
+            Assert.Equal(4, Db().Count);
+            Type(Named<Entry>(page, "gName"), "E");
+            Click(page, "Next");
+            Assert.Equal("Maximum 3 Galleries are allowed.", msg.Text);
+            Assert.Equal(4, Res().Galleries.Count);
+        }
+
+        [Fact]
+        public void GalleryOptionsOpenPagesAndDelete()
+        {
+            var list = List();
+            Add(list, "A", "");
+            var m = Model(list, "A");
+            Answer("Select Device Files/Folders");
+            OnLoop(() => m.OptionCommand.Execute(null));
+            Assert.IsType<FolderSettingPage>(Screen.CurrentPage);
+            Back();
+            Answer("Cloud Setting");
+            OnLoop(() => m.OptionCommand.Execute(null));
+            Assert.IsType<CloudSettingPage>(Screen.CurrentPage);
+            Back();
+            Answer("Delete this Gallery");
+            OnLoop(() => m.OptionCommand.Execute(null));
+            Assert.Empty(list.GalleryModels);
+            Assert.Empty(Db());
+            Assert.Empty(Res().Galleries);
+        }
+
+        [Fact]
+        public void BackupSwitchStartsStopsAndReschedules()
+        {
+            var list = List();
+            Add(list, "A", "");
+            Add(list, "B", "");
+            OnLoop(() => Model(list, "A").BackupCommand.Execute(null));
+            OnLoop(() => Model(list, "B").BackupCommand.Execute(null));
+            Assert.True(Gal("A").Start && Res().Galleries.All(x => x.Start));
+            Assert.Contains("This cloud Gallery is active for backup.", Screen.Toasts);
+            Assert.Equal(1, Jobs);
+            OnLoop(() => Model(list, "A").BackupCommand.Execute(null));
+            Assert.False(Gal("A").Start);
+            Assert.Contains("This cloud Gallery is stoped for backup.", Screen.Toasts);
+            Assert.Equal(1, Jobs);
+            OnLoop(() => Model(list, "B").BackupCommand.Execute(null));
+            Assert.DoesNotContain(Res().Galleries, x => x.Start);
+            Assert.Equal(0, Jobs);
+        }
+
+        [Fact]
+        public void OpenGalleryShowsCloudBrowserOrCloudSettings()
+        {
+            var list = List();
+            Add(list, "A", "a@b.c");
+            Add(list, "B", "");
+            Upload(Gal("A"), "p.jpg", Gal("A").FolderId);
+            OnLoop(() => Model(list, "B").ShowGalleryCommand.Execute(null));
+            Assert.IsType<CloudSettingPage>(Screen.CurrentPage);
+            Back();
+            OnLoop(() => Model(list, "A").ShowGalleryCommand.Execute(null));
+            var browser = Assert.IsType<ListViewPageLevel>(Screen.CurrentPage);
+            Assert.Equal(new[] { "Root", "p.jpg" }, browser.FileOrFolders.Select(f => f.FullName));
+            Assert.Null(Screen.Progress);
+        }
+
+        [Fact]
+        public void AccountPageExchangesCodeAndLinksAccount()
+        {
+            g = Google(); Start();
+            var got = new List<CloudAccountVo>();
+            MessagingCenter.Subscribe<CloudService, CloudAccountVo>(this, "UpdateAccount", (s, a) => got.Add(a));
+            var page = Open(() => new CloudSettingAccountPage("A", "A1"));
+            SignInPage(page, "a@b.c");
+            MessagingCenter.Unsubscribe<CloudService, CloudAccountVo>(this, "UpdateAccount");
+            var acct = got.Single();
+            Assert.Equal("a@b.c", acct.accountEmail);
+            Assert.Equal("a@b.c", OnLoop(() => new CloudService(acct).GetAccountInfo()).User.EmailAddress);
+            Assert.NotEqual(page, Screen.CurrentPage);
+        }
+
+        [Fact]
+        public void NewAccountPageLinksGalleryFolderAndOpensFolderSetting()
+        {
+            var list = List();
+            Add(list, "A", "");
+            var page = Open(() => new NewCloudSettingAccountPage("A", Gal("A").GalleryId));
+            SignInPage(page, "a@b.c");
+            var folder = g.Files("a@b.c").Single(f => f.name == "A");
+            Assert.Equal(folder.id, Gal("A").FolderId);
+            Assert.Equal("a@b.c", Gal("A").Cloud.accountEmail);
+            Assert.Equal(folder.id, Model(list, "A").FolderId);
+            Assert.IsType<FolderSettingPage>(Screen.CurrentPage);
+        }
+
+        [Fact]
+        public void AccountPagesLinkNothingOnWrongStateOrDenial()
+        {
+            var list = List();
+            Add(list, "A", "");
+            var page = Open(() => new NewCloudSettingAccountPage("A", Gal("A").GalleryId));
+            SignInPage(page, "a@b.c", u => System.Text.RegularExpressions.Regex.Replace(u, "state=[^&]*", "state=forged"));
+            var denied = Open(() => new NewCloudSettingAccountPage("A", Gal("A").GalleryId));
+            SignInPage(denied, "a@b.c", u => u.Split('?')[0] + "?error=access_denied&" + u.Split('?')[1].Split('&').Single(p => p.StartsWith("state=")));
+            Assert.Null(Gal("A").Cloud);
+            Assert.Null(Res().Galleries.Single().Cloud);
+            Assert.DoesNotContain(g.Files("a@b.c"), f => f.name == "A");
+        }
+
+        // Pages left open would keep their message subscriptions into the next test's app: close them as a user would.
+        public override void Dispose()
+        {
+            try { while (Host.Run(() => App.NavPage.Navigation.NavigationStack.Count) > 1) Back(); } catch (Exception) { }
+            base.Dispose(); Environment.SetEnvironmentVariable("XFORMS_GOOGLE_QUOTA", null); }
     }
 }
