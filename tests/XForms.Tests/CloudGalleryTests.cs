@@ -42,7 +42,7 @@ namespace XForms.Tests
             void Loaded(string url) => OnLoop(() => wv.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, wv.Source, url, WebNavigationResult.Success)));
             Loaded(Src());
             var auth = Src();
-            Assert.True(auth.Contains("state="), auth + "\n" + string.Join("\n", Screen.Log));
+            Assert.Contains("state=", auth);
             using var http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false });
             var to = http.GetAsync(auth + "&login_hint=" + Uri.EscapeDataString(email)).Result.Headers.Location.ToString();
             Loaded((redirect ?? (u => u))(to));
@@ -54,6 +54,7 @@ namespace XForms.Tests
         {
             int d = Screen.Dialogs.Count;
             Answer(email);
+            if (email == "") Answer("Ok");
             Click(page, "Next");
             Until(() => Screen.CurrentPage is CloudSettingPage || Screen.Dialogs.Count > d, "sign-in did not end");
             Idle();
@@ -111,6 +112,7 @@ namespace XForms.Tests
             Type(Named<Entry>(page, "gName"), "A");
             Next(page, "");
             Assert.Contains(Screen.Dialogs, d => d.Contains("Canceled"));
+            Assert.Contains("Canceled!", Screen.Toasts);
             Assert.Null(Screen.Progress);
             Assert.Null(Gal("A").Cloud);
             Assert.Same(page, Screen.CurrentPage);
@@ -201,7 +203,8 @@ namespace XForms.Tests
         {
             var list = List();
             Add(list, "A", "");
-            var page = Open(() => new NewCloudSettingAccountPage("A", Gal("A").GalleryId));
+            var id = Gal("A").GalleryId;
+            var page = Open(() => new NewCloudSettingAccountPage("A", id));
             SignInPage(page, "a@b.c");
             var folder = g.Files("a@b.c").Single(f => f.name == "A");
             Assert.Equal(folder.id, Gal("A").FolderId);
@@ -215,9 +218,10 @@ namespace XForms.Tests
         {
             var list = List();
             Add(list, "A", "");
-            var page = Open(() => new NewCloudSettingAccountPage("A", Gal("A").GalleryId));
+            var id = Gal("A").GalleryId;
+            var page = Open(() => new NewCloudSettingAccountPage("A", id));
             SignInPage(page, "a@b.c", u => System.Text.RegularExpressions.Regex.Replace(u, "state=[^&]*", "state=forged"));
-            var denied = Open(() => new NewCloudSettingAccountPage("A", Gal("A").GalleryId));
+            var denied = Open(() => new NewCloudSettingAccountPage("A", id));
             SignInPage(denied, "a@b.c", u => u.Split('?')[0] + "?error=access_denied&" + u.Split('?')[1].Split('&').Single(p => p.StartsWith("state=")));
             Assert.Null(Gal("A").Cloud);
             Assert.Null(Res().Galleries.Single().Cloud);
