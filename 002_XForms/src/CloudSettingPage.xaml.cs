@@ -128,6 +128,7 @@ namespace XForms
 				if (gV.Cloud != null && gV.Cloud.accountEmail == CloudAcccount.accountEmail)
 				{
 					gallery.Cloud = gV.Cloud;
+					gallery.FolderId = new CloudService(gV.Cloud).CreateGallery(_GalleryName, _GalleryName)?.Id;
 					DAL.UpdateGalleryCloudAccount(gallery, gV.Cloud);
 					break;
 	

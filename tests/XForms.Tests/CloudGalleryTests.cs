@@ -184,6 +184,43 @@ namespace XForms.Tests
         }
 
         [Fact]
+        public void CloudSettingsSaveSwitchesScheduleAndOpenFileChoice()
+        {
+            var list = List();
+            Add(list, "A", "");
+            var id = Gal("A").GalleryId;
+            var page = Open(() => new CloudSettingPage("A", id, true));
+            foreach (var n in new[] { "Wifi", "Cellular", "CloudSyncIm" }) OnLoop(() => Named<Switch>(page, n).IsToggled = true);
+            OnLoop(() => Named<TimePicker>(page, "ScheduleTime").Time = new TimeSpan(8, 30, 0));
+            var a = Gal("A");
+            Assert.True(a.WifiConnection && a.CellularConnection && a.CloudSynByImmediately);
+            Assert.Equal(new TimeSpan(8, 30, 0), a.CloudSynSchedule);
+            Assert.Equal(Utils.DateTimeSQLite(DateTime.Today.AddHours(8.5)), OnLoop(() => new DataService().GetGallerySchedule(id)).NextScheduleTime);
+            Click(page, "Select Device Files/Folders");
+            Assert.IsType<FolderSettingPage>(Screen.CurrentPage);
+        }
+
+        [Fact]
+        public void CloudSettingsChangeAccountAndSwitchToLinkedOne()
+        {
+            var list = List();
+            Add(list, "A", "a@b.c");
+            Add(list, "B", "x@y.z");
+            var id = Gal("B").GalleryId;
+            var page = Open(() => new CloudSettingPage("B", id, false));
+            Answer("n@e.w");
+            Click(page, "Select Cloud Account");
+            Until(() => Gal("B").Cloud.accountEmail == "n@e.w", "account not changed");
+            Assert.Equal(g.Files("n@e.w").Single(f => f.name == "B").id, Gal("B").FolderId);
+            Assert.Equal("n@e.w", Named<Label>(page, "CloudAccountName").Text);
+            var picker = Named<Picker>(page, "CloudAccountPicker");
+            OnLoop(() => picker.SelectedItem = picker.ItemsSource.Cast<cloundAccount>().Single(c => c.accountEmail == "a@b.c"));
+            Assert.Equal("a@b.c", Gal("B").Cloud.accountEmail);
+            Assert.Equal("a@b.c", Res().Galleries.Single(x => x.Name == "B").Cloud.accountEmail);
+            Assert.Equal(g.Files("a@b.c").Single(f => f.name == "B").id, Gal("B").FolderId);
+        }
+
+        [Fact]
         public void AccountPageExchangesCodeAndLinksAccount()
         {
             g = Google(); Start();
