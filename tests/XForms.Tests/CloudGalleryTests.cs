@@ -220,6 +220,51 @@ namespace XForms.Tests
             Assert.Equal(g.Files("a@b.c").Single(f => f.name == "B").id, Gal("B").FolderId);
         }
 
+        static string[] Names(ListViewPageLevel b) => Host.Run(() => b.FileOrFolders.Select(f => f.FullName).ToArray());
+        static FileOrFolder Item(ListViewPageLevel b, string name) => Host.Run(() => b.FileOrFolders.First(f => f.FullName == name));
+        ListViewPageLevel Browse(GalleryListPage list, string name)
+        {
+            OnLoop(() => Model(list, name).ShowGalleryCommand.Execute(null));
+            return (ListViewPageLevel)Screen.CurrentPage;
+        }
+        ListViewPageLevel Go(ListViewPageLevel from, string name)
+        {
+            OnLoop(() => Item(from, name).ShowFolderCommand.Execute(null));
+            Until(() => Screen.CurrentPage is ListViewPageLevel p && p != from, "no page for " + name);
+            Idle();
+            return (ListViewPageLevel)Screen.CurrentPage;
+        }
+
+        [Fact]
+        public void CloudBrowserListsOpensPreviewsAndDownloads()
+        {
+            var list = List();
+            Add(list, "A", "a@b.c");
+            var a = Gal("A");
+            var sub = OnLoop(() => new CloudService(a.Cloud).CreateDirectory("Sub", "Sub", a.FolderId)).Id;
+            Upload(a, "in.txt", sub);
+            for (int i = 0; i < 32; i++) Upload(a, $"f{i:00}.jpg", a.FolderId, i + 1);
+            var b = Browse(list, "A");
+            Assert.Equal(new[] { "Root", "Sub" }.Concat(Enumerable.Range(2, 30).Reverse().Select(i => $"f{i:00}.jpg")), Names(b));
+            Screen.Render();
+            Until(() => Names(b).Length == 34, "no more files loaded");
+            Assert.Equal(new[] { "f01.jpg", "f00.jpg" }, Names(b).Skip(32));
+            OnLoop(() => Item(b, "f31.jpg").ShowFolderCommand.Execute(null));
+            Assert.True(Named<FormsPopup.Popup>(b, "popup2").IsVisible);
+            Answer("Info", "OK");
+            OnLoop(() => Item(b, "f31.jpg").OptionCommand.Execute(null));
+            Assert.Contains(Screen.Dialogs, d => d.Contains("f31.jpg") && d.Contains("Size: 32 bytes"));
+            Answer("Download", "OK", "Yes");
+            OnLoop(() => Item(b, "f31.jpg").OptionCommand.Execute(null));
+            var saved = Path.Combine(Sd, "Download", "f31.jpg");
+            Until(() => Screen.Intents.Any(i => i.Contains("f31.jpg")), "download not offered to open");
+            Assert.Equal(32, File.ReadAllBytes(saved).Length);
+            Assert.Equal(new[] { "in.txt" }, Names(Go(b, "Sub")));
+            Back();
+            var root = Go(b, "Root");
+            Assert.Equal(new[] { "A" }, Names(root));
+        }
+
         [Fact]
         public void AccountPageExchangesCodeAndLinksAccount()
         {
