@@ -265,6 +265,113 @@ namespace XForms.Tests
             Assert.Equal(new[] { "A" }, Names(root));
         }
 
+        // Ticks an item's check box as shown on the screen (the rendered cell's binding carries it into the selection).
+        void Select(ListViewPageLevel b, string name) { Screen.Render(); OnLoop(() => Item(b, name).Selected = true); }
+        GoogleServer.Meta Drive(string name) => g.Files("a@b.c").Single(f => f.name == name);
+
+        [Fact]
+        public void CloudEditsCreateFolderAndUploadPictures()
+        {
+            var list = List();
+            Add(list, "A", "a@b.c");
+            var a = Gal("A");
+            OnLoop(() => new CloudService(a.Cloud).CreateDirectory("Dst", "Dst", a.FolderId));
+            var b = Browse(list, "A");
+            Answer("Create Folder");
+            Click(b, "Add");
+            Assert.True(Named<FormsPopup.Popup>(b, "popup1").IsVisible);
+            var msg = Named<Label>(b, "messageLabel");
+            Click(b, "Create");
+            Assert.Equal("Name is empty.", msg.Text);
+            Type(Named<Entry>(b, "folderNameEntry"), "Dst");
+            Click(b, "Create");
+            Assert.Equal("Folder name exists in current directory.", msg.Text);
+            Type(Named<Entry>(b, "folderNameEntry"), "New");
+            Click(b, "Create");
+            Until(() => Names(b).Contains("New"), "new folder not listed");
+            Assert.Equal(a.FolderId, Drive("New").parents.Single());
+            Directory.CreateDirectory(Sd);
+            foreach (var (how, name, toast) in new[] { ("Take Picture", "cam.jpg", "added sucessfully"), ("Select Picture", "pic.jpg", "file added sucessfully") })
+            {
+                File.WriteAllBytes(Path.Combine(Sd, name), new byte[] { 1, 2, 3 });
+                Answer(how, Path.Combine(Sd, name));
+                Click(b, "Add");
+                Until(() => Names(b).Contains(name), name + " not listed");
+                Assert.Contains(toast, Screen.Toasts);
+                Assert.Equal(new byte[] { 1, 2, 3 }, g.Content("a@b.c", Drive(name).id));
+                Assert.Equal(a.FolderId, Drive(name).parents.Single());
+            }
+        }
+
+        [Fact]
+        public void CloudEditsDeleteMoveCopyAndClearHistory()
+        {
+            var list = List();
+            Add(list, "A", "a@b.c");
+            var a = Gal("A");
+            var dst = OnLoop(() => new CloudService(a.Cloud).CreateDirectory("Dst", "Dst", a.FolderId)).Id;
+            foreach (var n in new[] { "x.jpg", "y.jpg", "h.jpg" }) Upload(a, n, a.FolderId);
+            var h = Path.Combine(Root, "h.jpg");
+            OnLoop(() => new CloudService(a.Cloud).CreateFile("h.jpg", "h.jpg", a.FolderId, h, DateTime.Now.AddDays(1)));
+            Assert.Equal(2, Drive("h.jpg").revisions.Count);
+            var b = Browse(list, "A");
+            Select(b, "x.jpg");
+            Answer("Delete the files");
+            Click(b, "Delete");
+            Until(() => !Names(b).Contains("x.jpg"), "deleted file still listed");
+            Assert.DoesNotContain(g.Files("a@b.c"), f => f.name == "x.jpg");
+            Select(b, "y.jpg");
+            Click(b, "Cut");
+            Assert.Equal("1", Named<Label>(b, "btnCut").Text);
+            var d = Go(b, "Dst");
+            Click(d, "Paste");
+            Until(() => Names(d).Contains("y.jpg"), "moved file not listed");
+            Assert.Equal(dst, Drive("y.jpg").parents.Single());
+            Select(d, "y.jpg");
+            Click(d, "Copy");
+            Back();
+            Click(b, "Paste");
+            Until(() => g.Files("a@b.c").Count(f => f.name == "y.jpg") == 2, "not copied");
+            Assert.Equal(new[] { a.FolderId, dst }.OrderBy(x => x), g.Files("a@b.c").Where(f => f.name == "y.jpg").Select(f => f.parents.Single()).OrderBy(x => x));
+            Until(() => Names(b).Contains("y.jpg"), "copied file not listed");
+            Select(b, "h.jpg");
+            Answer("Clear history files");
+            Click(b, "More");
+            Assert.Contains("done sucessfully", Screen.Toasts);
+            Assert.Single(Drive("h.jpg").revisions);
+        }
+
+        [Fact]
+        public void CloudBrowserFiltersSelectsAllAndRefreshes()
+        {
+            var list = List();
+            Add(list, "A", "a@b.c");
+            var a = Gal("A");
+            foreach (var n in new[] { "sea.jpg", "hill.jpg" }) Upload(a, n, a.FolderId);
+            var b = Browse(list, "A");
+            void Filter(string name, DateTime from)
+            {
+                Click(b, "Filter");
+                Type(Named<Entry>(b, "searchEntry"), name);
+                OnLoop(() => Named<DatePicker>(b, "dtFrom").Date = from);
+                Click(b, "Search");
+            }
+            Filter("SEA", new DateTime(2000, 1, 1));
+            Assert.Equal(new[] { "sea.jpg" }, Names(b));
+            Click(b, "Clear Filter");
+            Assert.Equal(new[] { "hill.jpg", "sea.jpg" }, Names(b).OrderBy(x => x));
+            Filter("", DateTime.Today.AddDays(3));
+            Assert.Empty(Names(b));
+            Click(b, "Clear Filter");
+            Screen.Render();
+            Click(b, "Select All");
+            Assert.True(Host.Run(() => b.FileOrFolders.All(f => f.Selected)));
+            Assert.Equal(2, Host.Run(() => App.ResourceVo.SelectedCloudFiles.Count));
+            Click(b, "Clear Selection");
+            Assert.False(Host.Run(() => b.FileOrFolders.Any(f => f.Selected)));
+            Assert.Empty(Host.Run(() => App.ResourceVo.SelectedCloudFiles));
+        }
+
         [Fact]
         public void AccountPageExchangesCodeAndLinksAccount()
         {
