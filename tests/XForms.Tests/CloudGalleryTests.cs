@@ -2,6 +2,7 @@
 // device file choice, cloud browser and edits, and the WebView account pages.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using Android.Host;
@@ -370,6 +371,122 @@ namespace XForms.Tests
             Click(b, "Clear Selection");
             Assert.False(Host.Run(() => b.FileOrFolders.Any(f => f.Selected)));
             Assert.Empty(Host.Run(() => App.ResourceVo.SelectedCloudFiles));
+        }
+
+        static string[] Names(ObservableCollection<FileOrFolderSetting> items) => Host.Run(() => items.Select(f => f.Name).ToArray());
+        static FileOrFolderSetting Item(ObservableCollection<FileOrFolderSetting> items, string name) => Host.Run(() => items.First(f => f.Name == name));
+        T Opened<T>(Action act) where T : Page
+        {
+            var from = Screen.CurrentPage;
+            OnLoop(act);
+            Until(() => Screen.CurrentPage is T && Screen.CurrentPage != from, "no " + typeof(T).Name);
+            return (T)Screen.CurrentPage;
+        }
+        static void Image(string path, DateTime when)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var bmp = new SkiaSharp.SKBitmap(16, 16)) { bmp.Erase(SkiaSharp.SKColors.Red); File.WriteAllBytes(path, bmp.Encode(SkiaSharp.SKEncodedImageFormat.Png, 90).ToArray()); }
+            File.SetLastWriteTime(path, when);
+        }
+        // DCIM with two months of pictures and a subfolder; gallery A chooses from it. Returns the root page.
+        FolderSettingPage Device()
+        {
+            var list = List();
+            Add(list, "A", "");
+            var dcim = Path.Combine(Sd, "DCIM");
+            Image(Path.Combine(dcim, "a.png"), new DateTime(2024, 3, 10));
+            Image(Path.Combine(dcim, "b.png"), new DateTime(2024, 3, 12));
+            Image(Path.Combine(dcim, "c.png"), new DateTime(2024, 5, 1));
+            Image(Path.Combine(dcim, "Sub", "s1.png"), new DateTime(2024, 6, 1));
+            Image(Path.Combine(dcim, "Sub", "s2.png"), new DateTime(2024, 6, 2));
+            var id = Gal("A").GalleryId;
+            var fs = Open(() => new FolderSettingPage(id, "A"));
+            Until(() => Names(fs.FileOrFolderSettings).Contains("DCIM"), "DCIM not listed");
+            return fs;
+        }
+        // Taps the month group's name on the shown page, as the screen's "tap N" does.
+        FolderSettingPageLevel Month(string name)
+        {
+            var from = Screen.CurrentPage;
+            var line = Screen.Render().Split('\n').First(l => l.Contains(name) && !l.Contains("row"));
+            Screen.Do("tap " + line.Trim().Split('.')[0]);
+            Until(() => Screen.CurrentPage is FolderSettingPageLevel && Screen.CurrentPage != from, "no month page");
+            Idle();
+            return (FolderSettingPageLevel)Screen.CurrentPage;
+        }
+
+        [Fact]
+        public void DeviceFilesChosenForGalleryStayChosen()
+        {
+            var fs = Device();
+            var dcim = Path.Combine(Sd, "DCIM");
+            Screen.Render();
+            OnLoop(() => Item(fs.FileOrFolderSettings, "DCIM").Selected = true);
+            Assert.Contains(Gal("A").SelectedFiles, f => f.Id == dcim && f.isFolder);
+            var main = Opened<FolderSettingPageLevelMain>(() => Item(fs.FileOrFolderSettings, "DCIM").ShowFolderCommand.Execute(null));
+            Until(() => main.FileOrFolderSettings.Count == 3, "DCIM not listed");
+            Assert.Equal(new[] { "Sub", "March,2024", "May,2024" }, Names(main.FileOrFolderSettings).Take(1).Concat(Names(main.FileOrFolderSettings).Skip(1).OrderBy(n => n)));
+            Assert.True(Host.Run(() => main.FileOrFolderSettings.Skip(1).All(g => g.thumbnail != null && g.ImgUrl == "")));
+            var march = Month("March,2024");
+            Until(() => Names(march.FileOrFolderSettings).Length == 3, "month not listed");
+            Assert.Equal(new[] { "Sub", "b.png", "a.png" }, Names(march.FileOrFolderSettings));
+            Select(march.FileOrFolderSettings, "a.png");
+            Assert.Contains(Gal("A").SelectedFiles, f => f.Id == Path.Combine(dcim, "a.png") && !f.isFolder);
+            Assert.Contains(Host.Run(() => App.ResourceVo.Galleries.Single().SelectedFiles), f => f.Name == "a.png");
+            Back();
+            var again = Month("March,2024");
+            Until(() => Names(again.FileOrFolderSettings).Length == 3, "month not listed again");
+            Assert.True(Item(again.FileOrFolderSettings, "a.png").Selected && !Item(again.FileOrFolderSettings, "b.png").Selected);
+            Back(); Back(); Back();
+            var id = Gal("A").GalleryId;
+            var fs2 = Open(() => new FolderSettingPage(id, "A"));
+            Until(() => Names(fs2.FileOrFolderSettings).Contains("DCIM"), "DCIM not listed again");
+            Assert.True(Item(fs2.FileOrFolderSettings, "DCIM").Selected);
+        }
+
+        void Select(ObservableCollection<FileOrFolderSetting> items, string name) { Screen.Render(); OnLoop(() => Item(items, name).Selected = true); }
+
+        [Fact]
+        public void DeviceFolderFiltersSelectsRenamesAndInforms()
+        {
+            var fs = Device();
+            var main = Opened<FolderSettingPageLevelMain>(() => Item(fs.FileOrFolderSettings, "DCIM").ShowFolderCommand.Execute(null));
+            Until(() => main.FileOrFolderSettings.Count == 3, "DCIM not listed");
+            var march = Month("March,2024");
+            Until(() => Names(march.FileOrFolderSettings).Contains("Sub"), "Sub not listed");
+            var sub = Opened<FolderSettingPageLevel>(() => Item(march.FileOrFolderSettings, "Sub").ShowFolderCommand.Execute(null));
+            var items = sub.FileOrFolderSettings;
+            Until(() => Names(items).Length == 2, "Sub files not listed");
+            Assert.Equal(new[] { "s2.png", "s1.png" }, Names(items));
+            Click(sub, "Filter");
+            Type(Named<Entry>(sub, "searchEntry"), "s1");
+            Click(sub, "Search");
+            Until(() => Names(items).SequenceEqual(new[] { "s1.png" }), "not filtered");
+            Click(sub, "Clear Filter");
+            Until(() => Names(items).Length == 2, "filter not cleared");
+            Screen.Render();
+            Click(sub, "Select All");
+            Assert.Equal(2, Gal("A").SelectedFiles.Count);
+            Click(sub, "Clear Selection");
+            Assert.Empty(Gal("A").SelectedFiles);
+            Assert.False(Host.Run(() => items.Any(f => f.Selected)));
+            Answer("Info");
+            OnLoop(() => Item(items, "s1.png").OptionCommand.Execute(null));
+            Assert.True(Named<FormsPopup.Popup>(sub, "popup3").IsVisible);
+            Assert.Equal("s1.png", Named<Label>(sub, "info_Name").Text);
+            Assert.Equal(new FileInfo(Path.Combine(Sd, "DCIM", "Sub", "s1.png")).Length + " bytes", Named<Label>(sub, "info_Size").Text);
+            Answer("Rename");
+            OnLoop(() => Item(items, "s1.png").OptionCommand.Execute(null));
+            Assert.True(Named<FormsPopup.Popup>(sub, "popup2").IsVisible);
+            var entry = Named<Entry>(sub, "folderNameEntry_");
+            Type(entry, "s2.png");
+            Click(sub, "Rename");
+            Assert.Equal("Same file name.", Named<Label>(sub, "messageLabel_").Text);
+            Type(entry, "t.png");
+            Click(sub, "Rename");
+            Assert.True(File.Exists(Path.Combine(Sd, "DCIM", "Sub", "t.png")));
+            Assert.False(File.Exists(Path.Combine(Sd, "DCIM", "Sub", "s1.png")));
+            Assert.Contains("t.png", Names(items));
         }
 
         [Fact]
