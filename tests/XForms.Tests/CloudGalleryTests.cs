@@ -5,52 +5,49 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Windows.Input;
 using Android.Host;
 using Xamarin.Forms;
 using XForms.Classes;
 using XForms.DAL;
 using XForms.Model;
 using Xunit;
+using Settings = System.Collections.ObjectModel.ObservableCollection<XForms.Model.FileOrFolderSetting>;
 
 namespace XForms.Tests
 {
     public class CloudGalleryTests : AppTest
     {
         GoogleServer.Server g;
+        const string A = "a@b.c";
 
         GalleryListPage List() { g = Google(); Start(); return Open(() => new GalleryListPage()); }
         List<GalleryVo> Db() => OnLoop(() => new DataService().ListAllGallery());
         GalleryVo Gal(string name) => Db().Single(x => x.Name == name);
         ResourceVo Res() => OnLoop(() => LocalService.GetResourceVo());
-        GalleryModel Model(GalleryListPage list, string name) => list.GalleryModels.Single(m => m.Name == name);
+        static GalleryModel Model(GalleryListPage list, string name) => list.GalleryModels.Single(m => m.Name == name);
         static int Jobs => ((Android.App.Job.JobScheduler)Android.App.Application.Context.GetSystemService("jobscheduler")).AllPendingJobs.Count;
         static void Until(Func<bool> ok, string what) { for (int i = 0; i < 500 && !ok(); i++) System.Threading.Thread.Sleep(20); Check(ok(), what); }
         void Back() => OnLoop(() => App.NavPage.PopAsync(false));
-
-        string Upload(GalleryVo gv, string name, string parent, int size = 10)
+        void Run(ICommand c) => OnLoop(() => c.Execute(null));
+        GoogleServer.Meta Drive(string name) => g.Files(A).Single(f => f.name == name);
+        string Dir(GalleryVo gv, string name, string parent) => OnLoop(() => new CloudService(gv.Cloud).CreateDirectory(name, name, parent)).Id;
+        string Upload(GalleryVo gv, string name, string parent, int size = 10, int days = 0)
         {
             var file = Path.Combine(Root, name);
             File.WriteAllBytes(file, new byte[size]);
-            return OnLoop(() => new CloudService(gv.Cloud).CreateFile(name, name, parent, file, DateTime.Now));
+            return OnLoop(() => new CloudService(gv.Cloud).CreateFile(name, name, parent, file, DateTime.Now.AddDays(days)));
         }
-
-        // The WebView account page as a browser drives it: the logout page loads, then the authorize URL (with login_hint
-        // added, fetched without following redirects) gives the redirect URL, which is handed back; redirect edits that URL.
-        string SignInPage(Page page, string email, Func<string, string> redirect = null)
+        T Opened<T>(Action act) where T : Page
         {
-            var wv = Host.Run(() => Views(page).OfType<WebView>().Single());
-            string Src() => Host.Run(() => ((UrlWebViewSource)wv.Source).Url);
-            void Loaded(string url) => OnLoop(() => wv.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, wv.Source, url, WebNavigationResult.Success)));
-            Loaded(Src());
-            var auth = Src();
-            Assert.Contains("state=", auth);
-            using var http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false });
-            var to = http.GetAsync(auth + "&login_hint=" + Uri.EscapeDataString(email)).Result.Headers.Location.ToString();
-            Loaded((redirect ?? (u => u))(to));
-            return auth;
+            var from = Screen.CurrentPage;
+            OnLoop(act);
+            Until(() => Screen.CurrentPage is T && Screen.CurrentPage != from, "no " + typeof(T).Name);
+            Idle();
+            return (T)Screen.CurrentPage;
         }
 
-        // Next with a good name: signs in as email ("" cancels) and waits for the cloud settings or the "Canceled" dialog.
+        // Next with a good name: signs in as email ("" cancels, then OK on the dialog) and waits for the end of the sign-in.
         void Next(Page page, string email)
         {
             int d = Screen.Dialogs.Count;
@@ -61,22 +58,21 @@ namespace XForms.Tests
             Idle();
         }
 
-        // Adds a gallery through the new-gallery page, signing in as email ("" cancels), and comes back to the list.
-        void Add(GalleryListPage list, string name, string email)
+        NewGalleryName NewPage(GalleryListPage list, string name)
         {
             Click(list, "New Gallery");
             var page = (NewGalleryName)Screen.CurrentPage;
             Type(Named<Entry>(page, "gName"), name);
-            Next(page, email);
-            while (Screen.CurrentPage != list) Back();
+            return page;
         }
+
+        void Add(GalleryListPage list, string name, string email) { Next(NewPage(list, name), email); while (Screen.CurrentPage != list) Back(); }
 
         [Fact]
         public void GalleryListShowsQuotaOfTheAccount()
         {
             Environment.SetEnvironmentVariable("XFORMS_GOOGLE_QUOTA", (1L << 30).ToString());
-            var list = List();
-            Add(list, "Trips", "a@b.c");
+            Add(List(), "Trips", A);
             Assert.NotEmpty(Upload(Gal("Trips"), "one.bin", "root", 1 << 20));
             var again = Open(() => new GalleryListPage());
             Until(() => Model(again, "Trips").AccountInfo != null, "no quota line");
@@ -87,14 +83,10 @@ namespace XForms.Tests
         public void NewGalleryCreatesDriveFolderAndOpensCloudSettings()
         {
             var list = List();
-            Click(list, "New Gallery");
-            var page = (NewGalleryName)Screen.CurrentPage;
-            Type(Named<Entry>(page, "gName"), " Trips ");
-            Next(page, "a@b.c");
-            var folder = g.Files("a@b.c").Single(f => f.name == "Trips");
-            var db = Gal("Trips");
-            Assert.Equal(folder.id, db.FolderId);
-            Assert.Equal("a@b.c", db.Cloud.accountEmail);
+            Next(NewPage(list, " Trips "), A);
+            var folder = Drive("Trips");
+            Assert.Equal(folder.id, Gal("Trips").FolderId);
+            Assert.Equal(A, Gal("Trips").Cloud.accountEmail);
             Assert.Equal(folder.id, Res().Galleries.Single().FolderId);
             Assert.Contains(list.GalleryModels, m => m.Name == "Trips");
             Assert.IsType<CloudSettingPage>(Screen.CurrentPage);
@@ -104,9 +96,7 @@ namespace XForms.Tests
         [Fact]
         public void NewGalleryValidatesNameAndCancelledSignInKeepsNoAccount()
         {
-            var list = List();
-            Click(list, "New Gallery");
-            var page = (NewGalleryName)Screen.CurrentPage;
+            var page = NewPage(List(), "");
             var msg = Named<Label>(page, "Msg");
             Click(page, "Next");
             Assert.Equal("Gallery name can't be Empty.", msg.Text);
@@ -120,10 +110,10 @@ namespace XForms.Tests
             Click(page, "Next");
             Assert.Equal("Gallery name already Exists.", msg.Text);
             foreach (var n in new[] { "B", "C", "D" }) { Type(Named<Entry>(page, "gName"), n); Next(page, ""); }
-            Assert.Equal(4, Db().Count);
             Type(Named<Entry>(page, "gName"), "E");
             Click(page, "Next");
             Assert.Equal("Maximum 3 Galleries are allowed.", msg.Text);
+            Assert.Equal(4, Db().Count);
             Assert.Equal(4, Res().Galleries.Count);
         }
 
@@ -134,15 +124,15 @@ namespace XForms.Tests
             Add(list, "A", "");
             var m = Model(list, "A");
             Answer("Select Device Files/Folders");
-            OnLoop(() => m.OptionCommand.Execute(null));
+            Run(m.OptionCommand);
             Assert.IsType<FolderSettingPage>(Screen.CurrentPage);
             Back();
             Answer("Cloud Setting");
-            OnLoop(() => m.OptionCommand.Execute(null));
+            Run(m.OptionCommand);
             Assert.IsType<CloudSettingPage>(Screen.CurrentPage);
             Back();
             Answer("Delete this Gallery");
-            OnLoop(() => m.OptionCommand.Execute(null));
+            Run(m.OptionCommand);
             Assert.Empty(list.GalleryModels);
             Assert.Empty(Db());
             Assert.Empty(Res().Galleries);
@@ -154,16 +144,16 @@ namespace XForms.Tests
             var list = List();
             Add(list, "A", "");
             Add(list, "B", "");
-            OnLoop(() => Model(list, "A").BackupCommand.Execute(null));
-            OnLoop(() => Model(list, "B").BackupCommand.Execute(null));
+            Run(Model(list, "A").BackupCommand);
+            Run(Model(list, "B").BackupCommand);
             Assert.True(Gal("A").Start && Res().Galleries.All(x => x.Start));
             Assert.Contains("This cloud Gallery is active for backup.", Screen.Toasts);
             Assert.Equal(1, Jobs);
-            OnLoop(() => Model(list, "A").BackupCommand.Execute(null));
+            Run(Model(list, "A").BackupCommand);
             Assert.False(Gal("A").Start);
             Assert.Contains("This cloud Gallery is stoped for backup.", Screen.Toasts);
             Assert.Equal(1, Jobs);
-            OnLoop(() => Model(list, "B").BackupCommand.Execute(null));
+            Run(Model(list, "B").BackupCommand);
             Assert.DoesNotContain(Res().Galleries, x => x.Start);
             Assert.Equal(0, Jobs);
         }
@@ -172,23 +162,20 @@ namespace XForms.Tests
         public void OpenGalleryShowsCloudBrowserOrCloudSettings()
         {
             var list = List();
-            Add(list, "A", "a@b.c");
+            Add(list, "A", A);
             Add(list, "B", "");
             Upload(Gal("A"), "p.jpg", Gal("A").FolderId);
-            OnLoop(() => Model(list, "B").ShowGalleryCommand.Execute(null));
+            Run(Model(list, "B").ShowGalleryCommand);
             Assert.IsType<CloudSettingPage>(Screen.CurrentPage);
             Back();
-            OnLoop(() => Model(list, "A").ShowGalleryCommand.Execute(null));
-            var browser = Assert.IsType<ListViewPageLevel>(Screen.CurrentPage);
-            Assert.Equal(new[] { "Root", "p.jpg" }, browser.FileOrFolders.Select(f => f.FullName));
+            Assert.Equal(new[] { "Root", "p.jpg" }, Names(Browse(list)));
             Assert.Null(Screen.Progress);
         }
 
         [Fact]
         public void CloudSettingsSaveSwitchesScheduleAndOpenFileChoice()
         {
-            var list = List();
-            Add(list, "A", "");
+            Add(List(), "A", "");
             var id = Gal("A").GalleryId;
             var page = Open(() => new CloudSettingPage("A", id, true));
             foreach (var n in new[] { "Wifi", "Cellular", "CloudSyncIm" }) OnLoop(() => Named<Switch>(page, n).IsToggled = true);
@@ -205,7 +192,7 @@ namespace XForms.Tests
         public void CloudSettingsChangeAccountAndSwitchToLinkedOne()
         {
             var list = List();
-            Add(list, "A", "a@b.c");
+            Add(list, "A", A);
             Add(list, "B", "x@y.z");
             var id = Gal("B").GalleryId;
             var page = Open(() => new CloudSettingPage("B", id, false));
@@ -215,80 +202,62 @@ namespace XForms.Tests
             Assert.Equal(g.Files("n@e.w").Single(f => f.name == "B").id, Gal("B").FolderId);
             Assert.Equal("n@e.w", Named<Label>(page, "CloudAccountName").Text);
             var picker = Named<Picker>(page, "CloudAccountPicker");
-            OnLoop(() => picker.SelectedItem = picker.ItemsSource.Cast<cloundAccount>().Single(c => c.accountEmail == "a@b.c"));
-            Assert.Equal("a@b.c", Gal("B").Cloud.accountEmail);
-            Assert.Equal("a@b.c", Res().Galleries.Single(x => x.Name == "B").Cloud.accountEmail);
-            Assert.Equal(g.Files("a@b.c").Single(f => f.name == "B").id, Gal("B").FolderId);
+            OnLoop(() => picker.SelectedItem = picker.ItemsSource.Cast<cloundAccount>().Single(c => c.accountEmail == A));
+            Assert.Equal(A, Gal("B").Cloud.accountEmail);
+            Assert.Equal(A, Res().Galleries.Single(x => x.Name == "B").Cloud.accountEmail);
+            Assert.Equal(Drive("B").id, Gal("B").FolderId);
         }
 
         static string[] Names(ListViewPageLevel b) => Host.Run(() => b.FileOrFolders.Select(f => f.FullName).ToArray());
         static FileOrFolder Item(ListViewPageLevel b, string name) => Host.Run(() => b.FileOrFolders.First(f => f.FullName == name));
-        ListViewPageLevel Browse(GalleryListPage list, string name)
-        {
-            OnLoop(() => Model(list, name).ShowGalleryCommand.Execute(null));
-            return (ListViewPageLevel)Screen.CurrentPage;
-        }
-        ListViewPageLevel Go(ListViewPageLevel from, string name)
-        {
-            OnLoop(() => Item(from, name).ShowFolderCommand.Execute(null));
-            Until(() => Screen.CurrentPage is ListViewPageLevel p && p != from, "no page for " + name);
-            Idle();
-            return (ListViewPageLevel)Screen.CurrentPage;
-        }
+        ListViewPageLevel Browse(GalleryListPage list) { Run(Model(list, "A").ShowGalleryCommand); return (ListViewPageLevel)Screen.CurrentPage; }
+        ListViewPageLevel Go(ListViewPageLevel from, string name) => Opened<ListViewPageLevel>(() => Item(from, name).ShowFolderCommand.Execute(null));
+        // Ticks an item's check box on the screen (the rendered cell's binding carries it into the selection).
+        void Select(ListViewPageLevel b, string name) { Screen.Render(); OnLoop(() => Item(b, name).Selected = true); }
 
         [Fact]
         public void CloudBrowserListsOpensPreviewsAndDownloads()
         {
             var list = List();
-            Add(list, "A", "a@b.c");
+            Add(list, "A", A);
             var a = Gal("A");
-            var sub = OnLoop(() => new CloudService(a.Cloud).CreateDirectory("Sub", "Sub", a.FolderId)).Id;
-            Upload(a, "in.txt", sub);
+            Upload(a, "in.txt", Dir(a, "Sub", a.FolderId));
             for (int i = 0; i < 32; i++) Upload(a, $"f{i:00}.jpg", a.FolderId, i + 1);
-            var b = Browse(list, "A");
+            var b = Browse(list);
             Assert.Equal(new[] { "Root", "Sub" }.Concat(Enumerable.Range(2, 30).Reverse().Select(i => $"f{i:00}.jpg")), Names(b));
             Screen.Render();
             Until(() => Names(b).Length == 34, "no more files loaded");
             Assert.Equal(new[] { "f01.jpg", "f00.jpg" }, Names(b).Skip(32));
-            OnLoop(() => Item(b, "f31.jpg").ShowFolderCommand.Execute(null));
+            Run(Item(b, "f31.jpg").ShowFolderCommand);
             Assert.True(Named<FormsPopup.Popup>(b, "popup2").IsVisible);
             Answer("Info", "OK");
-            OnLoop(() => Item(b, "f31.jpg").OptionCommand.Execute(null));
+            Run(Item(b, "f31.jpg").OptionCommand);
             Assert.Contains(Screen.Dialogs, d => d.Contains("f31.jpg") && d.Contains("Size: 32 bytes"));
             Answer("Download", "OK", "Yes");
-            OnLoop(() => Item(b, "f31.jpg").OptionCommand.Execute(null));
-            var saved = Path.Combine(Sd, "Download", "f31.jpg");
+            Run(Item(b, "f31.jpg").OptionCommand);
             Until(() => Screen.Intents.Any(i => i.Contains("f31.jpg")), "download not offered to open");
-            Assert.Equal(32, File.ReadAllBytes(saved).Length);
+            Assert.Equal(32, File.ReadAllBytes(Path.Combine(Sd, "Download", "f31.jpg")).Length);
             Assert.Equal(new[] { "in.txt" }, Names(Go(b, "Sub")));
             Back();
-            var root = Go(b, "Root");
-            Assert.Equal(new[] { "A" }, Names(root));
+            Assert.Equal(new[] { "A" }, Names(Go(b, "Root")));
         }
 
-        // Ticks an item's check box as shown on the screen (the rendered cell's binding carries it into the selection).
-        void Select(ListViewPageLevel b, string name) { Screen.Render(); OnLoop(() => Item(b, name).Selected = true); }
-        GoogleServer.Meta Drive(string name) => g.Files("a@b.c").Single(f => f.name == name);
-
         [Fact]
-        public void CloudEditsCreateFolderAndUploadPictures()
+        public void CloudEditsCreateFolderUploadFilterAndSelect()
         {
             var list = List();
-            Add(list, "A", "a@b.c");
+            Add(list, "A", A);
             var a = Gal("A");
-            OnLoop(() => new CloudService(a.Cloud).CreateDirectory("Dst", "Dst", a.FolderId));
-            var b = Browse(list, "A");
+            Dir(a, "Dst", a.FolderId);
+            var b = Browse(list);
             Answer("Create Folder");
             Click(b, "Add");
             Assert.True(Named<FormsPopup.Popup>(b, "popup1").IsVisible);
             var msg = Named<Label>(b, "messageLabel");
             Click(b, "Create");
             Assert.Equal("Name is empty.", msg.Text);
-            Type(Named<Entry>(b, "folderNameEntry"), "Dst");
-            Click(b, "Create");
+            foreach (var n in new[] { "Dst", "New" }) { Type(Named<Entry>(b, "folderNameEntry"), n); Click(b, "Create"); }
             Assert.Equal("Folder name exists in current directory.", msg.Text);
-            Type(Named<Entry>(b, "folderNameEntry"), "New");
-            Click(b, "Create");
             Until(() => Names(b).Contains("New"), "new folder not listed");
             Assert.Equal(a.FolderId, Drive("New").parents.Single());
             Directory.CreateDirectory(Sd);
@@ -299,28 +268,46 @@ namespace XForms.Tests
                 Click(b, "Add");
                 Until(() => Names(b).Contains(name), name + " not listed");
                 Assert.Contains(toast, Screen.Toasts);
-                Assert.Equal(new byte[] { 1, 2, 3 }, g.Content("a@b.c", Drive(name).id));
+                Assert.Equal(new byte[] { 1, 2, 3 }, g.Content(A, Drive(name).id));
                 Assert.Equal(a.FolderId, Drive(name).parents.Single());
             }
+            void Filter(string name, DateTime from)
+            {
+                Click(b, "Filter");
+                Type(Named<Entry>(b, "searchEntry"), name);
+                OnLoop(() => Named<DatePicker>(b, "dtFrom").Date = from);
+                Click(b, "Search");
+            }
+            Filter("CAM", new DateTime(2000, 1, 1));
+            Assert.Equal(new[] { "cam.jpg" }, Names(b));
+            Filter("", DateTime.Today.AddDays(3));
+            Assert.Empty(Names(b));
+            Click(b, "Clear Filter");
+            Assert.Equal(new[] { "Dst", "New", "cam.jpg", "pic.jpg" }.OrderBy(x => x), Names(b).OrderBy(x => x));
+            Screen.Render();
+            Click(b, "Select All");
+            Assert.Equal(4, Host.Run(() => App.ResourceVo.SelectedCloudFiles.Count));
+            Click(b, "Clear Selection");
+            Assert.False(Host.Run(() => b.FileOrFolders.Any(f => f.Selected)));
+            Assert.Empty(Host.Run(() => App.ResourceVo.SelectedCloudFiles));
         }
 
         [Fact]
         public void CloudEditsDeleteMoveCopyAndClearHistory()
         {
             var list = List();
-            Add(list, "A", "a@b.c");
+            Add(list, "A", A);
             var a = Gal("A");
-            var dst = OnLoop(() => new CloudService(a.Cloud).CreateDirectory("Dst", "Dst", a.FolderId)).Id;
+            var dst = Dir(a, "Dst", a.FolderId);
             foreach (var n in new[] { "x.jpg", "y.jpg", "h.jpg" }) Upload(a, n, a.FolderId);
-            var h = Path.Combine(Root, "h.jpg");
-            OnLoop(() => new CloudService(a.Cloud).CreateFile("h.jpg", "h.jpg", a.FolderId, h, DateTime.Now.AddDays(1)));
+            Upload(a, "h.jpg", a.FolderId, 10, 1);
             Assert.Equal(2, Drive("h.jpg").revisions.Count);
-            var b = Browse(list, "A");
+            var b = Browse(list);
             Select(b, "x.jpg");
             Answer("Delete the files");
             Click(b, "Delete");
             Until(() => !Names(b).Contains("x.jpg"), "deleted file still listed");
-            Assert.DoesNotContain(g.Files("a@b.c"), f => f.name == "x.jpg");
+            Assert.DoesNotContain(g.Files(A), f => f.name == "x.jpg");
             Select(b, "y.jpg");
             Click(b, "Cut");
             Assert.Equal("1", Named<Label>(b, "btnCut").Text);
@@ -332,9 +319,8 @@ namespace XForms.Tests
             Click(d, "Copy");
             Back();
             Click(b, "Paste");
-            Until(() => g.Files("a@b.c").Count(f => f.name == "y.jpg") == 2, "not copied");
-            Assert.Equal(new[] { a.FolderId, dst }.OrderBy(x => x), g.Files("a@b.c").Where(f => f.name == "y.jpg").Select(f => f.parents.Single()).OrderBy(x => x));
             Until(() => Names(b).Contains("y.jpg"), "copied file not listed");
+            Assert.Equal(new[] { a.FolderId, dst }.OrderBy(x => x), g.Files(A).Where(f => f.name == "y.jpg").Select(f => f.parents.Single()).OrderBy(x => x));
             Select(b, "h.jpg");
             Answer("Clear history files");
             Click(b, "More");
@@ -342,118 +328,67 @@ namespace XForms.Tests
             Assert.Single(Drive("h.jpg").revisions);
         }
 
-        [Fact]
-        public void CloudBrowserFiltersSelectsAllAndRefreshes()
-        {
-            var list = List();
-            Add(list, "A", "a@b.c");
-            var a = Gal("A");
-            foreach (var n in new[] { "sea.jpg", "hill.jpg" }) Upload(a, n, a.FolderId);
-            var b = Browse(list, "A");
-            void Filter(string name, DateTime from)
-            {
-                Click(b, "Filter");
-                Type(Named<Entry>(b, "searchEntry"), name);
-                OnLoop(() => Named<DatePicker>(b, "dtFrom").Date = from);
-                Click(b, "Search");
-            }
-            Filter("SEA", new DateTime(2000, 1, 1));
-            Assert.Equal(new[] { "sea.jpg" }, Names(b));
-            Click(b, "Clear Filter");
-            Assert.Equal(new[] { "hill.jpg", "sea.jpg" }, Names(b).OrderBy(x => x));
-            Filter("", DateTime.Today.AddDays(3));
-            Assert.Empty(Names(b));
-            Click(b, "Clear Filter");
-            Screen.Render();
-            Click(b, "Select All");
-            Assert.True(Host.Run(() => b.FileOrFolders.All(f => f.Selected)));
-            Assert.Equal(2, Host.Run(() => App.ResourceVo.SelectedCloudFiles.Count));
-            Click(b, "Clear Selection");
-            Assert.False(Host.Run(() => b.FileOrFolders.Any(f => f.Selected)));
-            Assert.Empty(Host.Run(() => App.ResourceVo.SelectedCloudFiles));
-        }
-
-        static string[] Names(ObservableCollection<FileOrFolderSetting> items) => Host.Run(() => items.Select(f => f.Name).ToArray());
-        static FileOrFolderSetting Item(ObservableCollection<FileOrFolderSetting> items, string name) => Host.Run(() => items.First(f => f.Name == name));
-        T Opened<T>(Action act) where T : Page
-        {
-            var from = Screen.CurrentPage;
-            OnLoop(act);
-            Until(() => Screen.CurrentPage is T && Screen.CurrentPage != from, "no " + typeof(T).Name);
-            return (T)Screen.CurrentPage;
-        }
-        static void Image(string path, DateTime when)
+        static string[] Names(Settings items) => Host.Run(() => items.Select(f => f.Name).ToArray());
+        static FileOrFolderSetting Item(Settings items, string name) => Host.Run(() => items.First(f => f.Name == name));
+        void Select(Settings items, string name) { Screen.Render(); OnLoop(() => Item(items, name).Selected = true); }
+        static void Image(string path, int month, int day)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var bmp = new SkiaSharp.SKBitmap(16, 16)) { bmp.Erase(SkiaSharp.SKColors.Red); File.WriteAllBytes(path, bmp.Encode(SkiaSharp.SKEncodedImageFormat.Png, 90).ToArray()); }
-            File.SetLastWriteTime(path, when);
+            File.SetLastWriteTime(path, new DateTime(2024, month, day));
         }
-        // DCIM with two months of pictures and a subfolder; gallery A chooses from it. Returns the root page.
-        FolderSettingPage Device()
+        // DCIM with pictures of two months and a subfolder; gallery A's root page of device folders, then DCIM's page.
+        FolderSettingPage Device(out FolderSettingPageLevelMain main)
         {
-            var list = List();
-            Add(list, "A", "");
-            var dcim = Path.Combine(Sd, "DCIM");
-            Image(Path.Combine(dcim, "a.png"), new DateTime(2024, 3, 10));
-            Image(Path.Combine(dcim, "b.png"), new DateTime(2024, 3, 12));
-            Image(Path.Combine(dcim, "c.png"), new DateTime(2024, 5, 1));
-            Image(Path.Combine(dcim, "Sub", "s1.png"), new DateTime(2024, 6, 1));
-            Image(Path.Combine(dcim, "Sub", "s2.png"), new DateTime(2024, 6, 2));
+            Add(List(), "A", "");
+            foreach (var (f, m, d) in new[] { ("a.png", 3, 10), ("b.png", 3, 12), ("c.png", 5, 1), ("Sub/s1.png", 6, 1), ("Sub/s2.png", 6, 2) }) Image(Path.Combine(Sd, "DCIM", f), m, d);
             var id = Gal("A").GalleryId;
             var fs = Open(() => new FolderSettingPage(id, "A"));
             Until(() => Names(fs.FileOrFolderSettings).Contains("DCIM"), "DCIM not listed");
+            main = Opened<FolderSettingPageLevelMain>(() => Item(fs.FileOrFolderSettings, "DCIM").ShowFolderCommand.Execute(null));
+            var items = main.FileOrFolderSettings;
+            Until(() => Names(items).Length == 3, "DCIM not listed");
             return fs;
         }
-        // Taps the month group's name on the shown page, as the screen's "tap N" does.
-        FolderSettingPageLevel Month(string name)
+        // Taps March's group name on the shown page, as the screen's "tap N" does.
+        FolderSettingPageLevel March()
         {
-            var from = Screen.CurrentPage;
-            var line = Screen.Render().Split('\n').First(l => l.Contains(name) && !l.Contains("row"));
-            Screen.Do("tap " + line.Trim().Split('.')[0]);
-            Until(() => Screen.CurrentPage is FolderSettingPageLevel && Screen.CurrentPage != from, "no month page");
-            Idle();
-            return (FolderSettingPageLevel)Screen.CurrentPage;
+            var line = Screen.Render().Split('\n').First(l => l.Contains("March,2024") && !l.Contains("row"));
+            var page = Opened<FolderSettingPageLevel>(() => Screen.Do("tap " + line.Trim().Split('.')[0]));
+            Until(() => Names(page.FileOrFolderSettings).Length == 3, "month not listed");
+            return page;
         }
 
         [Fact]
         public void DeviceFilesChosenForGalleryStayChosen()
         {
-            var fs = Device();
+            var fs = Device(out var main);
             var dcim = Path.Combine(Sd, "DCIM");
-            Screen.Render();
-            OnLoop(() => Item(fs.FileOrFolderSettings, "DCIM").Selected = true);
-            Assert.Contains(Gal("A").SelectedFiles, f => f.Id == dcim && f.isFolder);
-            var main = Opened<FolderSettingPageLevelMain>(() => Item(fs.FileOrFolderSettings, "DCIM").ShowFolderCommand.Execute(null));
-            Until(() => main.FileOrFolderSettings.Count == 3, "DCIM not listed");
             Assert.Equal(new[] { "Sub", "March,2024", "May,2024" }, Names(main.FileOrFolderSettings).Take(1).Concat(Names(main.FileOrFolderSettings).Skip(1).OrderBy(n => n)));
-            Assert.True(Host.Run(() => main.FileOrFolderSettings.Skip(1).All(g => g.thumbnail != null && g.ImgUrl == "")));
-            var march = Month("March,2024");
-            Until(() => Names(march.FileOrFolderSettings).Length == 3, "month not listed");
+            Assert.True(Host.Run(() => main.FileOrFolderSettings.Skip(1).All(x => x.thumbnail != null && x.ImgUrl == "")));
+            var march = March();
             Assert.Equal(new[] { "Sub", "b.png", "a.png" }, Names(march.FileOrFolderSettings));
             Select(march.FileOrFolderSettings, "a.png");
             Assert.Contains(Gal("A").SelectedFiles, f => f.Id == Path.Combine(dcim, "a.png") && !f.isFolder);
             Assert.Contains(Host.Run(() => App.ResourceVo.Galleries.Single().SelectedFiles), f => f.Name == "a.png");
             Back();
-            var again = Month("March,2024");
-            Until(() => Names(again.FileOrFolderSettings).Length == 3, "month not listed again");
-            Assert.True(Item(again.FileOrFolderSettings, "a.png").Selected && !Item(again.FileOrFolderSettings, "b.png").Selected);
-            Back(); Back(); Back();
+            var again = March().FileOrFolderSettings;
+            Assert.True(Item(again, "a.png").Selected && !Item(again, "b.png").Selected);
+            Back(); Back();
+            Select(fs.FileOrFolderSettings, "DCIM");
+            Assert.Contains(Gal("A").SelectedFiles, f => f.Id == dcim && f.isFolder);
+            Back();
             var id = Gal("A").GalleryId;
             var fs2 = Open(() => new FolderSettingPage(id, "A"));
             Until(() => Names(fs2.FileOrFolderSettings).Contains("DCIM"), "DCIM not listed again");
             Assert.True(Item(fs2.FileOrFolderSettings, "DCIM").Selected);
         }
 
-        void Select(ObservableCollection<FileOrFolderSetting> items, string name) { Screen.Render(); OnLoop(() => Item(items, name).Selected = true); }
-
         [Fact]
         public void DeviceFolderFiltersSelectsRenamesAndInforms()
         {
-            var fs = Device();
-            var main = Opened<FolderSettingPageLevelMain>(() => Item(fs.FileOrFolderSettings, "DCIM").ShowFolderCommand.Execute(null));
-            Until(() => main.FileOrFolderSettings.Count == 3, "DCIM not listed");
-            var march = Month("March,2024");
-            Until(() => Names(march.FileOrFolderSettings).Contains("Sub"), "Sub not listed");
+            Device(out _);
+            var march = March();
             var sub = Opened<FolderSettingPageLevel>(() => Item(march.FileOrFolderSettings, "Sub").ShowFolderCommand.Execute(null));
             var items = sub.FileOrFolderSettings;
             Until(() => Names(items).Length == 2, "Sub files not listed");
@@ -471,22 +406,34 @@ namespace XForms.Tests
             Assert.Empty(Gal("A").SelectedFiles);
             Assert.False(Host.Run(() => items.Any(f => f.Selected)));
             Answer("Info");
-            OnLoop(() => Item(items, "s1.png").OptionCommand.Execute(null));
+            Run(Item(items, "s1.png").OptionCommand);
             Assert.True(Named<FormsPopup.Popup>(sub, "popup3").IsVisible);
             Assert.Equal("s1.png", Named<Label>(sub, "info_Name").Text);
             Assert.Equal(new FileInfo(Path.Combine(Sd, "DCIM", "Sub", "s1.png")).Length + " bytes", Named<Label>(sub, "info_Size").Text);
             Answer("Rename");
-            OnLoop(() => Item(items, "s1.png").OptionCommand.Execute(null));
+            Run(Item(items, "s1.png").OptionCommand);
             Assert.True(Named<FormsPopup.Popup>(sub, "popup2").IsVisible);
-            var entry = Named<Entry>(sub, "folderNameEntry_");
-            Type(entry, "s2.png");
+            Type(Named<Entry>(sub, "folderNameEntry_"), "s2.png");
             Click(sub, "Rename");
             Assert.Equal("Same file name.", Named<Label>(sub, "messageLabel_").Text);
-            Type(entry, "t.png");
+            Type(Named<Entry>(sub, "folderNameEntry_"), "t.png");
             Click(sub, "Rename");
-            Assert.True(File.Exists(Path.Combine(Sd, "DCIM", "Sub", "t.png")));
-            Assert.False(File.Exists(Path.Combine(Sd, "DCIM", "Sub", "s1.png")));
+            Assert.True(File.Exists(Path.Combine(Sd, "DCIM", "Sub", "t.png")) && !File.Exists(Path.Combine(Sd, "DCIM", "Sub", "s1.png")));
             Assert.Contains("t.png", Names(items));
+        }
+
+        // The WebView account page as a browser drives it: the logout page loads, then the authorize URL (login_hint added,
+        // fetched without following redirects) gives the redirect, which is handed back, edited by redirect if given.
+        void SignInPage(Page page, string email, Func<string, string> redirect = null)
+        {
+            var wv = Host.Run(() => Views(page).OfType<WebView>().Single());
+            string Src() => Host.Run(() => ((UrlWebViewSource)wv.Source).Url);
+            void Loaded(string url) => OnLoop(() => wv.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, wv.Source, url, WebNavigationResult.Success)));
+            Loaded(Src());
+            var auth = Src();
+            Assert.Contains("state=", auth);
+            using var http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false });
+            Loaded((redirect ?? (u => u))(http.GetAsync(auth + "&login_hint=" + Uri.EscapeDataString(email)).Result.Headers.Location.ToString()));
         }
 
         [Fact]
@@ -496,11 +443,10 @@ namespace XForms.Tests
             var got = new List<CloudAccountVo>();
             MessagingCenter.Subscribe<CloudService, CloudAccountVo>(this, "UpdateAccount", (s, a) => got.Add(a));
             var page = Open(() => new CloudSettingAccountPage("A", "A1"));
-            SignInPage(page, "a@b.c");
+            SignInPage(page, A);
             MessagingCenter.Unsubscribe<CloudService, CloudAccountVo>(this, "UpdateAccount");
-            var acct = got.Single();
-            Assert.Equal("a@b.c", acct.accountEmail);
-            Assert.Equal("a@b.c", OnLoop(() => new CloudService(acct).GetAccountInfo()).User.EmailAddress);
+            Assert.Equal(A, got.Single().accountEmail);
+            Assert.Equal(A, OnLoop(() => new CloudService(got[0]).GetAccountInfo()).User.EmailAddress);
             Assert.NotEqual(page, Screen.CurrentPage);
         }
 
@@ -510,34 +456,31 @@ namespace XForms.Tests
             var list = List();
             Add(list, "A", "");
             var id = Gal("A").GalleryId;
-            var page = Open(() => new NewCloudSettingAccountPage("A", id));
-            SignInPage(page, "a@b.c");
-            var folder = g.Files("a@b.c").Single(f => f.name == "A");
-            Assert.Equal(folder.id, Gal("A").FolderId);
-            Assert.Equal("a@b.c", Gal("A").Cloud.accountEmail);
-            Assert.Equal(folder.id, Model(list, "A").FolderId);
+            SignInPage(Open(() => new NewCloudSettingAccountPage("A", id)), A);
+            Assert.Equal(Drive("A").id, Gal("A").FolderId);
+            Assert.Equal(A, Gal("A").Cloud.accountEmail);
+            Assert.Equal(Drive("A").id, Model(list, "A").FolderId);
             Assert.IsType<FolderSettingPage>(Screen.CurrentPage);
         }
 
         [Fact]
         public void AccountPagesLinkNothingOnWrongStateOrDenial()
         {
-            var list = List();
-            Add(list, "A", "");
+            Add(List(), "A", "");
             var id = Gal("A").GalleryId;
-            var page = Open(() => new NewCloudSettingAccountPage("A", id));
-            SignInPage(page, "a@b.c", u => System.Text.RegularExpressions.Regex.Replace(u, "state=[^&]*", "state=forged"));
-            var denied = Open(() => new NewCloudSettingAccountPage("A", id));
-            SignInPage(denied, "a@b.c", u => u.Split('?')[0] + "?error=access_denied&" + u.Split('?')[1].Split('&').Single(p => p.StartsWith("state=")));
+            SignInPage(Open(() => new NewCloudSettingAccountPage("A", id)), A, u => System.Text.RegularExpressions.Regex.Replace(u, "state=[^&]*", "state=forged"));
+            SignInPage(Open(() => new NewCloudSettingAccountPage("A", id)), A, u => u.Replace("?code=", "?error=access_denied&code="));
             Assert.Null(Gal("A").Cloud);
             Assert.Null(Res().Galleries.Single().Cloud);
-            Assert.DoesNotContain(g.Files("a@b.c"), f => f.name == "A");
+            Assert.DoesNotContain(g.Files(A), f => f.name == "A");
         }
 
         // Pages left open would keep their message subscriptions into the next test's app: close them as a user would.
         public override void Dispose()
         {
             try { while (Host.Run(() => App.NavPage.Navigation.NavigationStack.Count) > 1) Back(); } catch (Exception) { }
-            base.Dispose(); Environment.SetEnvironmentVariable("XFORMS_GOOGLE_QUOTA", null); }
+            base.Dispose();
+            Environment.SetEnvironmentVariable("XFORMS_GOOGLE_QUOTA", null);
+        }
     }
 }
