@@ -209,6 +209,11 @@ namespace XForms
         {
             FileOrFolderSetting _FileOrFolderSetting = (FileOrFolderSetting)((CachedImage)sender).BindingContext;
             string id = _FileOrFolderSetting.Id;
+            if (_FileOrFolderSetting.Folder)
+            {
+                _FileOrFolderSetting.ShowFolderCommand.Execute(null);
+                return;
+            }
 
 
             Device.BeginInvokeOnMainThread(
@@ -223,6 +228,11 @@ namespace XForms
         {
             FileOrFolderSetting _FileOrFolderSetting = (FileOrFolderSetting)((Label)sender).BindingContext;
             string id = _FileOrFolderSetting.Id;
+            if (_FileOrFolderSetting.Folder)
+            {
+                _FileOrFolderSetting.ShowFolderCommand.Execute(null);
+                return;
+            }
 
 
             Device.BeginInvokeOnMainThread(

@@ -337,11 +337,15 @@ public class CloudGalleryTests : AppTest
         Until(() => Names(items).Length == 3, "DCIM not listed");
         return fs;
     }
-    // Taps March's group name on the shown page, as the screen's "tap N" does.
+    // Taps a name on the shown page, as the screen's "tap N" does.
+    FolderSettingPageLevel Tap(string name)
+    {
+        var line = Screen.Render().Split('\n').First(l => l.Contains(name) && !l.Contains("row"));
+        return Opened<FolderSettingPageLevel>(() => Screen.Do("tap " + line.Trim().Split('.')[0]));
+    }
     FolderSettingPageLevel March()
     {
-        var line = Screen.Render().Split('\n').First(l => l.Contains("March,2024") && !l.Contains("row"));
-        var page = Opened<FolderSettingPageLevel>(() => Screen.Do("tap " + line.Trim().Split('.')[0]));
+        var page = Tap("March,2024");
         Until(() => Names(page.FileOrFolderSettings).Length == 3, "month not listed");
         return page;
     }
@@ -353,6 +357,8 @@ public class CloudGalleryTests : AppTest
         var dcim = Path.Combine(Sd, "DCIM");
         Assert.Equal(new[] { "Sub", "March,2024", "May,2024" }, Names(main.FileOrFolderSettings).Take(1).Concat(Names(main.FileOrFolderSettings).Skip(1).OrderBy(n => n)));
         Assert.True(Host.Run(() => main.FileOrFolderSettings.Skip(1).All(x => x.thumbnail != null && x.ImgUrl == "")));
+        Select(main.FileOrFolderSettings, "May,2024");
+        Assert.Contains(Gal("A").SelectedFiles, f => f.isGroup);
         var march = March();
         Assert.Equal(new[] { "Sub", "b.png", "a.png" }, Names(march.FileOrFolderSettings));
         Select(march.FileOrFolderSettings, "a.png");
@@ -375,8 +381,7 @@ public class CloudGalleryTests : AppTest
     public void DeviceFolderFiltersSelectsRenamesAndInforms()
     {
         Device(out _);
-        var march = March();
-        var sub = Opened<FolderSettingPageLevel>(() => Item(march.FileOrFolderSettings, "Sub").ShowFolderCommand.Execute(null));
+        var sub = Tap("Sub");
         var items = sub.FileOrFolderSettings;
         Until(() => Names(items).Length == 2, "Sub files not listed");
         Assert.Equal(new[] { "s2.png", "s1.png" }, Names(items));
