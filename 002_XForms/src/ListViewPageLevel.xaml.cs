@@ -883,7 +883,7 @@ namespace XForms
                 });
                 if (result)
                 {
-                    ResourceVo.SelectedFiles.Clear();
+                    ResourceVo.SelectedCloudFiles.Clear();
                     LocalService.SetResourceVo(ResourceVo);
                     reload();
                     PG.hideDialog();

@@ -313,6 +313,7 @@ public class CloudGalleryTests : AppTest
         Answer("Clear history files"); Click(b, "More");
         Assert.Contains("done sucessfully", Screen.Toasts);
         Assert.Single(Drive("h.jpg").revisions);
+        Assert.Empty(LocalService.GetResourceVo().SelectedCloudFiles);
     }
 
     static string[] Names(Settings items) => Host.Run(() => items.Select(f => f.Name).ToArray());
