@@ -301,6 +301,7 @@ namespace XForms.Tests
             foreach (var n in new[] { "p1_thumb.jpg", "p2_thumb.jpg" })
                 using (var bmp = SKBitmap.Decode(Path.Combine(m, n))) Assert.Equal(40, bmp.Width);
 
+            Until(() => LocalService.GetResourceVo().SelectedFiles.Count == 0, "selection not cleared");
             Select(page, "p1.png", "p2.jpg");
             Answer("Create Gallery");
             Click(page, "More");
@@ -308,11 +309,13 @@ namespace XForms.Tests
             Press(Named<View>(page, "popup6"), "Create");
             using (var bmp = SKBitmap.Decode(Made("Combined-", ".jpg"))) Assert.Equal((40, 60), (bmp.Width, bmp.Height));
 
+            Until(() => LocalService.GetResourceVo().SelectedFiles.Count == 0, "selection not cleared");
             Select(page, "d1.pdf", "d2.pdf");
             Answer("Combine PDF");
             Click(page, "More");
             Assert.Equal(3, Pages(Made("CombinedPdf-", ".pdf")));
 
+            Until(() => LocalService.GetResourceVo().SelectedFiles.Count == 0, "selection not cleared");
             Select(page, "p1.png", "p2.jpg");
             Answer("Create PDF from Photos");
             Click(page, "More");
