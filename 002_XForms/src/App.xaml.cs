@@ -125,9 +125,9 @@ namespace XForms
                 MainPage = mainpage;
                 MasterDetail = mainpage;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                DependencyService.Get<IFileInterface>().ShowMessage(ex.Message);
             }
         }
 

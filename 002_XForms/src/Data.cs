@@ -137,8 +137,10 @@ namespace XForms
         /// Typed as object so a binding gets either a file name string or an ImageSource. The two
         /// placeholder names win over a thumbnail: ImgUrl "File.png" returns "File.png" even when
         /// thumbnail bytes exist. Otherwise thumbnail bytes give an ImageSource, and with neither
-        /// the ImgUrl itself is returned, which may be null.
+        /// the ImgUrl itself is returned, which may be null. Excluded from JSON like
+        /// ThumbnailImageSource, which it may return.
         /// </summary>
+        [JsonIgnore]
         public object ImageSrc
         {
             get

@@ -152,6 +152,7 @@ namespace XForms.Droid
 
         public void OnReceivedStartJob(JobParameters args) {
             Android.OS.Message msg = Android.OS.Message.Obtain(handler, MessageUncolorStart);
+            handler.SendMessage(msg);
         }
 
         public void OnReceivedStopJob() {
@@ -304,6 +305,7 @@ namespace XForms.Droid
                .RequestServerAuthCode(serverClientId, true)
                .RequestEmail()
                .Build();
+                googleApiClient?.Disconnect();
                 googleApiClient = new GoogleApiClient.Builder(this).AddApi(Auth.GOOGLE_SIGN_IN_API, gso)
                     .AddScope(DriveClass.ScopeFile).AddScope(DriveClass.ScopeAppfolder)
                     .AddConnectionCallbacks(this)
@@ -329,6 +331,13 @@ namespace XForms.Droid
         {
             base.OnStop();
             Xamarin.Forms.MessagingCenter.Unsubscribe<string>(this, "GoogleSign");
+        }
+
+        protected override void OnDestroy()
+        {
+            Android.Runtime.AndroidEnvironment.UnhandledExceptionRaiser -= AndroidEnvironmentUnhandledExceptionRaiser;
+            googleApiClient?.Disconnect();
+            base.OnDestroy();
         }
 
 

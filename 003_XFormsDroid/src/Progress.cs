@@ -46,7 +46,7 @@ namespace XForms.Droid
                 {
                     FolderSettingPageManager page = new FolderSettingPageManager(DeviceStorageType.Tablet);
                     App.NavPage.PushAsync(page,true);
-                    progress.Hide();
+                    progress.Dismiss();
                 }
             });
         }

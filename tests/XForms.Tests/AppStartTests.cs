@@ -135,5 +135,14 @@ namespace XForms.Tests
             Assert.Empty(App.ResourceVo.SelectedFiles);
             Assert.Empty(OnLoop(() => LocalService.GetResourceVo().SelectedFiles));
         }
+
+        [Fact]
+        public void SavedStateKeepsFilesWithThumbnailsAndUnwrittenResourceFileReadsAsNone()
+        {
+            Start();
+            OnLoop(() => { var vo = LocalService.GetResourceVo(); vo.SelectedFiles.Add(new FileVo { Id = "a.jpg", thumbnail = new byte[] { 1, 2 } }); LocalService.SetResourceVo(vo); });
+            Assert.Equal(new byte[] { 1, 2 }, Assert.Single(OnLoop(() => LocalService.GetResourceVo().SelectedFiles)).thumbnail);
+            Assert.Null(LocalService.Read().Result);
+        }
     }
 }

@@ -111,6 +111,8 @@ namespace XForms.Classes
             string fileName = "Resource.xml";
             string path = PortablePath.Combine(CurrentFileSystem.LocalStorage.Path +"/Resource/", fileName);
             var file = await CurrentFileSystem.GetFileFromPathAsync(path);
+            if (file == null)
+                return null;
             var text = await file.ReadAllTextAsync();
             return text;
 
