@@ -357,7 +357,7 @@ namespace XForms
                        Selected = isSelected,
                        Name = XForms.Classes.Utils.GetAbbrTitle(f.Name),
                        Id = f.Id,
-                       ImgUrl = Index == 1 && (PathList.Count() > 0 && PathList.Last().ToUpper() == ".SKY_THUMB") ? f.Id : XForms.Classes.Utils.GetThumbImageUrlFromPath(f.Id),
+                       ImgUrl = _deviceStorageType == DeviceStorageType.FlashDrive ? XForms.Classes.Utils.GetFlashdriveThumbImageUrlFromPath(f.Id) : Index == 1 && (PathList.Count() > 0 && PathList.Last().ToUpper() == ".SKY_THUMB") ? f.Id : XForms.Classes.Utils.GetThumbImageUrlFromPath(f.Id),
                        PathList = PathList,
                        ItemWidth = ItemWidth,
                        ItemHeight = "120",
@@ -413,11 +413,12 @@ namespace XForms
                Selected = isSelected,
                Name = XForms.Classes.Utils.GetAbbrTitle(f.Name),
                Id = f.Id,
-               ImgUrl = (PathList.Count() > 0 && PathList.Last().ToUpper() == ".SKY_THUMB" && Index == 1) ? f.Id : XForms.Classes.Utils.GetThumbImageUrlFromPath(f.Id),
+               ImgUrl = _deviceStorageType == DeviceStorageType.FlashDrive ? XForms.Classes.Utils.GetFlashdriveThumbImageUrlFromPath(f.Id) : (PathList.Count() > 0 && PathList.Last().ToUpper() == ".SKY_THUMB" && Index == 1) ? f.Id : XForms.Classes.Utils.GetThumbImageUrlFromPath(f.Id),
                PathList = PathList,
                ItemWidth = ItemWidth,
                ItemHeight = "120",
-               ImageHeight = XForms.Classes.Utils.IsImageDefaultFromPath(f.Id) ? "30" : "80"
+               ImageHeight = XForms.Classes.Utils.IsImageDefaultFromPath(f.Id) ? "30" : "80",
+               StorageType = _deviceStorageType
            };
                    FileOrFolderSettings.Add(FileOrFolderSetting);
                    LoadItemCount++;
@@ -1000,12 +1001,14 @@ namespace XForms
                         else
                         {
                             FI.ShowDialog("Error", "process failed, please try again.");
+                            PG.hideDialog();
                             return;
                         }
                     }
                     else
                     {
                         FI.ShowDialog("Error", "process failed, please try again.");
+                        PG.hideDialog();
                         return;
                     }
                 }
@@ -1214,10 +1217,13 @@ namespace XForms
         }
         private async void selectAllFiles()
         {
+            Device.BeginInvokeOnMainThread(() =>
+            {
             foreach (FileOrFolderSetting ff in FileOrFolderSettings)
             {
                 ff.Selected = true;
             }
+            });
         }
         private void popSearchOk_OnClicked(object sender, EventArgs e)
         {

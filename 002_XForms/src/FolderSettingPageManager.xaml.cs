@@ -76,11 +76,16 @@ namespace XForms
         #endregion
         protected override void OnAppearing()
         {
-            
+            if (_disappearing)
+                initial();
+            _disappearing = false;
         }
         protected override void OnDisappearing()
         {
             _disappearing = true;
+            Xamarin.Forms.MessagingCenter.Unsubscribe<Model.FileOrFolderSetting, Model.FileOrFolderSetting>(this, "deleteDeviceMgr");
+            Xamarin.Forms.MessagingCenter.Unsubscribe<Model.FileOrFolderSetting, Model.FileOrFolderSetting>(this, "popRenameDeviceMgr");
+            Xamarin.Forms.MessagingCenter.Unsubscribe<Model.FileOrFolderSetting, Model.FileOrFolderSetting>(this, "popinfoDeviceMainMgr");
             base.OnDisappearing();
             GC.Collect();
         }
@@ -179,7 +184,7 @@ namespace XForms
             {
                 FileOrFolderSettings.Clear();
             });
-            DependencyService.Get<IProgressInterface>();
+            DependencyService.Get<IProgressInterface>().hideDialog();
             List<Model.FileOrFolderSetting> LoadFoldersOnly = new List<Model.FileOrFolderSetting>();
             IFileInterface FI = DependencyService.Get<IFileInterface>();
             if (_deviceStorageType == Classes.Resources.DeviceStorageType.SD)

@@ -276,6 +276,19 @@ namespace XForms.Tests
         }
 
         [Fact]
+        public void FlashDriveFilesLoadedLaterKeepTheDrive()
+        {
+            for (int i = 0; i <= FilesLoadSize; i++) Text(Path.Combine(Usb, "stick1", "t" + i + ".txt"));
+            Start();
+            var root = Open(() => new FolderSettingPageLevelManager(new List<string>(), 2, DeviceStorageType.FlashDrive, Path.Combine(Usb, "stick1")));
+            Screen.Render();
+            Idle();
+            var items = OnLoop(() => root.FileOrFolderSettings.ToList());
+            Assert.Equal(FilesLoadSize + 1, items.Count);
+            Assert.All(items, x => Assert.Equal(DeviceStorageType.FlashDrive, x.StorageType));
+        }
+
+        [Fact]
         public void AddRenameShareAndSearchRejectBadInput()
         {
             var dir = Path.Combine(Sd, "Pictures");

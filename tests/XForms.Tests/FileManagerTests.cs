@@ -90,6 +90,7 @@ namespace XForms.Tests
             Start();
             var page = Open(() => new FolderSettingPageManager(DeviceStorageType.SD));
             Settle(page);
+            Assert.Null(Screen.Progress);
             var names = Names(page);
             Assert.Equal(new[] { "dcim", "download", "movies", "music", "pictures", "recycle bin" }, names.Take(6).Select(n => n.ToLower()).OrderBy(n => n));
             Assert.Contains("Aaa", names.Skip(6));
@@ -363,6 +364,9 @@ namespace XForms.Tests
             Type(Named<Entry>(page, "ItemsPerRowEntry"), "two");
             Press(Named<View>(page, "popup6"), "Create");
             Assert.Equal("items per row should be a number.", Text(page, "messageLabelcombinePhotos"));
+            Type(Named<Entry>(page, "ItemsPerRowEntry"), "0");
+            Press(Named<View>(page, "popup6"), "Create");
+            Until(() => Screen.Dialogs.Any(d => d.Contains("process failed, please try again.")) && Screen.Progress == null, "failed merge left its dialog up");
             Assert.Empty(Directory.GetFiles(v, "Combined-*"));
         }
     }
