@@ -118,6 +118,10 @@ namespace XForms {
         protected override void OnAppearing() {
             Task.Run(async () => {
             });
+            // handlers given up when it disappeared come back (a month's page has none)
+            if (_disappearing && _CurrentMonth == 0)
+                refreshDevice();
+            _disappearing = false;
 
         }
 
@@ -166,11 +170,12 @@ namespace XForms {
 
 
                     _loadcomplete = true;
+                    _IsBusy = false;
 
                     PG.hideDialog();
                 });
-            }
-            _IsBusy = false;
+            } else
+                _IsBusy = false;
         }
         private void LoadDataTask() {
             var ds = new DataService();
@@ -298,6 +303,7 @@ namespace XForms {
             GalleryVo Gallery = App.ResourceVo.Galleries.FirstOrDefault(x => x.Name == _GalleryName);
 
             TotalFilesCount = AllFiles.Count();
+            LoadItemCount = 0;
             var startLoadItemCount = LoadItemCount;
             PG.showDialog("Test", "Please wait...Loading your page....", startLoadItemCount, TotalFilesCount);
 
@@ -537,6 +543,8 @@ namespace XForms {
         protected override void OnDisappearing() {
 
             _disappearing = true;
+            MessagingCenter.Unsubscribe<FileOrFolderSetting, FileOrFolderSetting>(this, "popRenameDeviceMgr");
+            MessagingCenter.Unsubscribe<FileOrFolderSetting, FileOrFolderSetting>(this, "popinfoDeviceMgr");
             base.OnDisappearing();
             GC.Collect();
         }

@@ -409,6 +409,26 @@ public class CloudGalleryTests : AppTest
         Assert.Contains("t.png", Names(items));
     }
 
+    [Fact]
+    public void DeviceFolderFilteredAfterComingBackStillLoadsAllFiles()
+    {
+        Device(out _);
+        for (int i = 0; i < Resources.FilesLoadSize; i++) File.WriteAllText(Path.Combine(Sd, "DCIM", "Sub", "t" + i + ".txt"), "t");
+        Image(Path.Combine(Sd, "DCIM", "Sub", "Deep", "d.png"), 6, 3);
+        var sub = Tap("Sub");
+        var items = sub.FileOrFolderSettings;
+        Until(() => Names(items).Length == 31, "Sub not listed");
+        Opened<FolderSettingPageLevel>(() => Item(items, "Deep").ShowFolderCommand.Execute(null));
+        Back();
+        Click(sub, "Filter");
+        Type(Named<Entry>(sub, "searchEntry"), "s1"); Click(sub, "Search");
+        Until(() => Names(items).SequenceEqual(new[] { "Deep", "s1.png" }), "not filtered after coming back");
+        Click(sub, "Clear Filter");
+        Until(() => Names(items).Length == 31, "filter not cleared");
+        Screen.Render(); Idle();
+        Until(() => Names(items).Length == 33, "no more files after the reload");
+    }
+
     // The WebView account page as a browser drives it: the logout page loads, then the authorize URL (login_hint added,
     // fetched without following redirects) gives the redirect, which is handed back, edited by redirect if given.
     void SignInPage(Page page, string email, Func<string, string> redirect = null)
