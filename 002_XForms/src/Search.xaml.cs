@@ -38,6 +38,7 @@ namespace XForms
 		private bool _disappearing;
 		private bool _loadcomplete;
 		private bool refreshing=false;
+		private bool _unsubscribed;
 
 		private string _ItemWidth;
 		private int _CurrentYear;
@@ -205,6 +206,9 @@ namespace XForms
 
 		protected override void OnAppearing()
 		{
+			if (_unsubscribed)
+				refreshDevice();
+			_unsubscribed = false;
 			Device.BeginInvokeOnMainThread(() => {
 				this.popup4.Show();
 				
@@ -504,6 +508,11 @@ namespace XForms
 		protected override void OnDisappearing()
 		{		
 			_disappearing = true;
+			MessagingCenter.Unsubscribe<FolderSettingPageLevelManager, string>(this, "reload");
+			MessagingCenter.Unsubscribe<FolderSettingPageLevelManager, string>(this, "refreshDeviceMgr");
+			MessagingCenter.Unsubscribe<FolderSettingPageLevelManager, string>(this, "setCutCopyCountDeviceMgr");
+			MessagingCenter.Unsubscribe<FileOrFolderSetting, FileOrFolderSetting>(this, "popinfoDeviceMgr");
+			_unsubscribed = true;
 			XForms.Classes.LocalService.RefreshDeviceMgr (XForms.Classes.LocalService.GetResourceVo());
 			base.OnDisappearing();
 			GC.Collect();
