@@ -132,6 +132,12 @@ namespace XForms.Tests
             Assert.NotNull(level);
             Assert.Equal(new[] { "DCIM" }, level.PathList);
             Until(() => level.FileOrFolderSettings.Any(x => x.Name == "cam.jpg"), "DCIM's file not listed");
+            OnLoop(() => App.NavPage.PopAsync());
+            Answer("Create Folder");
+            Click(page, "Add");
+            Type(Named<Entry>(page, "folderNameEntry"), "Back");
+            Click(page, "Create");
+            Until(() => new[] { "Back", "Aaa" }.All(n => page.FileOrFolderSettings.Any(x => x.Name == n)), "folders not all listed after coming back");
 
             var inner = Path.Combine(Root, "internal");
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(inner, "Docs")).FullName, "in.txt"), "in");
