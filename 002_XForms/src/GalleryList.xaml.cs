@@ -98,7 +98,7 @@ namespace XForms
         private async Task LoadCloudInfo()
         {
             var vo = App.ResourceVo;
-            var CloudAccountList = vo.Galleries.Select(x => x.Cloud).Distinct().ToList();
+            var CloudAccountList = vo.Galleries.Where(x => x.Cloud != null).Select(x => x.Cloud).Distinct().ToList();
             foreach (var cloudaccount in CloudAccountList)
             {
                 var cloudInfo = new Cloud.Classes.CloudServicev2(new Cloud.Classes.CloudAccountVo
@@ -113,19 +113,21 @@ namespace XForms
                 cloudaccount.CloudBytesTotal = cloudInfo.CloudBytesTotal.HasValue?(double)cloudInfo.CloudBytesTotal.Value:0;
                 cloudaccount.CloudBytesUsed = cloudInfo.CloudBytesUsed.HasValue?(double)cloudInfo.CloudBytesUsed.Value:0;
             }
+            Device.BeginInvokeOnMainThread(() => {
             foreach (var model in GalleryModels)
             {
                 var gallery = vo.Galleries.FirstOrDefault(x => x.Name == model.Name);
-                var acc = CloudAccountList.FirstOrDefault(x => x.accountEmail == gallery.Cloud.accountEmail);
+                var acc = CloudAccountList.FirstOrDefault(x => x.accountEmail == gallery?.Cloud?.accountEmail);
                 if (acc != null)
                 {
                     model.CloudBytesTotal = acc.CloudBytesTotal.HasValue?acc.CloudBytesTotal:0;
                     model.CloudBytesUsed = acc.CloudBytesUsed.HasValue ? acc.CloudBytesUsed : 0;
-                    model.CloudPercentUsage = acc.CloudBytesTotal.HasValue ? (double) model.CloudBytesUsed.Value/
+                    model.CloudPercentUsage = acc.CloudBytesTotal > 0 ? (double) model.CloudBytesUsed.Value/
                                               (double) model.CloudBytesTotal.Value : 0;
                     model.AccountInfo = (model.CloudPercentUsage*100).ToString("##.##") + "% Used of " + (decimal)acc.CloudBytesTotal.Value / 1073741824 +" GB";
                 }
             }
+            });
         }
         private void LoadData()
         {

@@ -137,8 +137,8 @@ namespace XForms
 
             foreach (var cloud in cloudAccounts)
             {
-               // The account info call is synchronous, and this method never awaits, so the whole
-               // method runs on the worker task started in LoadData.
+               // The account info call is synchronous, and this method never awaits, so the queries
+               // run on the worker task started in LoadData; the models are filled on the main thread.
                var cloudInfo = new Cloud.Classes.CloudServicev2(new Cloud.Classes.CloudAccountVo()
                 {
                     accountType = Cloud.Classes.CloudAccountType.Google,
@@ -155,6 +155,7 @@ namespace XForms
             }
 
 
+            Device.BeginInvokeOnMainThread(() => {
             foreach(var g in GalleryModels)
             {
                 // Each model is matched back to its gallery by name alone, and then to a queried
@@ -166,13 +167,14 @@ namespace XForms
                     g.CloudBytesTotal = _cloud.CloudBytesTotal.HasValue ? _cloud.CloudBytesTotal : 0;
                     g.CloudBytesUsed = _cloud.CloudBytesUsed.HasValue ? _cloud.CloudBytesUsed : 0;
                     // Gives a fraction, not a percentage: 5 GB used of 15 GB gives 0.3333.
-                    g.CloudPercentUsage = _cloud.CloudBytesTotal.HasValue ? 
+                    g.CloudPercentUsage = _cloud.CloudBytesTotal > 0 ? 
                         (double)g.CloudBytesUsed.Value / (double)g.CloudBytesTotal.Value : 0;  
                     // With the numbers above this reads "33.33% Used of 15 GB", since 16106127360
                     // bytes divided by 1024³ is 15.
                     g.AccountInfo = (g.CloudPercentUsage * 100).ToString("##.##") + "% Used of " +  (decimal)_cloud.CloudBytesTotal.Value / (1024 * 1024 * 1024)  + " GB";
                 }
             }
+            });
           
         }
         private void LoadData()

@@ -80,6 +80,30 @@ public class CloudGalleryTests : AppTest
     }
 
     [Fact]
+    public void GalleryListsFillQuotaOnTheMainThread()
+    {
+        var list = List();
+        Add(list, "Trips", A);
+        Add(list, "Solo", "");
+        int main = OnLoop(() => Environment.CurrentManagedThreadId);
+        foreach (var make in new Func<Page>[] { () => new GalleryListPage(), () => new GalleryList() })
+        {
+            var threads = new System.Collections.Concurrent.ConcurrentBag<int>();
+            var models = OnLoop(() =>
+            {
+                var p = make();
+                var m = p is GalleryList l ? l.GalleryModels : ((GalleryListPage)p).GalleryModels;
+                foreach (var x in m) x.PropertyChanged += (s, e) => threads.Add(Environment.CurrentManagedThreadId);
+                App.NavPage.PushAsync(p);
+                return m;
+            });
+            Until(() => models.Single(x => x.Name == "Trips").AccountInfo != null, "no quota line");
+            Idle();
+            Assert.All(threads, t => Assert.Equal(main, t));
+        }
+    }
+
+    [Fact]
     public void NewGalleryCreatesDriveFolderAndOpensCloudSettings()
     {
         var list = List();
