@@ -70,8 +70,8 @@ namespace XForms
         {
             var rVo = App.ResourceVo;
             var gaList = rVo.Galleries;
-            // Four or more existing galleries block a new name; with three, the check passes.
-            if (gaList.Count > 3)
+            // Three or more existing galleries block a new name.
+            if (gaList.Count >= 3)
             {
                 Msg.Text = "Maximum 3 Galleries are allowed.";
                 return false;

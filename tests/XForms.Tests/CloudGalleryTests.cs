@@ -133,11 +133,11 @@ public class CloudGalleryTests : AppTest
         Assert.Same(page, Screen.CurrentPage);
         Click(page, "Next");
         Assert.Equal("Gallery name already Exists.", msg.Text);
-        foreach (var n in new[] { "B", "C", "D" }) { Type(Named<Entry>(page, "gName"), n); Next(page, ""); }
-        Type(Named<Entry>(page, "gName"), "E"); Click(page, "Next");
+        foreach (var n in new[] { "B", "C" }) { Type(Named<Entry>(page, "gName"), n); Next(page, ""); }
+        Type(Named<Entry>(page, "gName"), "D"); Click(page, "Next");
         Assert.Equal("Maximum 3 Galleries are allowed.", msg.Text);
-        Assert.Equal(4, Db().Count);
-        Assert.Equal(4, Res().Galleries.Count);
+        Assert.Equal(3, Db().Count);
+        Assert.Equal(3, Res().Galleries.Count);
     }
 
     [Fact]
