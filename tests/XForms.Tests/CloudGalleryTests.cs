@@ -159,6 +159,18 @@ public class CloudGalleryTests : AppTest
     }
 
     [Fact]
+    public void DeletedGalleryLeavesNoSelectedFilesOrAccount()
+    {
+        var list = List();
+        Add(list, "A", A);
+        OnLoop(() => new DataService().AddSelectedFile_Gallery(Gal("A"), new FileVo { Index = 1, Id = Sd + "/a.jpg", Name = "a.jpg" }));
+        Answer("Delete this Gallery"); Run(Model(list, "A").OptionCommand);
+        using var c = DependencyService.Get<IDatabaseConnection>().DbConnection();
+        Assert.Empty(c.Table<SelectedFile>().ToList());
+        Assert.Empty(c.Table<CloudAccount>().ToList());
+    }
+
+    [Fact]
     public void BackupSwitchStartsStopsAndReschedules()
     {
         var list = List();

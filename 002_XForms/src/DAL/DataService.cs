@@ -148,6 +148,7 @@ namespace XForms.DAL
         public byte[] GetGroupThumb(List<FileVo> ImagesFile){
             IFileInterface fInter = DependencyService.Get<IFileInterface> ();
             List<byte[]> data = new List<Byte[]> ();
+            SQLiteConnection caller = db;
             try {
                 CreateConnection();
                 foreach (FileVo fvo in ImagesFile) {
@@ -155,10 +156,13 @@ namespace XForms.DAL
                     if (fd != null)
                         data.Add (System.Convert.FromBase64String (fd.ImageBase64));
                 }
+                CloseConnection();
                 return fInter.mergeMultiple (data, 12);
             } catch (Exception e) {
                 CloseConnection();
                 return null;
+            } finally {
+                db = caller;
             }
         }
 
@@ -186,11 +190,13 @@ namespace XForms.DAL
                     int Year = cFile.Key.Year;
                     int Month = cFile.Key.Month;
                     byte[] data = GetGroupThumb (cFile.ToList ());
+                    if (data == null)
+                        continue;
                     Groupdb gdb = new Groupdb () {
                         Id = Camera + ":" + Year + "_" + Month, Path = Camera, year = Year, month = Month,
                         ImageBase64 = System.Convert.ToBase64String (data),
                     };
-                    db.Insert (gdb);
+                    db.InsertOrReplace (gdb);
                 }
                 CloseConnection();
             } catch (Exception e) {
@@ -207,7 +213,7 @@ namespace XForms.DAL
                 foreach (string str in files) {
                     byte[] data = fInter.GetThumbnailBytes (str, 100, 100);               
                     Filedb fd = new Filedb {Id = str, Path = Camera, ImageBase64 = System.Convert.ToBase64String (data)};
-                    db.Insert (fd);
+                    db.InsertOrReplace (fd);
                 }
                 CloseConnection ();
             } catch (Exception e) {
@@ -330,8 +336,8 @@ namespace XForms.DAL
             try{
                 CreateConnection();
                 Gallery gFromDB = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
-                db.GetChildren<Gallery> (gFromDB);
                 if (gFromDB != null) {
+                    db.GetChildren<Gallery> (gFromDB);
                     if (gFromDB.SelectedFiles == null)
                         gFromDB.SelectedFiles = new List<SelectedFile> ();
                     if (db.Table<SelectedFile> ().Where (x => x.Id == f.Id && x.GalleryId == gv.GalleryId).FirstOrDefault () == null) {
@@ -376,7 +382,7 @@ namespace XForms.DAL
             
             try {
                 CreateConnection ();
-                Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId).FirstOrDefault ();
                 if (v != null) {
                     if (v.Name != gv.Name) {
                         v.Name = gv.Name;
@@ -427,7 +433,7 @@ namespace XForms.DAL
                 Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
                 if (v != null)
                     db.GetChildren<Gallery> (v);
-                start = true;
+                start = gFromDB != null;
                 CloseConnection ();
             } catch (Exception e) {
                 CloseConnection();
@@ -501,7 +507,7 @@ namespace XForms.DAL
                     {
                         SelectedFile fDb = new SelectedFile () {
                             GalleryId=gFromVo.GalleryId, Id = f.Id, 
-                            Index = f.Index, isFolder=f.isFolder, Name = f.Name, Path=f.Path, ImgUrl=f.ImgUrl };
+                            Index = f.Index, GId=f.GId, isGroup=f.isGroup, isFolder=f.isFolder, Name = f.Name, GroupName=f.GroupName, Path=f.Path, ImgUrl=f.ImgUrl };
                             gFromVo.SelectedFiles.Add (fDb);
                         db.Insert (fDb);
                         db.UpdateWithChildren (gFromVo);
@@ -537,6 +543,8 @@ namespace XForms.DAL
                 CreateConnection ();
                 Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == GalleryId && x.Name == GalleryName).FirstOrDefault ();
                 if (v != null) {
+                    db.Table<SelectedFile> ().Delete (x => x.GalleryId == GalleryId);
+                    db.Table<CloudAccount> ().Delete (x => x.GalleryId == GalleryId);
                     db.Delete (v);
                 }
                 CloseConnection ();
