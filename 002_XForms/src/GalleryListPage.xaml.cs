@@ -2,7 +2,7 @@
  * Shows the app's galleries as a bindable list and fills in each one's cloud storage usage in the
  * background. The constructor copies galleries from App.ResourceVo into GalleryModels, binds the
  * page to itself, then starts LoadCloudInfo on a worker task. That task queries each distinct
- * cloud account once and writes the total, the used fraction and a usage text onto the matching
+ * cloud account once, then writes on the main thread the total, the used fraction and a usage text onto the matching
  * models. UpdateGalleryList and RemoveGallery messages keep the list in step with the account
  * pages and gallery models, and AddGalleryList appends new entries. Button handlers open storage
  * browsers and gallery creation, or pass job commands to platform services.
