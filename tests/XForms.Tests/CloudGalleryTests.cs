@@ -80,6 +80,30 @@ public class CloudGalleryTests : AppTest
     }
 
     [Fact]
+    public void GalleryListsFillQuotaOnTheMainThread()
+    {
+        var list = List();
+        Add(list, "Trips", A);
+        Add(list, "Solo", "");
+        int main = OnLoop(() => Environment.CurrentManagedThreadId);
+        foreach (var make in new Func<Page>[] { () => new GalleryListPage(), () => new GalleryList() })
+        {
+            var threads = new System.Collections.Concurrent.ConcurrentBag<int>();
+            var models = OnLoop(() =>
+            {
+                var p = make();
+                var m = p is GalleryList l ? l.GalleryModels : ((GalleryListPage)p).GalleryModels;
+                foreach (var x in m) x.PropertyChanged += (s, e) => threads.Add(Environment.CurrentManagedThreadId);
+                App.NavPage.PushAsync(p);
+                return m;
+            });
+            Until(() => models.Single(x => x.Name == "Trips").AccountInfo != null, "no quota line");
+            Idle();
+            Assert.All(threads, t => Assert.Equal(main, t));
+        }
+    }
+
+    [Fact]
     public void NewGalleryCreatesDriveFolderAndOpensCloudSettings()
     {
         var list = List();
@@ -109,11 +133,11 @@ public class CloudGalleryTests : AppTest
         Assert.Same(page, Screen.CurrentPage);
         Click(page, "Next");
         Assert.Equal("Gallery name already Exists.", msg.Text);
-        foreach (var n in new[] { "B", "C", "D" }) { Type(Named<Entry>(page, "gName"), n); Next(page, ""); }
-        Type(Named<Entry>(page, "gName"), "E"); Click(page, "Next");
+        foreach (var n in new[] { "B", "C" }) { Type(Named<Entry>(page, "gName"), n); Next(page, ""); }
+        Type(Named<Entry>(page, "gName"), "D"); Click(page, "Next");
         Assert.Equal("Maximum 3 Galleries are allowed.", msg.Text);
-        Assert.Equal(4, Db().Count);
-        Assert.Equal(4, Res().Galleries.Count);
+        Assert.Equal(3, Db().Count);
+        Assert.Equal(3, Res().Galleries.Count);
     }
 
     [Fact]
@@ -132,6 +156,18 @@ public class CloudGalleryTests : AppTest
         Assert.Empty(list.GalleryModels);
         Assert.Empty(Db());
         Assert.Empty(Res().Galleries);
+    }
+
+    [Fact]
+    public void DeletedGalleryLeavesNoSelectedFilesOrAccount()
+    {
+        var list = List();
+        Add(list, "A", A);
+        OnLoop(() => new DataService().AddSelectedFile_Gallery(Gal("A"), new FileVo { Index = 1, Id = Sd + "/a.jpg", Name = "a.jpg" }));
+        Answer("Delete this Gallery"); Run(Model(list, "A").OptionCommand);
+        using var c = DependencyService.Get<IDatabaseConnection>().DbConnection();
+        Assert.Empty(c.Table<SelectedFile>().ToList());
+        Assert.Empty(c.Table<CloudAccount>().ToList());
     }
 
     [Fact]
