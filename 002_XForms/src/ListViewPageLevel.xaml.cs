@@ -548,7 +548,7 @@ namespace XForms
                     }
                     catch (Exception)
                     {
-
+                        PG.hideDialog();
                         FI.ShowMessage("process failed, please try again.");
                     }
                     if (newDir != null)
@@ -674,11 +674,12 @@ namespace XForms
                 {
                     PG.showDialog("Test", "Uploading....");
                     string filename = Utils.GetNameFromPath(file.Path);
+                    string fileId = string.Empty;
                     try
                     {
                         await Task.Run(() =>
                         {
-                            CL.CreateFile(filename, filename, _FolderId, file.Path, DateTime.Now);
+                            fileId = CL.CreateFile(filename, filename, _FolderId, file.Path, DateTime.Now);
                         });
                         PG.hideDialog();
                     }
@@ -689,8 +690,15 @@ namespace XForms
                     }
 
 
-                    FI.DeleteFile(file.Path, true);
-                    FI.ShowMessage("added sucessfully");
+                    if (string.IsNullOrEmpty(fileId) == false)
+                    {
+                        FI.DeleteFile(file.Path, true);
+                        FI.ShowMessage("added sucessfully");
+                    }
+                    else
+                    {
+                        FI.ShowMessage("add file failed");
+                    }
                     PG.hideDialog();
                     LoadDataTask();
                 }

@@ -279,6 +279,17 @@ public class CloudGalleryTests : AppTest
         Click(b, "Clear Selection");
         Assert.False(Host.Run(() => b.FileOrFolders.Any(f => f.Selected)));
         Assert.Empty(Host.Run(() => App.ResourceVo.SelectedCloudFiles));
+        // Google has dropped the account's sign-in: the photo whose upload failed stays, the failed folder creation hides its progress.
+        g.Stop(); File.Delete(Path.Combine(g.DataDir, "tokens.json"));
+        using var signedOut = GoogleServer.Server.Start(new Uri(g.BaseUrl).Port, g.DataDir);
+        File.WriteAllBytes(Path.Combine(Sd, "off.jpg"), new byte[] { 1 });
+        Answer("Take Picture", Path.Combine(Sd, "off.jpg")); Click(b, "Add");
+        Assert.True(File.Exists(Path.Combine(Sd, "off.jpg")));
+        Assert.Single(Screen.Toasts, "added sucessfully");
+        Answer("Create Folder"); Click(b, "Add");
+        Type(Named<Entry>(b, "folderNameEntry"), "Off"); Click(b, "Create");
+        Assert.Equal("Folder create failed.", msg.Text);
+        Assert.Null(Screen.Progress);
     }
 
     [Fact]
