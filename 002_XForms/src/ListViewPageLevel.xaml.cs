@@ -181,7 +181,7 @@ namespace XForms
 
             var isEnd = grid.ItemsSource as System.Collections.IList;
 
-            if (!_IsLoading && isEnd != null)
+            if (!_IsLoading && !filter && isEnd != null)
             {
                 if (e.Item == isEnd[Math.Max(isEnd.Count - 1, 0)])
                 {
@@ -189,6 +189,7 @@ namespace XForms
                     {
                         return;
                     }
+                    _IsLoading = true;
                     await Task.Run(() => LoadMoreFiles());
                 }
             }
@@ -235,7 +236,7 @@ namespace XForms
                 }
                 PG.hideDialog();
             }
-            _IsLoading = false;
+            Device.BeginInvokeOnMainThread(() => _IsLoading = false);
         }
         private void LoadTask()
         {
@@ -354,7 +355,7 @@ namespace XForms
                 else
                     lst = CL.GetFiles("", _FolderId, FileType.ALL);
                 TotalFilesCount = lst.Count();
-                _ = LoadItemCount;
+                LoadItemCount = 0;
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     if (_Index == 0 && _FromRoot == false)
@@ -442,7 +443,7 @@ namespace XForms
                 else
                     lst = CL.GetFiles("", _FolderId, FileType.ALL);
                 TotalFilesCount = lst.Count();
-                _ = LoadItemCount;
+                LoadItemCount = 0;
 
                 Device.BeginInvokeOnMainThread(() =>
                 {
@@ -589,7 +590,7 @@ namespace XForms
 
             });
             TotalFilesCount = lst.Count();
-            _ = LoadItemCount;
+            LoadItemCount = 0;
             Device.BeginInvokeOnMainThread(() =>
             {
 

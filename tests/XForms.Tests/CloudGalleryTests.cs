@@ -222,6 +222,17 @@ public class CloudGalleryTests : AppTest
         Screen.Render();
         Until(() => Names(b).Length == 34, "no more files loaded");
         Assert.Equal(new[] { "f01.jpg", "f00.jpg" }, Names(b).Skip(32));
+        // A filtered list loads no more; a cleared filter counts again from its first files, and its end row shown again
+        // before the loop has added the loaded files (the loop held meanwhile) loads them once.
+        void Filter(string name) { Click(b, "Filter"); Type(Named<Entry>(b, "searchEntry"), name); Click(b, "Search"); }
+        Filter(""); Click(b, "Clear Filter");
+        Filter("f31"); Screen.Render(); Idle();
+        Assert.Equal(new[] { "f31.jpg" }, Names(b));
+        Click(b, "Clear Filter");
+        var lv = Host.Run(() => Views(b).OfType<DLToolkit.Forms.Controls.FlowListView>().Single());
+        void End() { lv.SendCellAppearing(lv.TemplatedItems[lv.TemplatedItems.Count - 1]); for (int i = 0; i < 25 && b.IsLoading; i++) System.Threading.Thread.Sleep(20); }
+        OnLoop(() => { End(); End(); });
+        Assert.Equal(new[] { "Sub" }.Concat(Enumerable.Range(0, 32).Reverse().Select(i => $"f{i:00}.jpg")), Names(b).Where(n => n != "Root"));
         Run(Item(b, "f31.jpg").ShowFolderCommand);
         Assert.True(Named<FormsPopup.Popup>(b, "popup2").IsVisible);
         Answer("Info", "OK"); Run(Item(b, "f31.jpg").OptionCommand);
