@@ -356,6 +356,7 @@ namespace XForms
                     lst = CL.GetFiles("", _FolderId, FileType.ALL);
                 TotalFilesCount = lst.Count();
                 LoadItemCount = 0;
+                _disappearing = false;
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     if (_Index == 0 && _FromRoot == false)

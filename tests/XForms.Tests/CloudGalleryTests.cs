@@ -336,6 +336,7 @@ public class CloudGalleryTests : AppTest
         Assert.Contains("done sucessfully", Screen.Toasts);
         Assert.Single(Drive("h.jpg").revisions);
         Assert.Empty(LocalService.GetResourceVo().SelectedCloudFiles);
+        Assert.Contains("h.jpg", Names(b));
     }
 
     static string[] Names(Settings items) => Host.Run(() => items.Select(f => f.Name).ToArray());
