@@ -123,9 +123,10 @@ namespace XForms
             });
             MessagingCenter.Subscribe<ListViewPageLevel, string>(this, "reloadCloud", (sender, arg) =>
              {
+                 List<FileVo> removed = App.ResourceVo.SelectedCloudFiles.ToList();
                  Device.BeginInvokeOnMainThread(() =>
                  {
-                     foreach (FileVo f in App.ResourceVo.SelectedCloudFiles)
+                     foreach (FileVo f in removed)
                      {
                          FileOrFolders.Remove(FileOrFolders.FirstOrDefault(x => x.Id == f.Id));
                      }
@@ -594,7 +595,11 @@ namespace XForms
             LoadItemCount = 0;
             Device.BeginInvokeOnMainThread(() =>
             {
-
+                if (_Index == 0 && _FromRoot == false)
+                {
+                    FileOrFolder root = new FileOrFolder { Index = -2, Folder = true, FullName = "Root", Name = "Root", ImgUrl = "Root.png", GalleryID = _GalleryId, GalleryName = _GalleryName, ItemWidth = "68", ItemHeight = "100", PathList = new System.Collections.Generic.List<string>(), Selected = false, FromRoot = _FromRoot };
+                    FileOrFolders.Add(root);
+                }
                 foreach (Google.Apis.Drive.v3.Data.File f in lst.Where(x => x.MimeType == "application/vnd.google-apps.folder"))
                 {
                     bool isExists = vo.SelectedCloudFiles.Any(x => x.Id == f.Id);
@@ -613,7 +618,8 @@ namespace XForms
                         ItemWidth = "68",
                         ItemHeight = "100",
                         PathList = PathList,
-                        Selected = isExists
+                        Selected = isExists,
+                        FromRoot = _FromRoot
                     };
 
 
@@ -637,7 +643,8 @@ namespace XForms
                         ItemWidth = "68",
                         ItemHeight = "100",
                         PathList = PathList,
-                        Selected = isExists
+                        Selected = isExists,
+                        FromRoot = _FromRoot
                     };
                     FileOrFolders.Add(FileOrFolder);
                     LoadItemCount++;
@@ -760,9 +767,9 @@ namespace XForms
                             CL.DeleteFiles(vo.SelectedCloudFiles);
                         });
                         FI.ShowMessage("files deleted sucessfully.");
-                        vo.SelectedCloudFiles.Clear();
 
                         MessagingCenter.Send<ListViewPageLevel, string>(this, "reloadCloud", "reloadCloud_trash");
+                        vo.SelectedCloudFiles.Clear();
 
                         refresh();
                         LoadTask();
@@ -843,6 +850,7 @@ namespace XForms
             else
             {
                 FI.ShowMessage("no files selected");
+                return;
             }
             if (result)
             {
@@ -975,7 +983,7 @@ namespace XForms
             {
                 lst = lst.Where(x => x.Name.ToLower().Contains(searchEntry.Text.Trim().ToLower())).ToList();
             }
-            lst = lst.Where(x => ((x.LastModified <= dtTo.Date.AddDays(1) && x.LastModified >= dtFrom.Date.AddDays(-1)))).ToList();
+            lst = lst.Where(x => ((x.LastModified <= dtTo.Date.AddDays(1) && x.LastModified >= dtFrom.Date))).ToList();
             Device.BeginInvokeOnMainThread(() =>
             {
                 FileOrFolders.Clear();

@@ -284,9 +284,9 @@ public class CloudGalleryTests : AppTest
         Filter("", DateTime.Today.AddDays(3));
         Assert.Empty(Names(b));
         Click(b, "Clear Filter");
-        Assert.Equal(new[] { "Dst", "New", "cam.jpg", "pic.jpg" }.OrderBy(x => x), Names(b).OrderBy(x => x));
+        Assert.Equal(new[] { "Root", "Dst", "New", "cam.jpg", "pic.jpg" }.OrderBy(x => x), Names(b).OrderBy(x => x));
         Screen.Render(); Click(b, "Select All");
-        Assert.Equal(4, Host.Run(() => App.ResourceVo.SelectedCloudFiles.Count));
+        Assert.Equal(Names(b).Length, Host.Run(() => App.ResourceVo.SelectedCloudFiles.Count));
         Click(b, "Clear Selection");
         Assert.False(Host.Run(() => b.FileOrFolders.Any(f => f.Selected)));
         Assert.Empty(Host.Run(() => App.ResourceVo.SelectedCloudFiles));
