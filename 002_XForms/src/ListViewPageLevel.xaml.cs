@@ -123,9 +123,10 @@ namespace XForms
             });
             MessagingCenter.Subscribe<ListViewPageLevel, string>(this, "reloadCloud", (sender, arg) =>
              {
+                 List<FileVo> removed = App.ResourceVo.SelectedCloudFiles.ToList();
                  Device.BeginInvokeOnMainThread(() =>
                  {
-                     foreach (FileVo f in App.ResourceVo.SelectedCloudFiles)
+                     foreach (FileVo f in removed)
                      {
                          FileOrFolders.Remove(FileOrFolders.FirstOrDefault(x => x.Id == f.Id));
                      }
@@ -181,7 +182,7 @@ namespace XForms
 
             var isEnd = grid.ItemsSource as System.Collections.IList;
 
-            if (!_IsLoading && isEnd != null)
+            if (!_IsLoading && !filter && isEnd != null)
             {
                 if (e.Item == isEnd[Math.Max(isEnd.Count - 1, 0)])
                 {
@@ -189,6 +190,7 @@ namespace XForms
                     {
                         return;
                     }
+                    _IsLoading = true;
                     await Task.Run(() => LoadMoreFiles());
                 }
             }
@@ -235,7 +237,7 @@ namespace XForms
                 }
                 PG.hideDialog();
             }
-            _IsLoading = false;
+            Device.BeginInvokeOnMainThread(() => _IsLoading = false);
         }
         private void LoadTask()
         {
@@ -354,7 +356,8 @@ namespace XForms
                 else
                     lst = CL.GetFiles("", _FolderId, FileType.ALL);
                 TotalFilesCount = lst.Count();
-                _ = LoadItemCount;
+                LoadItemCount = 0;
+                _disappearing = false;
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     if (_Index == 0 && _FromRoot == false)
@@ -442,7 +445,7 @@ namespace XForms
                 else
                     lst = CL.GetFiles("", _FolderId, FileType.ALL);
                 TotalFilesCount = lst.Count();
-                _ = LoadItemCount;
+                LoadItemCount = 0;
 
                 Device.BeginInvokeOnMainThread(() =>
                 {
@@ -548,7 +551,7 @@ namespace XForms
                     }
                     catch (Exception)
                     {
-
+                        PG.hideDialog();
                         FI.ShowMessage("process failed, please try again.");
                     }
                     if (newDir != null)
@@ -589,10 +592,14 @@ namespace XForms
 
             });
             TotalFilesCount = lst.Count();
-            _ = LoadItemCount;
+            LoadItemCount = 0;
             Device.BeginInvokeOnMainThread(() =>
             {
-
+                if (_Index == 0 && _FromRoot == false)
+                {
+                    FileOrFolder root = new FileOrFolder { Index = -2, Folder = true, FullName = "Root", Name = "Root", ImgUrl = "Root.png", GalleryID = _GalleryId, GalleryName = _GalleryName, ItemWidth = "68", ItemHeight = "100", PathList = new System.Collections.Generic.List<string>(), Selected = false, FromRoot = _FromRoot };
+                    FileOrFolders.Add(root);
+                }
                 foreach (Google.Apis.Drive.v3.Data.File f in lst.Where(x => x.MimeType == "application/vnd.google-apps.folder"))
                 {
                     bool isExists = vo.SelectedCloudFiles.Any(x => x.Id == f.Id);
@@ -611,7 +618,8 @@ namespace XForms
                         ItemWidth = "68",
                         ItemHeight = "100",
                         PathList = PathList,
-                        Selected = isExists
+                        Selected = isExists,
+                        FromRoot = _FromRoot
                     };
 
 
@@ -635,7 +643,8 @@ namespace XForms
                         ItemWidth = "68",
                         ItemHeight = "100",
                         PathList = PathList,
-                        Selected = isExists
+                        Selected = isExists,
+                        FromRoot = _FromRoot
                     };
                     FileOrFolders.Add(FileOrFolder);
                     LoadItemCount++;
@@ -674,11 +683,12 @@ namespace XForms
                 {
                     PG.showDialog("Test", "Uploading....");
                     string filename = Utils.GetNameFromPath(file.Path);
+                    string fileId = string.Empty;
                     try
                     {
                         await Task.Run(() =>
                         {
-                            CL.CreateFile(filename, filename, _FolderId, file.Path, DateTime.Now);
+                            fileId = CL.CreateFile(filename, filename, _FolderId, file.Path, DateTime.Now);
                         });
                         PG.hideDialog();
                     }
@@ -689,8 +699,15 @@ namespace XForms
                     }
 
 
-                    FI.DeleteFile(file.Path, true);
-                    FI.ShowMessage("added sucessfully");
+                    if (string.IsNullOrEmpty(fileId) == false)
+                    {
+                        FI.DeleteFile(file.Path, true);
+                        FI.ShowMessage("added sucessfully");
+                    }
+                    else
+                    {
+                        FI.ShowMessage("add file failed");
+                    }
                     PG.hideDialog();
                     LoadDataTask();
                 }
@@ -750,9 +767,9 @@ namespace XForms
                             CL.DeleteFiles(vo.SelectedCloudFiles);
                         });
                         FI.ShowMessage("files deleted sucessfully.");
-                        vo.SelectedCloudFiles.Clear();
 
                         MessagingCenter.Send<ListViewPageLevel, string>(this, "reloadCloud", "reloadCloud_trash");
+                        vo.SelectedCloudFiles.Clear();
 
                         refresh();
                         LoadTask();
@@ -833,6 +850,7 @@ namespace XForms
             else
             {
                 FI.ShowMessage("no files selected");
+                return;
             }
             if (result)
             {
@@ -965,7 +983,7 @@ namespace XForms
             {
                 lst = lst.Where(x => x.Name.ToLower().Contains(searchEntry.Text.Trim().ToLower())).ToList();
             }
-            lst = lst.Where(x => ((x.LastModified <= dtTo.Date.AddDays(1) && x.LastModified >= dtFrom.Date.AddDays(-1)))).ToList();
+            lst = lst.Where(x => ((x.LastModified <= dtTo.Date.AddDays(1) && x.LastModified >= dtFrom.Date))).ToList();
             Device.BeginInvokeOnMainThread(() =>
             {
                 FileOrFolders.Clear();

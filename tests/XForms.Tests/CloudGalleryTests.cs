@@ -258,6 +258,17 @@ public class CloudGalleryTests : AppTest
         Screen.Render();
         Until(() => Names(b).Length == 34, "no more files loaded");
         Assert.Equal(new[] { "f01.jpg", "f00.jpg" }, Names(b).Skip(32));
+        // A filtered list loads no more; a cleared filter counts again from its first files, and its end row shown again
+        // before the loop has added the loaded files (the loop held meanwhile) loads them once.
+        void Filter(string name) { Click(b, "Filter"); Type(Named<Entry>(b, "searchEntry"), name); Click(b, "Search"); }
+        Filter(""); Click(b, "Clear Filter");
+        Filter("f31"); Screen.Render(); Idle();
+        Assert.Equal(new[] { "f31.jpg" }, Names(b));
+        Click(b, "Clear Filter");
+        var lv = Host.Run(() => Views(b).OfType<DLToolkit.Forms.Controls.FlowListView>().Single());
+        void End() { lv.SendCellAppearing(lv.TemplatedItems[lv.TemplatedItems.Count - 1]); for (int i = 0; i < 25 && b.IsLoading; i++) System.Threading.Thread.Sleep(20); }
+        OnLoop(() => { End(); End(); });
+        Assert.Equal(new[] { "Sub" }.Concat(Enumerable.Range(0, 32).Reverse().Select(i => $"f{i:00}.jpg")), Names(b).Where(n => n != "Root"));
         Run(Item(b, "f31.jpg").ShowFolderCommand);
         Assert.True(Named<FormsPopup.Popup>(b, "popup2").IsVisible);
         Answer("Info", "OK"); Run(Item(b, "f31.jpg").OptionCommand);
@@ -309,12 +320,23 @@ public class CloudGalleryTests : AppTest
         Filter("", DateTime.Today.AddDays(3));
         Assert.Empty(Names(b));
         Click(b, "Clear Filter");
-        Assert.Equal(new[] { "Dst", "New", "cam.jpg", "pic.jpg" }.OrderBy(x => x), Names(b).OrderBy(x => x));
+        Assert.Equal(new[] { "Root", "Dst", "New", "cam.jpg", "pic.jpg" }.OrderBy(x => x), Names(b).OrderBy(x => x));
         Screen.Render(); Click(b, "Select All");
-        Assert.Equal(4, Host.Run(() => App.ResourceVo.SelectedCloudFiles.Count));
+        Assert.Equal(Names(b).Length, Host.Run(() => App.ResourceVo.SelectedCloudFiles.Count));
         Click(b, "Clear Selection");
         Assert.False(Host.Run(() => b.FileOrFolders.Any(f => f.Selected)));
         Assert.Empty(Host.Run(() => App.ResourceVo.SelectedCloudFiles));
+        // Google has dropped the account's sign-in: the photo whose upload failed stays, the failed folder creation hides its progress.
+        g.Stop(); File.Delete(Path.Combine(g.DataDir, "tokens.json"));
+        using var signedOut = GoogleServer.Server.Start(new Uri(g.BaseUrl).Port, g.DataDir);
+        File.WriteAllBytes(Path.Combine(Sd, "off.jpg"), new byte[] { 1 });
+        Answer("Take Picture", Path.Combine(Sd, "off.jpg")); Click(b, "Add");
+        Assert.True(File.Exists(Path.Combine(Sd, "off.jpg")));
+        Assert.Single(Screen.Toasts, "added sucessfully");
+        Answer("Create Folder"); Click(b, "Add");
+        Type(Named<Entry>(b, "folderNameEntry"), "Off"); Click(b, "Create");
+        Assert.Equal("Folder create failed.", msg.Text);
+        Assert.Null(Screen.Progress);
     }
 
     [Fact]
@@ -350,6 +372,7 @@ public class CloudGalleryTests : AppTest
         Assert.Contains("done sucessfully", Screen.Toasts);
         Assert.Single(Drive("h.jpg").revisions);
         Assert.Empty(LocalService.GetResourceVo().SelectedCloudFiles);
+        Assert.Contains("h.jpg", Names(b));
     }
 
     static string[] Names(Settings items) => Host.Run(() => items.Select(f => f.Name).ToArray());
