@@ -105,6 +105,10 @@ namespace XForms.Tests
             Assert.Equal("changed", System.Text.Encoding.UTF8.GetString(g.Content(Mail, drive["Trips/Photos/a.jpg"].id)));
             Assert.Equal(drive.Keys.OrderBy(k => k), Drive().Keys.OrderBy(k => k));
             Assert.Equal(uploaded[Sd + "/Docs/b.txt"], Rows().Single(r => r.Name == "b.txt").LastUploaded);
+            var cloud = new Classes.CloudService(Gal("Trips").Cloud);
+            var gone = drive["Trips/Docs/b.txt"].id;
+            Assert.True(cloud.DeleteFile(gone));
+            Assert.Equal("", cloud.UpdateFile("b.txt", "b.txt", gone, drive["Trips/Docs"].id, new byte[1]));
         }
 
         [Fact]

@@ -229,6 +229,12 @@ public class CloudGalleryTests : AppTest
         Answer("Download", "OK", "Yes"); Run(Item(b, "f31.jpg").OptionCommand);
         Until(() => Screen.Intents.Any(i => i.Contains("f31.jpg")), "download not offered to open");
         Assert.Equal(32, File.ReadAllBytes(Path.Combine(Sd, "Download", "f31.jpg")).Length);
+        foreach (var s in OnLoop(() => new[] { new CloudService(a.Cloud).Download(Drive("f31.jpg").id), new CloudService(a.Cloud).DownloadMedfia(Drive("f31.jpg").id) }))
+            Assert.Equal(32, new BinaryReader(s).ReadBytes(64).Length);
+        OnLoop(() => new CloudService(a.Cloud).DeleteFile(Drive("f30.jpg").id));
+        Answer("Download", "OK"); Run(Item(b, "f30.jpg").OptionCommand);
+        Until(() => Screen.Dialogs.Any(d => d.Contains("process failed")) && Screen.Progress == null, "failed download not shown");
+        Assert.DoesNotContain(Screen.Toasts, t => t.StartsWith("Ooops"));
         Assert.Equal(new[] { "in.txt" }, Names(Go(b, "Sub")));
         Back();
         Assert.Equal(new[] { "A" }, Names(Go(b, "Root")));

@@ -79,8 +79,8 @@ namespace XForms.Classes
                 StringContent content = new StringContent("refresh_token=" + refreshtoken + "&client_id=" + ClientId +
                  "&client_secret=" + ClientSecret + "&grant_type=refresh_token");
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
-                HttpClient httpclient = new HttpClient();
-                HttpResponseMessage tokenResponse = await httpclient.PostAsync(Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/o/oauth2/token"), content);
+                using HttpClient httpclient = new HttpClient();
+                using HttpResponseMessage tokenResponse = await httpclient.PostAsync(Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/o/oauth2/token"), content);
                 var stringResponse = await tokenResponse.Content.ReadAsStringAsync();
                 var token = await ExtractAccessToken(stringResponse);
                 return token.AccessToken;
@@ -103,7 +103,10 @@ namespace XForms.Classes
 
         public Google.Apis.Drive.v3.Data.File CreateGallery(string _name,string _description)
         {
-            foreach(var f in GetFoldersInRoot())
+            var folders = GetFoldersInRoot();
+            if (folders == null)
+                return null;
+            foreach(var f in folders)
             {
                 if(f.Name == _name)
                     return f;
@@ -213,8 +216,10 @@ namespace XForms.Classes
                         }
                     };
             request.Download(stream);
+            stream.Position = 0;
             byte[] bytes = new byte[stream.Length];
             stream.Read(bytes, 0, (int)stream.Length); ;
+            stream.Position = 0;
 
             return stream;
         }
@@ -249,6 +254,7 @@ namespace XForms.Classes
                         }
                     };
             downloader.Download(file.WebContentLink,stream);
+            stream.Position = 0;
             return stream;
         }
 
@@ -322,7 +328,7 @@ namespace XForms.Classes
             }
             catch (Exception e)
             {
-
+                return null;
             }
             return lst;
         }
@@ -334,8 +340,10 @@ namespace XForms.Classes
             body.Description = _description;
             try
             {
-                service.Files.Update(body, _fileId,  new MemoryStream(byteArray),""
+                var progress = service.Files.Update(body, _fileId,  new MemoryStream(byteArray),""
                 ).Upload();
+                if (progress.Status != Google.Apis.Upload.UploadStatus.Completed)
+                    return fId;
                 return _fileId;
             }
             catch (Exception e)
@@ -647,8 +655,8 @@ namespace XForms.Classes
                 StringContent content = new StringContent("code=" + code + "&client_id=" + ClientId +
                  "&client_secret=" + ClientSecret + "&redirect_uri=" + redirect_uri + "&grant_type=authorization_code");
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
-                HttpClient httpclient = new HttpClient();
-                HttpResponseMessage tokenResponse = await httpclient.PostAsync(Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/o/oauth2/token"), content);
+                using HttpClient httpclient = new HttpClient();
+                using HttpResponseMessage tokenResponse = await httpclient.PostAsync(Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/o/oauth2/token"), content);
                 //HTTP POST
                 var stringResponse = await tokenResponse.Content.ReadAsStringAsync();
                 var token = await ExtractAccessToken(stringResponse);
