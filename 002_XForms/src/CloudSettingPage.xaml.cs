@@ -21,6 +21,7 @@ namespace XForms
 	    private CloudService cloudService;
 	    private object chosenOne;
 	    private ObservableCollection<object> dataList;
+	    private Action<CloudService, CloudAccountVo> updateAccount;
 
 
 	    public CloudSettingPage(string GalleryName, string GalleryId, bool NewGallery)
@@ -51,7 +52,7 @@ namespace XForms
 				CloudAccountName.Text = gallery.Cloud.accountEmail;
 			}
 
-			MessagingCenter.Subscribe<CloudService, CloudAccountVo>(this, "UpdateAccount", (sender, arg) =>
+			updateAccount = (sender, arg) =>
 			{
 				ResourceVo resourceVo = App.ResourceVo;
 				LocalService.GetResourceVo();
@@ -86,7 +87,7 @@ namespace XForms
 					MessagingCenter.Send(this, "UpdateGalleryList", gallery);
 				}
 				
-			},null);
+			};
 		}
 		
 		public object SelectedcloundAccount
@@ -140,6 +141,7 @@ namespace XForms
 		protected override async void OnAppearing()
 		{
 			base.OnAppearing();
+			MessagingCenter.Subscribe(this, "UpdateAccount", updateAccount, null);
 		}
 
 		private GalleryVo getGallery()

@@ -191,6 +191,7 @@ public class CloudGalleryTests : AppTest
         Add(list, "B", "x@y.z");
         var id = Gal("B").GalleryId;
         var page = Open(() => new CloudSettingPage("B", id, false));
+        Open(() => new SettingPage()); Back();
         Answer("n@e.w"); Click(page, "Select Cloud Account");
         Until(() => Gal("B").Cloud.accountEmail == "n@e.w", "account not changed");
         Assert.Equal(g.Files("n@e.w").Single(f => f.name == "B").id, Gal("B").FolderId);
