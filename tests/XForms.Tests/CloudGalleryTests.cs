@@ -436,6 +436,11 @@ public class CloudGalleryTests : AppTest
         g = Google(); Start();
         var got = new List<CloudAccountVo>();
         MessagingCenter.Subscribe<CloudService, CloudAccountVo>(this, "UpdateAccount", (s, a) => got.Add(a));
+        var bad = Open(() => new CloudSettingAccountPage("A", "A1"));
+        SignInPage(bad, A, u => u.Replace("code=", "code=0"));
+        Assert.Empty(got);
+        Assert.NotEqual(bad, Screen.CurrentPage);
+        Assert.DoesNotContain(Screen.Toasts, t => t.StartsWith("Ooops"));
         var page = Open(() => new CloudSettingAccountPage("A", "A1"));
         SignInPage(page, A);
         MessagingCenter.Unsubscribe<CloudService, CloudAccountVo>(this, "UpdateAccount");
