@@ -171,7 +171,7 @@ namespace XForms.Model
 						IsBusy = true;
 
 					}
-					// This copy carries only the id and name for the RemoveGallery message and is
+					// This copy carries only the id and name for the database delete and the RemoveGallery message and is
 					// built before the gallery is removed.
 					var file = new GalleryVo()
 					{
@@ -190,14 +190,14 @@ namespace XForms.Model
 							resourceVo.Galleries.Remove(gallery); ;
 						}
 						LocalService.SetResourceVo(resourceVo);
-						this.DAL.DeleteGallery(gallery.GalleryId, gallery.Name);
+						this.DAL.DeleteGallery(file.GalleryId, file.Name);
 						MessagingCenter.Send<GalleryModel, GalleryVo>(this, "RemoveGallery", file);
 
 					}
 
 					catch (Exception)
 					{
-
+						DependencyService.Get<IFileInterface>().ShowMessage("process failed, please try again.");
 					}
 					finally
 					{
@@ -311,7 +311,7 @@ namespace XForms.Model
 			get { return _imgUrl; }
 			set
 			{
-				if (_name == value)
+				if (_imgUrl == value)
 				{
 					return;
 				}
