@@ -227,6 +227,7 @@ public class CloudGalleryTests : AppTest
         Add(list, "B", "x@y.z");
         var id = Gal("B").GalleryId;
         var page = Open(() => new CloudSettingPage("B", id, false));
+        Open(() => new SettingPage()); Back();
         Answer("n@e.w"); Click(page, "Select Cloud Account");
         Until(() => Gal("B").Cloud.accountEmail == "n@e.w", "account not changed");
         Assert.Equal(g.Files("n@e.w").Single(f => f.name == "B").id, Gal("B").FolderId);
@@ -276,6 +277,12 @@ public class CloudGalleryTests : AppTest
         Answer("Download", "OK", "Yes"); Run(Item(b, "f31.jpg").OptionCommand);
         Until(() => Screen.Intents.Any(i => i.Contains("f31.jpg")), "download not offered to open");
         Assert.Equal(32, File.ReadAllBytes(Path.Combine(Sd, "Download", "f31.jpg")).Length);
+        foreach (var s in OnLoop(() => new[] { new CloudService(a.Cloud).Download(Drive("f31.jpg").id), new CloudService(a.Cloud).DownloadMedfia(Drive("f31.jpg").id) }))
+            Assert.Equal(32, new BinaryReader(s).ReadBytes(64).Length);
+        OnLoop(() => new CloudService(a.Cloud).DeleteFile(Drive("f30.jpg").id));
+        Answer("Download", "OK"); Run(Item(b, "f30.jpg").OptionCommand);
+        Until(() => Screen.Dialogs.Any(d => d.Contains("process failed")) && Screen.Progress == null, "failed download not shown");
+        Assert.DoesNotContain(Screen.Toasts, t => t.StartsWith("Ooops"));
         Assert.Equal(new[] { "in.txt" }, Names(Go(b, "Sub")));
         Back();
         Assert.Equal(new[] { "A" }, Names(Go(b, "Root")));
@@ -508,6 +515,11 @@ public class CloudGalleryTests : AppTest
         g = Google(); Start();
         var got = new List<CloudAccountVo>();
         MessagingCenter.Subscribe<CloudService, CloudAccountVo>(this, "UpdateAccount", (s, a) => got.Add(a));
+        var bad = Open(() => new CloudSettingAccountPage("A", "A1"));
+        SignInPage(bad, A, u => u.Replace("code=", "code=0"));
+        Assert.Empty(got);
+        Assert.NotEqual(bad, Screen.CurrentPage);
+        Assert.DoesNotContain(Screen.Toasts, t => t.StartsWith("Ooops"));
         var page = Open(() => new CloudSettingAccountPage("A", "A1"));
         SignInPage(page, A);
         MessagingCenter.Unsubscribe<CloudService, CloudAccountVo>(this, "UpdateAccount");
