@@ -68,32 +68,33 @@ namespace XForms
                 {
                     try
                     {
-                        Uri address = new Uri(e.Url);
-                        var resultset = Helper.ParseQueryString(address.Query);
-                        var code = resultset["code"];
-                        var requestPost = new StringContent("code=" + code + "&client_id="
-                            + client_id + "&client_secret=" + client_secret + "&redirect_uri="
-                            + redirect_uri + "&grant_type=authorization_code");
+                    Uri address = new Uri(e.Url);
+                    var resultset = Helper.ParseQueryString(address.Query);
+                    var code = resultset["code"];
+                    var requestPost = new StringContent("code=" + code + "&client_id="
+                        + client_id + "&client_secret=" + client_secret + "&redirect_uri="
+                        + redirect_uri + "&grant_type=authorization_code");
 
-                        requestPost.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
-                        using var client = new HttpClient();
-                        var response_string = await (await client.PostAsync(Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/o/oauth2/token"), requestPost)).Content.ReadAsStringAsync();
-                        _Token = await ExtractAccessToken(response_string);
+                    requestPost.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
+                    using var client = new HttpClient();
+                    var response_string = await (await client.PostAsync(Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/o/oauth2/token"), requestPost)).Content.ReadAsStringAsync();
+                    _Token = await ExtractAccessToken(response_string);
 
-                        string info_url = Cloud.Classes.GoogleHosts.Url("https://www.googleapis.com/oauth2/v1/userinfo?access_token=" + _Token.AccessToken);
-                        var str = await client.GetStringAsync(info_url);
-                        var user = ExtractUser(str);
-                        CloudAccountVo cloudaccountvo = new CloudAccountVo {
-                            accountType = CloudAccountType.Google,
-                            accountName = user.Email,
-                            accountEmail = user.Email,
-                            r_token = _Token.RefreshToken,
-                            a_token = _Token.AccessToken
-                        };
-                        new CloudService().UpdateAccount(cloudaccountvo);
+                    string info_url = Cloud.Classes.GoogleHosts.Url("https://www.googleapis.com/oauth2/v1/userinfo?access_token=" + _Token.AccessToken);
+                    var str = await client.GetStringAsync(info_url);
+                    var user = ExtractUser(str);
+                    CloudAccountVo cloudaccountvo = new CloudAccountVo {
+                        accountType = CloudAccountType.Google,
+                        accountName = user.Email,
+                        accountEmail = user.Email,
+                        r_token = _Token.RefreshToken,
+                        a_token = _Token.AccessToken
+                    };
+                    new CloudService().UpdateAccount(cloudaccountvo);
                     }
                     catch (Exception)
                     {
+                        DependencyService.Get<IFileInterface>().ShowMessage("process failed, please try again.");
                     }
                 }
                 await App.NavPage.PopAsync(true);

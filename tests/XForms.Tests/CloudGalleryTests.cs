@@ -519,7 +519,7 @@ public class CloudGalleryTests : AppTest
         SignInPage(bad, A, u => u.Replace("code=", "code=0"));
         Assert.Empty(got);
         Assert.NotEqual(bad, Screen.CurrentPage);
-        Assert.DoesNotContain(Screen.Toasts, t => t.StartsWith("Ooops"));
+        Assert.Equal("process failed, please try again.", Screen.Toasts.Last());
         var page = Open(() => new CloudSettingAccountPage("A", "A1"));
         SignInPage(page, A);
         MessagingCenter.Unsubscribe<CloudService, CloudAccountVo>(this, "UpdateAccount");

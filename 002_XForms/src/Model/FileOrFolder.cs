@@ -379,38 +379,38 @@ namespace XForms.Model
 						PG.showDialog("Process", "Loading....");
 						try
 						{
-							// The gallery is matched on both name and id. Its stored cloud tokens
-							// build a security-type account, and DownloadFile(Id) is called on that
-							// account.
-							GalleryVo galleryVo = App.ResourceVo.Galleries.FirstOrDefault<GalleryVo>((GalleryVo x) => (x.Name != this.GalleryName ? false : x.GalleryId == this.GalleryID));
-							byte[] numArray = (new Cloud.Classes.CloudServicev2(new Cloud.Classes.CloudAccountVo()
-							{
-								accountType = Cloud.Classes.CloudAccountType.security,
-								accountName = galleryVo.Cloud.accountName,
-								accountEmail = galleryVo.Cloud.accountEmail,
-								accountNote = galleryVo.Cloud.accountNote,
-								r_token = galleryVo.Cloud.r_token,
-								a_token = galleryVo.Cloud.a_token
-							})).DownloadFile(this.Id);
-							// The file is saved under FullName. A null or empty path counts as
-							// failure.
-							string path = FI.DownloadFile(this.FullName, numArray);
-							if (!string.IsNullOrEmpty(path))
-							{
-								FI.ShowDialog("success", "download complete.");
-								// The prompt is sent to the UI thread and is not awaited, so
-								// hideDialog runs without waiting for the user's answer.
-								Device.BeginInvokeOnMainThread(async () => {
-									if (await App.NavPage.DisplayActionSheet("Open the file?", "Cancel", "", new string[] { "Yes", "No" }) == "Yes")
-									{
-										FI.OpenFile(path);
-									}
-								});
-							}
-							else
-							{
-								FI.ShowDialog("Error", "process failed, please try again.");
-							}
+						// The gallery is matched on both name and id. Its stored cloud tokens
+						// build a security-type account, and DownloadFile(Id) is called on that
+						// account.
+						GalleryVo galleryVo = App.ResourceVo.Galleries.FirstOrDefault<GalleryVo>((GalleryVo x) => (x.Name != this.GalleryName ? false : x.GalleryId == this.GalleryID));
+						byte[] numArray = (new Cloud.Classes.CloudServicev2(new Cloud.Classes.CloudAccountVo()
+						{
+							accountType = Cloud.Classes.CloudAccountType.security,
+							accountName = galleryVo.Cloud.accountName,
+							accountEmail = galleryVo.Cloud.accountEmail,
+							accountNote = galleryVo.Cloud.accountNote,
+							r_token = galleryVo.Cloud.r_token,
+							a_token = galleryVo.Cloud.a_token
+						})).DownloadFile(this.Id);
+						// The file is saved under FullName. A null or empty path counts as
+						// failure.
+						string path = FI.DownloadFile(this.FullName, numArray);
+						if (!string.IsNullOrEmpty(path))
+						{
+							FI.ShowDialog("success", "download complete.");
+							// The prompt is sent to the UI thread and is not awaited, so
+							// hideDialog runs without waiting for the user's answer.
+							Device.BeginInvokeOnMainThread(async () => {
+								if (await App.NavPage.DisplayActionSheet("Open the file?", "Cancel", "", new string[] { "Yes", "No" }) == "Yes")
+								{
+									FI.OpenFile(path);
+								}
+							});
+						}
+						else
+						{
+							FI.ShowDialog("Error", "process failed, please try again.");
+						}
 						}
 						catch (Exception)
 						{
