@@ -1,4 +1,4 @@
-// Part of the Android stand-in (Mono.Android): the few types the shared code (002_XForms) names.
+// Part of the Android stand-in (Mono.Android): the few types the shared code (XForms) names.
 using System;
 
 namespace Android.Runtime
