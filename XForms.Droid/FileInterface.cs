@@ -103,14 +103,14 @@ namespace XForms.Droid
         // jobs, memory and app: the current activity's own methods
         public long CheckMemory() => Main.CheckMemory();
         public void CloseApp() => Main.Close();
-        public bool CheckScheduleJobStaus() => Main.CheckJobStatus();
+        public bool CheckScheduleJobStatus() => Main.CheckJobStatus();
         public void ScheduleJob(bool requiresIdle, bool requiresCharging, bool Unmetered) => Main.ScheduleJob(requiresIdle, requiresCharging, Unmetered);
         public void ScheduleJob() => Main.ScheduleJob(false, false, false);
         public bool StopSyncJob() => Main.StopSyncJob();
         public void FinishJob(int Jobid) => Main.FinishJob(Jobid);
         public void FinishJob() => Main.FinishJob();
         public void CancelAllJobs() => Main.CancelAllJobs();
-        public void test() => ShowMessage(GetRoot());
+        public void ShowRoot() => ShowMessage(GetRoot());
         public void GoogleAccountSelection(string GalleryName) => MessagingCenter.Send<string>(GalleryName, "GoogleSign");
 
         public void RequestUsbPermission()
@@ -262,7 +262,7 @@ namespace XForms.Droid
         public string[] GetAllDirectories() => Dirs(Sd);
         public String[] GetAllInternalDirectories() => Dirs(Internal);
         public String[] GetAllStorageDirectories() => Dirs(Usb);
-        public List<FileVo> GetAllusbDir() => Dirs(Usb).Select(d => { FileVo v = Vo(d, true); v.IsExternalStorageRemovable = true; return v; }).ToList();
+        public List<FileVo> GetAllUsbDir() => Dirs(Usb).Select(d => { FileVo v = Vo(d, true); v.IsExternalStorageRemovable = true; return v; }).ToList();
         public string[] GetDirectoriesAndFiles(List<string> PathList) => Dirs(Under(PathList, "")).Concat(Files(Under(PathList, ""))).ToArray();
         public string[] GetDirectories(List<string> PathList) => Dirs(Under(PathList, ""));
         public string[] GetDirectories(List<string> PathList, string driveName) => Dirs(Under(PathList, driveName));

@@ -8,7 +8,7 @@ using Xamarin.Forms;
 using XForms.Classes;
 using XForms.DAL;
 using XForms.Model;
-using ChildItem = Google.Apis.Drive.v3.Data.File;
+using File = Google.Apis.Drive.v3.Data.File;
 namespace XForms
 {
 
@@ -71,7 +71,7 @@ namespace XForms
 					{
 						CloudAccountList.Clear();
 					}
-					var temp = new cloundAccount
+					var temp = new cloudAccount
 					{
 						accountEmail = arg.accountEmail,
 						accountName = arg.accountName,
@@ -80,7 +80,7 @@ namespace XForms
 					
 				}
 				cloudService = new CloudService(arg);
-				ChildItem folder = cloudService.CreateGallery(_GalleryName, _GalleryName);
+				File folder = cloudService.CreateGallery(_GalleryName, _GalleryName);
 				if (folder!=null)
 				{
 					var gallery = SetCloudAccount(arg, folder);
@@ -100,7 +100,7 @@ namespace XForms
 				chosenOne = value;
 
 
-				SwitchCloudAccount((cloundAccount)chosenOne);
+				SwitchCloudAccount((cloudAccount)chosenOne);
 				OnPropertyChanged("SelectedcloundAccount");
 			}
 		}
@@ -114,7 +114,7 @@ namespace XForms
 				OnPropertyChanged("cloundAccountList");
 			}
 		}
-		private void SwitchCloudAccount(cloundAccount CloudAcccount)
+		private void SwitchCloudAccount(cloudAccount CloudAcccount)
 		{
 			if (CloudAcccount == null)
 				return;
@@ -151,7 +151,7 @@ namespace XForms
 			return resourceVo.Galleries.FirstOrDefault(x => x.Name == _GalleryName && x.GalleryId == _GalleryId);
 		}
 
-		private GalleryVo SetCloudAccount(CloudAccountVo CloudAcccount, ChildItem cfolder)
+		private GalleryVo SetCloudAccount(CloudAccountVo CloudAcccount, File cfolder)
 		{
 			var resourceVo = App.ResourceVo;
 			LocalService.GetResourceVo();

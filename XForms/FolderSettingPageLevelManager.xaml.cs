@@ -1059,7 +1059,7 @@ namespace XForms
             if (action == "Select Picture")
             {
                 await cameraOps.SelectPicture();
-                string file = cameraOps.VideoInfo;
+                string file = cameraOps.PhotoPath;
                 if (string.IsNullOrEmpty(file))
                 {
                     return;

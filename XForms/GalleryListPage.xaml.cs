@@ -265,9 +265,9 @@ namespace XForms
 
         async void google_OnClicked(object sender, System.EventArgs e)
         {
-            // Calls the platform file service's test method.
+            // Calls the platform file service's ShowRoot method.
             var googleTest = DependencyService.Get<IFileInterface>();
-            googleTest.test();
+            googleTest.ShowRoot();
         }
 
         void Load_Gallery(object sender, System.EventArgs e)

@@ -30,10 +30,10 @@ namespace XForms
         List<Google.Apis.Drive.v3.Data.File> GetFilesInRoot();
         Google.Apis.Drive.v3.Data.File CreateDirectory(string _name, string _description, string _parent);
         /// <summary>
-        /// Returns the matching Drive folder, whereas IsDirectoryExists_ only answers yes or no.
+        /// Returns the matching Drive folder, whereas IsDirectoryExists only answers yes or no.
         /// </summary>
-        Google.Apis.Drive.v3.Data.File IsDirectoryExists(string _name, string _description, string _parent);
-        Boolean IsDirectoryExists_(string _name, string _description, string _parent);
+        Google.Apis.Drive.v3.Data.File FindDirectory(string _name, string _description, string _parent);
+        Boolean IsDirectoryExists(string _name, string _description, string _parent);
         void DeleteFiles(List<FileVo> lst);
     }
 }

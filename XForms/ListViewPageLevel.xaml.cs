@@ -531,7 +531,7 @@ namespace XForms
             }
             else
             {
-                if (CI.IsDirectoryExists(folderNameEntry.Text.Trim(), folderNameEntry.Text.Trim(), _FolderId) != null)
+                if (CI.FindDirectory(folderNameEntry.Text.Trim(), folderNameEntry.Text.Trim(), _FolderId) != null)
                 {
                     messageLabel.Text = "Folder name exists in current directory.";
                 }
@@ -716,7 +716,7 @@ namespace XForms
             else if (action == "Select Picture")
             {
                 await cameraOps.SelectPicture();
-                string source = cameraOps.VideoInfo;
+                string source = cameraOps.PhotoPath;
                 if (string.IsNullOrEmpty(source) == true)
                 {
                     return;

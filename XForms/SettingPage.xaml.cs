@@ -23,7 +23,7 @@ namespace XForms
 
         public void refresh()
         {
-            bool status = DependencyService.Get<IFileInterface>().CheckScheduleJobStaus();
+            bool status = DependencyService.Get<IFileInterface>().CheckScheduleJobStatus();
             SetStatus(status);
         }
 

@@ -133,7 +133,7 @@ namespace XForms.Classes
 
       
 
-        public bool IsDirectoryExists_(string _name,string _description,string _parent)
+        public bool IsDirectoryExists(string _name,string _description,string _parent)
         {
             try
             {
@@ -159,7 +159,7 @@ namespace XForms.Classes
             }
         }
 
-        public Google.Apis.Drive.v3.Data.File IsDirectoryExists(string _name, string _description, string _parent)
+        public Google.Apis.Drive.v3.Data.File FindDirectory(string _name, string _description, string _parent)
         {
             try
             {
@@ -224,7 +224,7 @@ namespace XForms.Classes
             return stream;
         }
 
-        public MemoryStream DownloadMedfia(string fileId)
+        public MemoryStream DownloadMedia(string fileId)
         {
             Google.Apis.Drive.v3.Data.File file = service.Files.Get(fileId).Execute();
 
@@ -285,7 +285,7 @@ namespace XForms.Classes
         }
         public Google.Apis.Drive.v3.Data.File CreateDirectory(string _name, string _description, string _parent, string _parentName)
         {
-            Google.Apis.Drive.v3.Data.File fileId = IsDirectoryExists(_name, _description, _parent);
+            Google.Apis.Drive.v3.Data.File fileId = FindDirectory(_name, _description, _parent);
             if(fileId != null)
             {
                 return fileId;
@@ -624,9 +624,9 @@ namespace XForms.Classes
             return null;
         }
 
-        public static List<XForms.Model.cloundAccount> GetCloudAccountList()
+        public static List<XForms.Model.cloudAccount> GetCloudAccountList()
         {
-            List<XForms.Model.cloundAccount> lstModel = new List<XForms.Model.cloundAccount>();
+            List<XForms.Model.cloudAccount> lstModel = new List<XForms.Model.cloudAccount>();
             ResourceVo rs = App.ResourceVo;
             bool hasAccount = false;
             foreach(var g in rs.Galleries)
@@ -640,7 +640,7 @@ namespace XForms.Classes
             {
                 return lstModel;
             }
-            var lst= rs.Galleries.Where(x => x.Cloud !=null).Select( g => new XForms.Model.cloundAccount
+            var lst= rs.Galleries.Where(x => x.Cloud !=null).Select( g => new XForms.Model.cloudAccount
             {
                 accountEmail=g.Cloud.accountEmail,
                 accountName=g.Cloud.accountName

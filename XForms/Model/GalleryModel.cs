@@ -384,7 +384,7 @@ namespace XForms.Model
 			}
 			// The root is then checked for a folder with the gallery's name, and one is created if
 			// it is absent.
-			if (!cloud.IsDirectoryExists_(this.Name, this.Name, "root"))
+			if (!cloud.IsDirectoryExists(this.Name, this.Name, "root"))
 				cloud.CreateGallery(this.Name, this.Name);
 
 			dynamic settingPage = null;

@@ -1,7 +1,7 @@
 /*
  * Takes or selects a picture through the device's media picker, resolved from the XLabs resolver.
  * TakePicture returns the photo's file, or null when cancelled; SelectPicture leaves the picked
- * file's path in VideoInfo, or an empty string when cancelled.
+ * file's path in PhotoPath, or an empty string when cancelled.
  */
 using System.Threading.Tasks;
 using XLabs.Ioc;
@@ -12,7 +12,7 @@ namespace XForms.ViewModel
 {
     public class CameraViewModel
     {
-        public string VideoInfo { get; set; }
+        public string PhotoPath { get; set; }
 
         IMediaPicker MediaPicker
         {
@@ -27,7 +27,7 @@ namespace XForms.ViewModel
         public async Task SelectPicture()
         {
             var file = await MediaPicker.SelectPhotoAsync();
-            VideoInfo = file == null ? string.Empty : file.Path;
+            PhotoPath = file == null ? string.Empty : file.Path;
         }
     }
 }

@@ -1,6 +1,6 @@
 /*
  * Holds the account list and the current choice for an account-picking screen. PopulateItems
- * copies the accounts from CloudService into Accounts, and the SelectedcloundAccount setter stores
+ * copies the accounts from CloudService into Accounts, and the SelectedCloudAccount setter stores
  * a new choice and calls OnPropertyChanged.
  */
 using System.Threading.Tasks;
@@ -14,19 +14,19 @@ namespace XForms.ViewModel
 {
     public class SelectAccountViewModel : INotifyPropertyChanged
     {
-        public ObservableCollection<cloundAccount> Accounts { get; set; }
-        cloundAccount _selectedcloundAccount;
-        public cloundAccount SelectedcloundAccount
+        public ObservableCollection<cloudAccount> Accounts { get; set; }
+        cloudAccount _selectedCloudAccount;
+        public cloudAccount SelectedCloudAccount
         {
-            get { return _selectedcloundAccount; }
+            get { return _selectedCloudAccount; }
             set
             {
-                // cloundAccount does not override ==, so this compares references, and picking the
+                // cloudAccount does not override ==, so this compares references, and picking the
                 // same instance again skips the OnPropertyChanged call.
-                if (_selectedcloundAccount == value)
+                if (_selectedCloudAccount == value)
                     return;
 
-                _selectedcloundAccount = value;
+                _selectedCloudAccount = value;
 
                 OnPropertyChanged();
             }
@@ -35,7 +35,7 @@ namespace XForms.ViewModel
 
         public SelectAccountViewModel()
         {
-            Accounts = new ObservableCollection<cloundAccount>();
+            Accounts = new ObservableCollection<cloudAccount>();
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace XForms.ViewModel
         public async Task PopulateItems()
         {
             var acctList = CloudService.GetCloudAccountList();
-            foreach (cloundAccount ca in acctList)   
+            foreach (cloudAccount ca in acctList)   
             {
                 Accounts.Add(ca);
             }

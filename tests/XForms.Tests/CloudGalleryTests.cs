@@ -233,7 +233,7 @@ public class CloudGalleryTests : AppTest
         Assert.Equal(g.Files("n@e.w").Single(f => f.name == "B").id, Gal("B").FolderId);
         Assert.Equal("n@e.w", Named<Label>(page, "CloudAccountName").Text);
         var picker = Named<Picker>(page, "CloudAccountPicker");
-        OnLoop(() => picker.SelectedItem = picker.ItemsSource.Cast<cloundAccount>().Single(c => c.accountEmail == A));
+        OnLoop(() => picker.SelectedItem = picker.ItemsSource.Cast<cloudAccount>().Single(c => c.accountEmail == A));
         Assert.Equal(A, Gal("B").Cloud.accountEmail);
         Assert.Equal(A, Res().Galleries.Single(x => x.Name == "B").Cloud.accountEmail);
         Assert.Equal(Drive("B").id, Gal("B").FolderId);
@@ -277,7 +277,7 @@ public class CloudGalleryTests : AppTest
         Answer("Download", "OK", "Yes"); Run(Item(b, "f31.jpg").OptionCommand);
         Until(() => Screen.Intents.Any(i => i.Contains("f31.jpg")), "download not offered to open");
         Assert.Equal(32, File.ReadAllBytes(Path.Combine(Sd, "Download", "f31.jpg")).Length);
-        foreach (var s in OnLoop(() => new[] { new CloudService(a.Cloud).Download(Drive("f31.jpg").id), new CloudService(a.Cloud).DownloadMedfia(Drive("f31.jpg").id) }))
+        foreach (var s in OnLoop(() => new[] { new CloudService(a.Cloud).Download(Drive("f31.jpg").id), new CloudService(a.Cloud).DownloadMedia(Drive("f31.jpg").id) }))
             Assert.Equal(32, new BinaryReader(s).ReadBytes(64).Length);
         OnLoop(() => new CloudService(a.Cloud).DeleteFile(Drive("f30.jpg").id));
         Answer("Download", "OK"); Run(Item(b, "f30.jpg").OptionCommand);

@@ -15,7 +15,7 @@ namespace XForms.Controls.UsbManager
 
         public UsbFolderManager()
         {
-            Drives = new ObservableCollection<FileVo>(DependencyService.Get<IFileInterface>().GetAllusbDir());
+            Drives = new ObservableCollection<FileVo>(DependencyService.Get<IFileInterface>().GetAllUsbDir());
             InitializeComponent();
             BindingContext = this;
         }

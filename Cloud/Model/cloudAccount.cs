@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 
 namespace Cloud.Model
 {
-    public class cloundAccount : INotifyPropertyChanged
+    public class cloudAccount : INotifyPropertyChanged
     {
         /// <summary>
         /// Private auto-properties serve as backing stores for the public properties below.
@@ -47,7 +47,7 @@ namespace Cloud.Model
             }
         }
 
-        public cloundAccount() { }
+        public cloudAccount() { }
 
         public event PropertyChangedEventHandler PropertyChanged;
         protected virtual void OnPropertyChanged([CallerMemberName]string propertyName = null)

@@ -6,7 +6,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 namespace XForms.Model
 {
-    public class cloundAccount : INotifyPropertyChanged
+    public class cloudAccount : INotifyPropertyChanged
     {
         private string _accountEmail { get; set; }
         private string _accountName { get; set; }

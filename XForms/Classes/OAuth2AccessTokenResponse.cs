@@ -1,6 +1,6 @@
 namespace XForms.Classes
 {
-    public class OAuth2AccessTokenReponse
+    public class OAuth2AccessTokenResponse
     {
         public string access_token;
         public int expires_in;

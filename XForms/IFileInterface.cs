@@ -10,7 +10,7 @@ namespace XForms
     {
         long CheckMemory();
         void CloseApp();
-        bool CheckScheduleJobStaus();
+        bool CheckScheduleJobStatus();
         int getStorageImagesCount();
         void ScheduleJob(bool requiresIdle, bool requiresCharging, bool Unmetered);
         void ScheduleJob();
@@ -18,12 +18,12 @@ namespace XForms
         void FinishJob(int Jobid);
         void FinishJob();
         void CancelAllJobs();
-        void test();
+        void ShowRoot();
         void GoogleAccountSelection(string GalleryName);
         void InitialThumb(string Path);
         void RequestUsbPermission();
 
-        List<FileVo> GetAllusbDir();
+        List<FileVo> GetAllUsbDir();
         String[] GetAllInternalDirectories();
         String[] GetAllStorageDirectories();
         String InternalStorageRootDirectory();
@@ -127,7 +127,7 @@ namespace XForms
         void setProgress(int val);
         void setDialogMessage(string message);
     }
-    public interface Ischedule
+    public interface ISchedule
     {
         void ScheduleJob();
         void CancelAllJobs();
