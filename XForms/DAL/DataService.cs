@@ -148,7 +148,7 @@ namespace XForms.DAL
         public byte[] GetGroupThumb(List<FileVo> ImagesFile){
             IFileInterface fInter = DependencyService.Get<IFileInterface> ();
             List<byte[]> data = new List<Byte[]> ();
-            SQLiteConnection caller = db;
+            SQLiteConnection outerConnection = db;
             try {
                 CreateConnection();
                 foreach (FileVo fvo in ImagesFile) {
@@ -162,7 +162,7 @@ namespace XForms.DAL
                 CloseConnection();
                 return null;
             } finally {
-                db = caller;
+                db = outerConnection;
             }
         }
 
@@ -184,16 +184,16 @@ namespace XForms.DAL
                 CreateConnection();
                 IFileInterface fInter = DependencyService.Get<IFileInterface> ();
                 List<FileVo> ImagesFile = fInter.GetDCIMFilesList ();
-                string Camera = fInter.DirectoryDcim ();
+                string dcimPath = fInter.DirectoryDcim ();
                 var groupedImages = ImagesFile.GroupBy (e => new {e.LastModified.Year , e.LastModified.Month}).OrderByDescending (g=>g.Key.Year);
-                foreach (var cFile in groupedImages) {
-                    int Year = cFile.Key.Year;
-                    int Month = cFile.Key.Month;
-                    byte[] data = GetGroupThumb (cFile.ToList ());
+                foreach (var monthGroup in groupedImages) {
+                    int Year = monthGroup.Key.Year;
+                    int Month = monthGroup.Key.Month;
+                    byte[] data = GetGroupThumb (monthGroup.ToList ());
                     if (data == null)
                         continue;
                     Groupdb gdb = new Groupdb () {
-                        Id = Camera + ":" + Year + "_" + Month, Path = Camera, year = Year, month = Month,
+                        Id = dcimPath + ":" + Year + "_" + Month, Path = dcimPath, year = Year, month = Month,
                         ImageBase64 = System.Convert.ToBase64String (data),
                     };
                     db.InsertOrReplace (gdb);
@@ -209,10 +209,10 @@ namespace XForms.DAL
                 CreateConnection ();
                 IFileInterface fInter = DependencyService.Get<IFileInterface> ();
                 string[] files = fInter.GetDCIMFiles ();
-                string Camera = fInter.DirectoryDcim () + "\\Camera";
-                foreach (string str in files) {
-                    byte[] data = fInter.GetThumbnailBytes (str, 100, 100);               
-                    Filedb fd = new Filedb {Id = str, Path = Camera, ImageBase64 = System.Convert.ToBase64String (data)};
+                string cameraPath = fInter.DirectoryDcim () + "\\Camera";
+                foreach (string filePath in files) {
+                    byte[] data = fInter.GetThumbnailBytes (filePath, 100, 100);               
+                    Filedb fd = new Filedb {Id = filePath, Path = cameraPath, ImageBase64 = System.Convert.ToBase64String (data)};
                     db.InsertOrReplace (fd);
                 }
                 CloseConnection ();
@@ -236,12 +236,12 @@ namespace XForms.DAL
         public TaskProcess SetTaskStatus(string TaskId, TaskRunStatus status){
             try {
                 CreateConnection ();
-                TaskProcess v = db.Table<TaskProcess>().Where(x=>x.TaskId == TaskId).FirstOrDefault();
-                v.TaskStatus = status;
-                v.LastRunTime = DateTime.Now;
-                db.Update (v);
+                TaskProcess task = db.Table<TaskProcess>().Where(x=>x.TaskId == TaskId).FirstOrDefault();
+                task.TaskStatus = status;
+                task.LastRunTime = DateTime.Now;
+                db.Update (task);
                 CloseConnection ();
-                return v;
+                return task;
             } catch (Exception e) {
                 CloseConnection();
                 return null;
@@ -251,8 +251,8 @@ namespace XForms.DAL
         public GallerySchedule SetGallerySchedule(string GalleryId, DateTime datetime){
             try {
                 CreateConnection ();
-                var query = db.Table<GallerySchedule>().Where(x=>x.GalleryId == GalleryId).FirstOrDefault();
-                if(query==null){
+                var schedule = db.Table<GallerySchedule>().Where(x=>x.GalleryId == GalleryId).FirstOrDefault();
+                if(schedule==null){
                     GallerySchedule gSchedule = new GallerySchedule() {
                         GalleryId = GalleryId,
                         Name = GalleryId,
@@ -260,8 +260,8 @@ namespace XForms.DAL
                     };
                     db.Insert (gSchedule);
                 }else{
-                    query.NextScheduleTime = Utils.DateTimeSQLite(datetime);
-                    db.Update (query);
+                    schedule.NextScheduleTime = Utils.DateTimeSQLite(datetime);
+                    db.Update (schedule);
                 }
                 GallerySchedule rtn = db.Table<GallerySchedule> ().Where (x => x.GalleryId == GalleryId).FirstOrDefault ();
                 CloseConnection ();
@@ -298,9 +298,9 @@ namespace XForms.DAL
                         sFile.LastUploaded = DateTime.Now;
                         db.Update (sFile);
                         db.UpdateWithChildren (gFromDB);
-                        Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
-                        if (v != null)
-                            db.GetChildren<Gallery> (v);
+                        Gallery reloaded = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                        if (reloaded != null)
+                            db.GetChildren<Gallery> (reloaded);
                     }
                 }
                 CloseConnection();
@@ -320,9 +320,9 @@ namespace XForms.DAL
                         sFile.LastUploaded = DateTime.Now;
                         db.Update (sFile);
                         db.UpdateWithChildren (gFromDB);
-                        Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
-                        if (v != null)
-                            db.GetChildren<Gallery> (v);
+                        Gallery reloaded = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                        if (reloaded != null)
+                            db.GetChildren<Gallery> (reloaded);
                     }
                 }
                 CloseConnection();
@@ -331,7 +331,7 @@ namespace XForms.DAL
             }
         }
 
-        //Add a seleected file under the gallery
+        //Add a selected file under the gallery
         public void AddSelectedFile_Gallery(GalleryVo gv, FileVo f){
             try{
                 CreateConnection();
@@ -346,9 +346,9 @@ namespace XForms.DAL
                         db.Insert (fDb);
                         db.UpdateWithChildren (gFromDB);
                     }
-                    Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
-                    if (v != null)
-                        db.GetChildren<Gallery> (v);
+                    Gallery reloaded = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                    if (reloaded != null)
+                        db.GetChildren<Gallery> (reloaded);
                 }
                 CloseConnection();
             } catch (Exception e) {
@@ -367,9 +367,9 @@ namespace XForms.DAL
                         gFromDB.SelectedFiles.Remove (sFile);
                         db.Delete (sFile);
                         db.UpdateWithChildren (gFromDB);
-                        Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
-                        if (v != null)
-                            db.GetChildren<Gallery> (v);
+                        Gallery reloaded = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                        if (reloaded != null)
+                            db.GetChildren<Gallery> (reloaded);
                     }
                 }
                 CloseConnection();
@@ -382,34 +382,34 @@ namespace XForms.DAL
             
             try {
                 CreateConnection ();
-                Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId).FirstOrDefault ();
-                if (v != null) {
-                    if (v.Name != gv.Name) {
-                        v.Name = gv.Name;
+                Gallery gallery = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId).FirstOrDefault ();
+                if (gallery != null) {
+                    if (gallery.Name != gv.Name) {
+                        gallery.Name = gv.Name;
                     }
-                    if (v.FolderId != gv.FolderId) {
-                        v.FolderId = gv.FolderId;
+                    if (gallery.FolderId != gv.FolderId) {
+                        gallery.FolderId = gv.FolderId;
                     }
-                    if (v.Path != gv.Path) {
-                        v.Path = gv.Path;
+                    if (gallery.Path != gv.Path) {
+                        gallery.Path = gv.Path;
                     }
-                    if (v.WifiConnection != gv.WifiConnection) {
-                        v.WifiConnection = gv.WifiConnection;
+                    if (gallery.WifiConnection != gv.WifiConnection) {
+                        gallery.WifiConnection = gv.WifiConnection;
                     }
-                    if (v.CellularConnection != gv.CellularConnection) {
-                        v.CellularConnection = gv.CellularConnection;
+                    if (gallery.CellularConnection != gv.CellularConnection) {
+                        gallery.CellularConnection = gv.CellularConnection;
                     }
-                    if (v.CloudSynByImmediately != gv.CloudSynByImmediately) {
-                        v.CloudSynByImmediately = gv.CloudSynByImmediately;
+                    if (gallery.CloudSynByImmediately != gv.CloudSynByImmediately) {
+                        gallery.CloudSynByImmediately = gv.CloudSynByImmediately;
                     }
-                    if (v.CloudSynSchedule != gv.CloudSynSchedule) {
-                        v.CloudSynSchedule = gv.CloudSynSchedule;
+                    if (gallery.CloudSynSchedule != gv.CloudSynSchedule) {
+                        gallery.CloudSynSchedule = gv.CloudSynSchedule;
                     }
-                    db.Update(v);
+                    db.Update(gallery);
                 }
-                Gallery v3 = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
-                if (v3 != null)
-                    db.GetChildren<Gallery> (v3);
+                Gallery reloaded = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                if (reloaded != null)
+                    db.GetChildren<Gallery> (reloaded);
                 CloseConnection ();
             } catch (Exception e) {
                 CloseConnection();
@@ -419,40 +419,39 @@ namespace XForms.DAL
 
         public bool UpdateGalleryStatus(GalleryVo gv, bool Start){
             
-            bool start = false;
+            bool found = false;
             try {
                 CreateConnection ();
-                var query = db.Table<Gallery>();
-                Gallery gFromDB = query.Where(x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault();
+                Gallery gFromDB = db.Table<Gallery>().Where(x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault();
                 if (gFromDB != null) {
                     if (gFromDB.Start != Start) {
                         gFromDB.Start = Start;
                     }
                     db.Update (gFromDB);
                 }
-                Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
-                if (v != null)
-                    db.GetChildren<Gallery> (v);
-                start = gFromDB != null;
+                Gallery reloaded = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                if (reloaded != null)
+                    db.GetChildren<Gallery> (reloaded);
+                found = gFromDB != null;
                 CloseConnection ();
             } catch (Exception e) {
                 CloseConnection();
             }
-            return start;
+            return found;
         }
 
 
         public void UpdateGalleryCloudAccount(GalleryVo gv, CloudAccountVo cv){
             try {
                 CreateConnection ();
-                Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
-                if (v != null) {
-                    db.GetChildren<Gallery> (v);
-                    if (v.FolderId != gv.FolderId)
-                        v.FolderId = gv.FolderId;
-                    db.Update (v);
-                    if (v.Cloud != null) {
-                        CloudAccount CA = v.Cloud;
+                Gallery gallery = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                if (gallery != null) {
+                    db.GetChildren<Gallery> (gallery);
+                    if (gallery.FolderId != gv.FolderId)
+                        gallery.FolderId = gv.FolderId;
+                    db.Update (gallery);
+                    if (gallery.Cloud != null) {
+                        CloudAccount CA = gallery.Cloud;
                         if (CA.accountType != cv.accountType) {
                             CA.accountType = cv.accountType;
                         }
@@ -480,9 +479,9 @@ namespace XForms.DAL
                             r_token = cv.r_token,
                             a_token = cv.a_token
                         };
-                        v.Cloud = CA;
+                        gallery.Cloud = CA;
                         db.Insert (CA);
-                        db.UpdateWithChildren (v);
+                        db.UpdateWithChildren (gallery);
                     }
                     Gallery gFromDB = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault();
                     if (gFromDB != null) {
@@ -498,8 +497,8 @@ namespace XForms.DAL
         public Gallery AddGallery(GalleryVo gv){
             try {
                 CreateConnection ();
-                Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
-                if (v == null) {
+                Gallery existing = db.Table<Gallery> ().Where (x => x.GalleryId == gv.GalleryId && x.Name == gv.Name).FirstOrDefault ();
+                if (existing == null) {
                     Gallery gFromVo = new Gallery () {GalleryId=gv.GalleryId, Name = gv.Name, FolderId = gv.FolderId, Path = gv.Path};
                     db.Insert (gFromVo);
                     gFromVo.SelectedFiles = new List<SelectedFile>();
@@ -541,11 +540,11 @@ namespace XForms.DAL
         public void DeleteGallery(string GalleryId, string GalleryName){  
             try {
                 CreateConnection ();
-                Gallery v = db.Table<Gallery> ().Where (x => x.GalleryId == GalleryId && x.Name == GalleryName).FirstOrDefault ();
-                if (v != null) {
+                Gallery gallery = db.Table<Gallery> ().Where (x => x.GalleryId == GalleryId && x.Name == GalleryName).FirstOrDefault ();
+                if (gallery != null) {
                     db.Table<SelectedFile> ().Delete (x => x.GalleryId == GalleryId);
                     db.Table<CloudAccount> ().Delete (x => x.GalleryId == GalleryId);
-                    db.Delete (v);
+                    db.Delete (gallery);
                 }
                 CloseConnection ();
             } catch (Exception e) {
@@ -559,23 +558,23 @@ namespace XForms.DAL
             try {
                 CreateConnection ();
                 List<Gallery> Galleries = db.Table<Gallery>().ToList<Gallery>();
-                foreach (Gallery v in Galleries)
+                foreach (Gallery gallery in Galleries)
                 {
-                    GalleryVo gFromVo = new GalleryVo() {
-                        GalleryId=v.GalleryId,
-                        Name=v.Name, 
-                        FolderId=v.FolderId, 
-                        Path=v.Path, 
-                        WifiConnection = v.WifiConnection,
-                        CellularConnection = v.CellularConnection,
-                        CloudSynByImmediately = v.CloudSynByImmediately,
-                        CloudSynSchedule = v.CloudSynSchedule,
-                        Start=v.Start, 
+                    GalleryVo galleryVo = new GalleryVo() {
+                        GalleryId=gallery.GalleryId,
+                        Name=gallery.Name, 
+                        FolderId=gallery.FolderId, 
+                        Path=gallery.Path, 
+                        WifiConnection = gallery.WifiConnection,
+                        CellularConnection = gallery.CellularConnection,
+                        CloudSynByImmediately = gallery.CloudSynByImmediately,
+                        CloudSynSchedule = gallery.CloudSynSchedule,
+                        Start=gallery.Start, 
                         SelectedFiles=new List<FileVo>()};
-                    db.GetChildren<Gallery> (v);
-                    foreach (SelectedFile f in v.SelectedFiles)
+                    db.GetChildren<Gallery> (gallery);
+                    foreach (SelectedFile f in gallery.SelectedFiles)
                     {
-                        gFromVo.SelectedFiles.Add (new FileVo () {
+                        galleryVo.SelectedFiles.Add (new FileVo () {
                             Id = f.Id,
                             Index = f.Index,              
                             isFolder = f.isFolder,
@@ -588,16 +587,16 @@ namespace XForms.DAL
                             LastUploaded = f.LastUploaded
                         });
                     }
-                    if (v.Cloud != null) {                        
-                        gFromVo.Cloud = new CloudAccountVo () {
-                            accountType = v.Cloud.accountType,
-                            accountName = v.Cloud.accountName,
-                            accountEmail = v.Cloud.accountEmail,
-                            r_token = v.Cloud.r_token,
-                            a_token = v.Cloud.a_token
+                    if (gallery.Cloud != null) {                        
+                        galleryVo.Cloud = new CloudAccountVo () {
+                            accountType = gallery.Cloud.accountType,
+                            accountName = gallery.Cloud.accountName,
+                            accountEmail = gallery.Cloud.accountEmail,
+                            r_token = gallery.Cloud.r_token,
+                            a_token = gallery.Cloud.a_token
                         };                        
                     }
-                    gvList.Add (gFromVo);
+                    gvList.Add (galleryVo);
                 }
                 CloseConnection ();
             } catch (Exception e) {
