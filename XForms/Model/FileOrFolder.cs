@@ -352,25 +352,25 @@ namespace XForms.Model
 			{
 				IFileInterface FI = DependencyService.Get<IFileInterface>();
 				IProgressInterface PG = DependencyService.Get<IProgressInterface>();
-				string str;
+				string action;
 				// Folders are offered only "Info", and files also get "Download". Any other
 				// answer, including Cancel, does nothing.
 				if (this.Folder)
 				{
-					str = await App.NavPage.DisplayActionSheet("", "Cancel", "", new string[] { "Info" });
+					action = await App.NavPage.DisplayActionSheet("", "Cancel", "", new string[] { "Info" });
 				}
 				else
 				{
-					str = await App.NavPage.DisplayActionSheet("", "Cancel", "", new string[] { "Info", "Download" });
+					action = await App.NavPage.DisplayActionSheet("", "Cancel", "", new string[] { "Info", "Download" });
 				}
-				if (str == "Info")
+				if (action == "Info")
 				{
 					// string.Concat turns a null fileSize or LastModified into empty text. For
 					// example, fileSize 2048 gives "Size: 2048 bytes, Last Modified: " followed by
 					// the date.
 					FI.ShowDialog(this.FullName, string.Concat("Size: ", this.fileSize, " bytes, Last Modified: ", this.LastModified));
 				}
-				else if (str == "Download")
+				else if (action == "Download")
 				{
 					// The download and save run on a worker thread. Awaiting keeps the command
 					// running until they finish.
@@ -382,8 +382,8 @@ namespace XForms.Model
 						// The gallery is matched on both name and id. Its stored cloud tokens
 						// build a security-type account, and DownloadFile(Id) is called on that
 						// account.
-						GalleryVo galleryVo = App.ResourceVo.Galleries.FirstOrDefault<GalleryVo>((GalleryVo x) => (x.Name != this.GalleryName ? false : x.GalleryId == this.GalleryID));
-						byte[] numArray = (new Cloud.Classes.CloudServicev2(new Cloud.Classes.CloudAccountVo()
+						GalleryVo galleryVo = App.ResourceVo.Galleries.FirstOrDefault<GalleryVo>((GalleryVo x) => x.Name == this.GalleryName && x.GalleryId == this.GalleryID);
+						byte[] fileBytes = (new Cloud.Classes.CloudServicev2(new Cloud.Classes.CloudAccountVo()
 						{
 							accountType = Cloud.Classes.CloudAccountType.security,
 							accountName = galleryVo.Cloud.accountName,
@@ -394,7 +394,7 @@ namespace XForms.Model
 						})).DownloadFile(this.Id);
 						// The file is saved under FullName. A null or empty path counts as
 						// failure.
-						string path = FI.DownloadFile(this.FullName, numArray);
+						string path = FI.DownloadFile(this.FullName, fileBytes);
 						if (!string.IsNullOrEmpty(path))
 						{
 							FI.ShowDialog("success", "download complete.");
@@ -434,33 +434,31 @@ namespace XForms.Model
 				propertyChangedEventHandler(this, new PropertyChangedEventArgs(propertyName));
 				if (propertyName == "Selected")
 				{
-					ResourceVo applicationProperty = App.ResourceVo;
-					if (applicationProperty.SelectedCloudFiles == null)
+					ResourceVo resourceVo = App.ResourceVo;
+					if (resourceVo.SelectedCloudFiles == null)
 					{
-						applicationProperty.SelectedCloudFiles = new List<FileVo>();
+						resourceVo.SelectedCloudFiles = new List<FileVo>();
 					}
 					// Entries are matched by Id and folder flag together, so a file and a folder
 					// with the same Id stay separate. An existing entry is never added twice.
-					FileVo fileVo = applicationProperty.SelectedCloudFiles.FirstOrDefault<FileVo>((FileVo x) => (x.Id != this.Id ? false : x.isFolder == this.Folder));
+					FileVo fileVo = resourceVo.SelectedCloudFiles.FirstOrDefault<FileVo>((FileVo x) => x.Id == this.Id && x.isFolder == this.Folder);
 					if (fileVo == null)
 					{
 						if (this.Selected)
 						{
-							List<FileVo> selectedCloudFiles = applicationProperty.SelectedCloudFiles;
-							FileVo fileVo1 = new FileVo()
+							resourceVo.SelectedCloudFiles.Add(new FileVo()
 							{
 								isFolder = this.Folder,
 								Index = this.Index,
 								Name = this.Name,
 								Id = this.Id,
 								ImgUrl = this.ImgUrl
-							};
-							selectedCloudFiles.Add(fileVo1);
+							});
 						}
 					}
 					else if (!this.Selected)
 					{
-						applicationProperty.SelectedCloudFiles.Remove(fileVo);
+						resourceVo.SelectedCloudFiles.Remove(fileVo);
 					}
 				}
 			}

@@ -245,16 +245,16 @@ namespace XForms.Model
 				// The root manager (Index 1) alone handles delete; the search page handles info only.
 				bool root = this.Index == 1 && string.IsNullOrEmpty(this.GalleryId);
 				string[] buttons = this.Search ? new string[] { "Info" } : (root ? new string[] { "Rename", "Info", "Delete" } : new string[] { "Rename", "Info" });
-				string str = await App.NavPage.DisplayActionSheet("", "Cancel", "", buttons);
-				if (str == "Rename")
+				string action = await App.NavPage.DisplayActionSheet("", "Cancel", "", buttons);
+				if (action == "Rename")
 				{
 					MessagingCenter.Send<FileOrFolderSetting, FileOrFolderSetting>(this, "popRenameDeviceMgr", this);
 				}
-				else if (str == "Info")
+				else if (action == "Info")
 				{
 					MessagingCenter.Send<FileOrFolderSetting, FileOrFolderSetting>(this, this.Index == 1 ? "popinfoDeviceMainMgr" : "popinfoDeviceMgr", this);
 				}
-				else if (str == "Delete")
+				else if (action == "Delete")
 				{
 					MessagingCenter.Send<FileOrFolderSetting, FileOrFolderSetting>(this, "deleteDeviceMgr", this);
 				}
