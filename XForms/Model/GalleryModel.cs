@@ -70,7 +70,7 @@ namespace XForms.Model
 				{
 
 					ResourceVo res = App.ResourceVo;
-					var gallaries = res.Galleries;
+					var galleries = res.Galleries;
 
 
 					// If no gallery matches both name and id, the command does nothing.
@@ -97,7 +97,7 @@ namespace XForms.Model
 							// schedule is set again only if some gallery is still active. Example:
 							// stopping one of two active galleries cancels and then reschedules,
 							// while stopping the last one only cancels.
-							if (gallaries.Where(x => x.Start == true).Count() == 0)
+							if (galleries.Where(x => x.Start == true).Count() == 0)
 							{
 								ifc.CancelAllJobs();
 							}
@@ -173,7 +173,7 @@ namespace XForms.Model
 					}
 					// This copy carries only the id and name for the database delete and the RemoveGallery message and is
 					// built before the gallery is removed.
-					var file = new GalleryVo()
+					var removedGallery = new GalleryVo()
 					{
 						GalleryId = this._Id,
 						Name = this._name
@@ -187,11 +187,11 @@ namespace XForms.Model
 							// The gallery is removed from memory, the list is saved, the database
 							// row is deleted, and then MessagingCenter subscribers are told to
 							// drop the entry.
-							resourceVo.Galleries.Remove(gallery); ;
+							resourceVo.Galleries.Remove(gallery);
 						}
 						LocalService.SetResourceVo(resourceVo);
-						this.DAL.DeleteGallery(file.GalleryId, file.Name);
-						MessagingCenter.Send<GalleryModel, GalleryVo>(this, "RemoveGallery", file);
+						this.DAL.DeleteGallery(removedGallery.GalleryId, removedGallery.Name);
+						MessagingCenter.Send<GalleryModel, GalleryVo>(this, "RemoveGallery", removedGallery);
 
 					}
 
@@ -366,7 +366,7 @@ namespace XForms.Model
 			if (handler != null) handler(this, new PropertyChangedEventArgs(propertyName));
 		}
 
-		protected async Task NavigateToListView(string _FolderId)
+		protected async Task NavigateToListView(string folderId)
 		{
 
 			IProgressInterface PG = DependencyService.Get<IProgressInterface>();
@@ -376,26 +376,26 @@ namespace XForms.Model
 			CloudService cloud = new CloudService(gallery.Cloud);
 			// If no folder id is known, a cloud folder named after the gallery is created and its
 			// id is passed to the list page.
-			if (string.IsNullOrEmpty(_FolderId) && gallery != null)
+			if (string.IsNullOrEmpty(folderId) && gallery != null)
 			{
 				cloud = new CloudService(gallery.Cloud);
 				var folder = cloud.CreateGallery(this.Name, this.Name);
-				_FolderId = folder.Id;
+				folderId = folder.Id;
 			}
 			// The root is then checked for a folder with the gallery's name, and one is created if
 			// it is absent.
 			if (!cloud.IsDirectoryExists(this.Name, this.Name, "root"))
 				cloud.CreateGallery(this.Name, this.Name);
 
-			dynamic settingPage = null;
+			dynamic listPage = null;
 			// The page is built inside Task.Run and awaited, so it is assigned before PushAsync
 			// receives it.
 			await Task.Run(() =>
 			{
-				settingPage = new ListViewPageLevel(this.Name, this.Id, 0,
-						_FolderId, new List<string>());
+				listPage = new ListViewPageLevel(this.Name, this.Id, 0,
+						folderId, new List<string>());
 			});
-			await App.NavPage.PushAsync(settingPage, false);
+			await App.NavPage.PushAsync(listPage, false);
 
 			PG.hideDialog();
 		}
@@ -404,8 +404,7 @@ namespace XForms.Model
 
 			IProgressInterface PG = DependencyService.Get<IProgressInterface>();
 			PG.showDialog("Test", "Loading....");
-			var SettingPage = new FolderSettingPage(this.Id, this.Name, true);
-			await App.NavPage.PushAsync(SettingPage, false);
+			await App.NavPage.PushAsync(new FolderSettingPage(this.Id, this.Name, true), false);
 
 			PG.hideDialog();
 		}
@@ -416,8 +415,7 @@ namespace XForms.Model
 			PG.showDialog("Test", "Please wait...Loading your page....");
 			// CloudSettingPage takes the name before the id, while FolderSettingPage above takes
 			// the id first.
-			var SettingPage = new CloudSettingPage(this.Name, this.Id, false);
-			await App.NavPage.PushAsync(SettingPage, false);
+			await App.NavPage.PushAsync(new CloudSettingPage(this.Name, this.Id, false), false);
 
 			PG.hideDialog();
 		}
