@@ -28,8 +28,7 @@ namespace XForms.Classes
         {
             if (Application.Current.Properties.ContainsKey("ResourceVo"))
             {
-               ResourceVo rs= Utils.DeserializeFromJson<ResourceVo>( Application.Current.Properties["ResourceVo"].ToString());
-               return rs;
+               return Utils.DeserializeFromJson<ResourceVo>( Application.Current.Properties["ResourceVo"].ToString());
             }
             else {return null; }
         }
@@ -96,9 +95,8 @@ namespace XForms.Classes
             var folder = await FileSystem.Current.LocalStorage.CreateFolderAsync(folderName, CreationCollisionOption.OpenIfExists);
 
             var file = await folder.CreateFileAsync(fileName, CreationCollisionOption.ReplaceExisting);
-            string text = poco2Xml(rv);
 
-            await file.WriteAllTextAsync(text);
+            await file.WriteAllTextAsync(SerializeToXml(rv));
 
         }
         
@@ -113,12 +111,11 @@ namespace XForms.Classes
             var file = await CurrentFileSystem.GetFileFromPathAsync(path);
             if (file == null)
                 return null;
-            var text = await file.ReadAllTextAsync();
-            return text;
+            return await file.ReadAllTextAsync();
 
         }
   
-        private static string poco2Xml(Object obj)
+        private static string SerializeToXml(Object obj)
         {
             XmlSerializer serializer = new XmlSerializer(obj.GetType());
             StringBuilder stringBuilder = new StringBuilder();
