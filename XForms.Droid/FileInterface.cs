@@ -52,11 +52,11 @@ namespace XForms.Droid
 
         static string[] Dirs(string dir) => Directory.Exists(dir) ? Directory.GetDirectories(dir).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToArray() : new string[0];
         static string[] Files(string dir) => Directory.Exists(dir) ? Directory.GetFiles(dir).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToArray() : new string[0];
-        static bool Is(string path, string[] ext) => ext.Contains(Path.GetExtension(path).ToLowerInvariant());
+        static bool HasExtension(string path, string[] ext) => ext.Contains(Path.GetExtension(path).ToLowerInvariant());
         static IEnumerable<string> StorageImages(string dir) =>
-            Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Where(f => Is(f, ImageExt) && !f.StartsWith(ThumbDir + "/"));
+            Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Where(f => HasExtension(f, ImageExt) && !f.StartsWith(ThumbDir + "/"));
 
-        static FileVo Vo(string path, bool folder)
+        static FileVo ToFileVo(string path, bool folder)
         {
             FileSystemInfo info = folder ? (FileSystemInfo)new DirectoryInfo(path) : new FileInfo(path);
             return new FileVo
@@ -262,24 +262,24 @@ namespace XForms.Droid
         public string[] GetAllDirectories() => Dirs(Sd);
         public String[] GetAllInternalDirectories() => Dirs(Internal);
         public String[] GetAllStorageDirectories() => Dirs(Usb);
-        public List<FileVo> GetAllUsbDir() => Dirs(Usb).Select(d => { FileVo v = Vo(d, true); v.IsExternalStorageRemovable = true; return v; }).ToList();
+        public List<FileVo> GetAllUsbDir() => Dirs(Usb).Select(d => { FileVo v = ToFileVo(d, true); v.IsExternalStorageRemovable = true; return v; }).ToList();
         public string[] GetDirectoriesAndFiles(List<string> PathList) => Dirs(Under(PathList, "")).Concat(Files(Under(PathList, ""))).ToArray();
         public string[] GetDirectories(List<string> PathList) => Dirs(Under(PathList, ""));
         public string[] GetDirectories(List<string> PathList, string driveName) => Dirs(Under(PathList, driveName));
         public string[] GetFiles(List<string> PathList) => Files(Under(PathList, ""));
         public string[] GetDCIMFiles() => Directory.Exists(DirectoryDcim()) ? StorageImages(DirectoryDcim()).ToArray() : new string[0];
-        public List<FileVo> GetDCIMFilesList() => GetDCIMFiles().Select(f => Vo(f, false)).ToList();
+        public List<FileVo> GetDCIMFilesList() => GetDCIMFiles().Select(f => ToFileVo(f, false)).ToList();
         public List<FileVo> GetFilesInfo(List<string> PathList) => GetFilesInfoFromPath(Under(PathList, ""));
-        public List<FileVo> GetFilesInfoFromPath(String actualpath) => Files(actualpath).Select(f => Vo(f, false)).ToList();
-        public List<FileVo> GetAllFilesFromDirectory(string actualpath) => Directory.GetFiles(actualpath, "*", SearchOption.AllDirectories).Select(f => Vo(f, false)).ToList();
+        public List<FileVo> GetFilesInfoFromPath(String actualpath) => Files(actualpath).Select(f => ToFileVo(f, false)).ToList();
+        public List<FileVo> GetAllFilesFromDirectory(string actualpath) => Directory.GetFiles(actualpath, "*", SearchOption.AllDirectories).Select(f => ToFileVo(f, false)).ToList();
 
-        public FileVo GetFileInfo(string Id) => Vo(Id, false);
-        public FileVo GetFileInfo(string Name, List<string> PathList, string driveRoot) => Vo(Under(PathList, driveRoot) + "/" + Name, false);
+        public FileVo GetFileInfo(string Id) => ToFileVo(Id, false);
+        public FileVo GetFileInfo(string Name, List<string> PathList, string driveRoot) => ToFileVo(Under(PathList, driveRoot) + "/" + Name, false);
         public FileVo GetFileInfo(string Name, List<string> PathList) => GetFileInfo(Name, PathList, "");
-        public FileVo GetDirectoryInfo(string Id) => Vo(Id, true);
-        public FileVo GetDirectoryInfo(string Name, List<string> PathList, string driveRoot) => Vo(Under(PathList, driveRoot) + "/" + Name, true);
+        public FileVo GetDirectoryInfo(string Id) => ToFileVo(Id, true);
+        public FileVo GetDirectoryInfo(string Name, List<string> PathList, string driveRoot) => ToFileVo(Under(PathList, driveRoot) + "/" + Name, true);
         public FileVo GetDirectoryInfo(string Name, List<string> PathList) => GetDirectoryInfo(Name, PathList, "");
-        public FileVo GetDirectoryInfo(List<string> PathList, string driveRoot) => Vo(Under(PathList, driveRoot), true);
+        public FileVo GetDirectoryInfo(List<string> PathList, string driveRoot) => ToFileVo(Under(PathList, driveRoot), true);
 
         // the files of one folder (not its subfolders), whose name holds the query and whose date is within the range
         public List<FileVo> GetFilesList(List<string> PathList, int thumbnailType, DeviceStorageType deviceStorageType, string query, DateTime dtFrom, DateTime dtTo, string driveName) =>
@@ -296,8 +296,8 @@ namespace XForms.Droid
         {
             bool any = Cache || !(Image || Movie || Document);
             return Directory.EnumerateFiles(Sd, "*", SearchOption.AllDirectories)
-                .Where(f => !f.StartsWith(ThumbDir + "/") && (any || (Image && Is(f, ImageExt)) || (Movie && Is(f, MovieExt)) || (Document && Is(f, DocExt))))
-                .Select(f => Vo(f, false)).Where(f => Match(f, query, dtFrom, dtTo)).ToList();
+                .Where(f => !f.StartsWith(ThumbDir + "/") && (any || (Image && HasExtension(f, ImageExt)) || (Movie && HasExtension(f, MovieExt)) || (Document && HasExtension(f, DocExt))))
+                .Select(f => ToFileVo(f, false)).Where(f => Match(f, query, dtFrom, dtTo)).ToList();
         }
 
         public string GetExtension(string FilePath) => Path.GetExtension(FilePath);
@@ -446,9 +446,9 @@ namespace XForms.Droid
         }
 
         // one thumbnail file a picture in the folder: NAME_thumb.jpg
-        public bool CreateThumb(List<string> lst, FileVo destinationFolder)
+        public bool CreateThumb(List<string> imagePaths, FileVo destinationFolder)
         {
-            foreach (string f in lst)
+            foreach (string f in imagePaths)
             {
                 byte[] bytes = GetThumbnailBytes(f, ThumbSize, ThumbSize);
                 if (bytes == null || !WriteImage(destinationFolder.Id + "/" + Path.GetFileNameWithoutExtension(f) + "_thumb.jpg", bytes))

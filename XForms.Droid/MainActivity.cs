@@ -39,24 +39,23 @@ namespace XForms.Droid
 
         public void ScheduleJob(bool requiresIdle, bool requiresCharging, bool Unmetered)
         {          
-            bool ok = EnsurejobService();
-            if (!ok)
+            if (!EnsurejobService())
                 return;
 
-            JobInfo.Builder b = new JobInfo.Builder(kJobId++, serviceComponent);
+            JobInfo.Builder builder = new JobInfo.Builder(kJobId++, serviceComponent);
 
-            bool check_un = Unmetered;
-            bool check_me = !Unmetered;
+            bool unmeteredOnly = Unmetered;
+            bool anyNetwork = !Unmetered;
 
-            b.SetPeriodic(2 * 1000 * 60);
-            if (check_un)
-                b.SetRequiredNetworkType(NetworkType.Unmetered);
-            if (check_me)
-                b.SetRequiredNetworkType(NetworkType.Any);
-            b.SetRequiresDeviceIdle(requiresIdle);
-            b.SetRequiresCharging(requiresCharging);
+            builder.SetPeriodic(2 * 1000 * 60);
+            if (unmeteredOnly)
+                builder.SetRequiredNetworkType(NetworkType.Unmetered);
+            if (anyNetwork)
+                builder.SetRequiredNetworkType(NetworkType.Any);
+            builder.SetRequiresDeviceIdle(requiresIdle);
+            builder.SetRequiresCharging(requiresCharging);
 
-            JobInfo jobInfo = b.Build();
+            JobInfo jobInfo = builder.Build();
 
             ResourceVo vo = App.ResourceVo;
             if (vo.ScheduleJobId == null)
@@ -108,7 +107,7 @@ namespace XForms.Droid
         public Boolean StopSyncJob()
         {
             Boolean ret = false;
-            JobScheduler tm = (JobScheduler)GetSystemService(Context.JobSchedulerService);
+            JobScheduler jobScheduler = (JobScheduler)GetSystemService(Context.JobSchedulerService);
 
             ResourceVo vo = App.ResourceVo;
             try
@@ -117,7 +116,7 @@ namespace XForms.Droid
                 {
                     foreach (int jobid in vo.ScheduleJobId)
                     {
-                        tm.Cancel(jobid);
+                        jobScheduler.Cancel(jobid);
                     }
 
                     vo.ScheduleJobId.Clear();
@@ -134,8 +133,7 @@ namespace XForms.Droid
 
         public void FinishJob() {
              
-            bool ok = EnsurejobService();
-            if (!ok)
+            if (!EnsurejobService())
                 return;            
             jobService.CallJobFinished();
 
@@ -144,8 +142,7 @@ namespace XForms.Droid
         public void FinishJob(int Jobid)
         {
 
-            bool ok = EnsurejobService();
-            if (!ok)
+            if (!EnsurejobService())
                 return;
             jobService.CallJobFinished(Jobid); 
         }
@@ -206,8 +203,7 @@ namespace XForms.Droid
         }
         void AndroidEnvironmentUnhandledExceptionRaiser(object sender, Android.Runtime.RaiseThrowableEventArgs e)
         {
-            var test = Xamarin.Forms.DependencyService.Get<IFileInterface>();
-            test.ShowMessage("Ooops.. please restart the page.");
+            Xamarin.Forms.DependencyService.Get<IFileInterface>().ShowMessage("Ooops.. please restart the page.");
             e.Handled = true;
         }
 
@@ -231,14 +227,14 @@ namespace XForms.Droid
                     string  authCode = acct.ServerAuthCode;
 
                     CloudService service = new CloudService();
-                    Token tk = await service.GetAccessToken(authCode);
+                    Token token = await service.GetAccessToken(authCode);
 
                     CloudAccountVo vo = new CloudAccountVo();
                     vo.accountType = CloudAccountType.Google;
                     vo.accountName = acct.Email;
                     vo.accountEmail = acct.Email;
-                    vo.r_token = tk.RefreshToken;
-                    vo.a_token = tk.AccessToken;
+                    vo.r_token = token.RefreshToken;
+                    vo.a_token = token.AccessToken;
 
                     await Auth.GoogleSignInApi.SignOut(googleApiClient);
                     service.UpdateAccount(vo);
@@ -283,11 +279,11 @@ namespace XForms.Droid
             }
             else if (requestCode == 101)
             {
-                var auth = Auth.GoogleSignInApi.GetSignInResultFromIntent(data);
+                var signInResult = Auth.GoogleSignInApi.GetSignInResultFromIntent(data);
 
                 if (resultCode == Result.Ok)
                 { // Signed in successfully, show authenticated UI.
-                    var authCode = auth.SignInAccount.ServerAuthCode;
+                    var authCode = signInResult.SignInAccount.ServerAuthCode;
                     googleApiClient.Connect();
                 }
             }

@@ -37,10 +37,10 @@ namespace XForms.Droid
             this.activity = activity;
         }
 
-        public void ScheduleJob(JobInfo t)
+        public void ScheduleJob(JobInfo jobInfo)
         {
-            var tm = (JobScheduler)GetSystemService(JobSchedulerService);
-            tm.Schedule(t);
+            var jobScheduler = (JobScheduler)GetSystemService(JobSchedulerService);
+            jobScheduler.Schedule(jobInfo);
         }
 
         public override bool OnStartJob(JobParameters args)
