@@ -45,12 +45,12 @@ namespace XForms
             FI.IsFolderExists(".Sky_thumb", new List<string>(), DeviceStorageType.SD);
 
             var vo = LocalService.GetResourceVo();
-            var xvo = DAL.GetResource();
+            var databaseVo = DAL.GetResource();
 	        if (vo == null)
-	            vo = xvo;
+	            vo = databaseVo;
 	        else
 	        {
-                vo.Galleries = xvo.Galleries;
+                vo.Galleries = databaseVo.Galleries;
 	        }
 
             Application.Current.Properties["ResourceVo"] = vo.SerializeToJson();
@@ -87,13 +87,13 @@ namespace XForms
         public static MasterDetailPage MasterDetail { get; private set; }
         async void AuthProcess()
         {
-            bool _IsLoggedIn = false;
+            bool isLoggedIn = false;
             if (Properties.ContainsKey("IsLoggedIn"))
-                _IsLoggedIn = (bool)Properties["IsLoggedIn"];
+                isLoggedIn = (bool)Properties["IsLoggedIn"];
 
-            bool _RemeberMe = false;
+            bool rememberMe = false;
             if (Properties.ContainsKey("RememberMe"))
-                _RemeberMe = (bool)Properties["RememberMe"];
+                rememberMe = (bool)Properties["RememberMe"];
 
 
                 IsUserLoggedIn = true;

@@ -11,14 +11,14 @@ namespace XForms
     public class MainPage : MasterDetailPage
     {
         private MenuPage Menu;
-        private DefaultPage mainpage;
+        private DefaultPage defaultPage;
         public SettingPage settingPage;
-        public MainPage(ILoginManager ilm)
+        public MainPage(ILoginManager loginManager)
         {
-            mainpage = new DefaultPage();
+            defaultPage = new DefaultPage();
             settingPage = new SettingPage();
-            Master = new MenuPage(ilm);
-            App.NavPage = new NavigationPage(mainpage);
+            Master = new MenuPage(loginManager);
+            App.NavPage = new NavigationPage(defaultPage);
 
             Detail = App.NavPage;
         }
@@ -29,7 +29,7 @@ namespace XForms
             switch (page)
             {
                 case "Main":
-                    App.NavPage = new NavigationPage(mainpage);
+                    App.NavPage = new NavigationPage(defaultPage);
                     Detail = App.NavPage;
                     break;
 

@@ -17,7 +17,7 @@ namespace XForms
         MasterDetailPage masterDetail;
         TableView tableView;
 
-        public MenuPage(ILoginManager ilm)
+        public MenuPage(ILoginManager loginManager)
         {
             // The cast requires App.MasterDetail to be a MainPage; any other type throws
             // InvalidCastException when the menu is built.
