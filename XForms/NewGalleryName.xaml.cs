@@ -25,41 +25,39 @@ namespace XForms
         /// Holds the gallery created by the latest Next tap; the UpdateAccount handler finds its
         /// stored copy by name.
         /// </summary>
-        private GalleryVo g;
+        private GalleryVo newGallery;
         private GalleryListPage galleryListPage;
         private IProgressInterface PG = DependencyService.Get<IProgressInterface>();
 
-        public NewGalleryName(GalleryListPage gl)
+        public NewGalleryName(GalleryListPage listPage)
         {
             InitializeComponent();
-            galleryListPage = gl;
+            galleryListPage = listPage;
             dataService = new DataService();
             MessagingCenter.Subscribe<CloudService, CloudAccountVo>(this, "UpdateAccount", async (sender, arg) =>
             {
-                var rVo = App.ResourceVo;
+                var resourceVo = App.ResourceVo;
                 LocalService.GetResourceVo();
-                var gaList = rVo.Galleries;
+                var galleries = resourceVo.Galleries;
                 // Names are unique among galleries because ValidateGalleryName rejects duplicates.
-                var Gallery = gaList.FirstOrDefault(x => x.Name == g.Name);
-                if (Gallery != null)
+                var gallery = galleries.FirstOrDefault(x => x.Name == newGallery.Name);
+                if (gallery != null)
                 {
-                    Gallery.Cloud = arg;
-                    CloudService cs = new CloudService(arg);
-                    File gf = cs.CreateGallery(Gallery.Name, Gallery.Name);
+                    gallery.Cloud = arg;
+                    File folder = new CloudService(arg).CreateGallery(gallery.Name, gallery.Name);
                     // If no folder is created, the account is still saved locally below but the
                     // page stays open; the dialog is hidden in both cases.
-                    if (gf != null)
+                    if (folder != null)
                     {
-                        Gallery.FolderId = gf.Id;
-                        dataService.UpdateGalleryInfo(Gallery, true);
-                        dataService.UpdateGalleryCloudAccount(Gallery, arg);
-                        LocalService.SetResourceVo(rVo);
+                        gallery.FolderId = folder.Id;
+                        dataService.UpdateGalleryInfo(gallery, true);
+                        dataService.UpdateGalleryCloudAccount(gallery, arg);
+                        LocalService.SetResourceVo(resourceVo);
                         await App.NavPage.PopAsync();
-                        CloudSettingPage cSP = new CloudSettingPage(Gallery.Name, Gallery.GalleryId, true);
-                        await App.NavPage.PushAsync(cSP);
+                        await App.NavPage.PushAsync(new CloudSettingPage(gallery.Name, gallery.GalleryId, true));
                     }
 
-                    LocalService.SetResourceVo(rVo);
+                    LocalService.SetResourceVo(resourceVo);
                 }
 
                 PG.hideDialog();
@@ -68,10 +66,10 @@ namespace XForms
 
         bool ValidateGalleryName()
         {
-            var rVo = App.ResourceVo;
-            var gaList = rVo.Galleries;
+            var resourceVo = App.ResourceVo;
+            var galleries = resourceVo.Galleries;
             // Three or more existing galleries block a new name.
-            if (gaList.Count >= 3)
+            if (galleries.Count >= 3)
             {
                 Msg.Text = "Maximum 3 Galleries are allowed.";
                 return false;
@@ -82,11 +80,11 @@ namespace XForms
                 return false;
             }
             bool result = true;
-            string GalleryName = this.gName.Text.Trim();
+            string galleryName = this.gName.Text.Trim();
             // The trimmed name is compared exactly, so "Trips" and "trips" count as different
             // names.
-            var Gallery = gaList.FirstOrDefault(x => x.Name == GalleryName);
-            if (Gallery != null)
+            var gallery = galleries.FirstOrDefault(x => x.Name == galleryName);
+            if (gallery != null)
             {
                 Msg.Text = "Gallery name already Exists.";
                 result = false;
@@ -103,11 +101,11 @@ namespace XForms
         {
             if (ValidateGalleryName())
             {
-                ResourceVo resVo = App.ResourceVo;
-                var gaList = resVo.Galleries;
+                ResourceVo resourceVo = App.ResourceVo;
+                var galleries = resourceVo.Galleries;
                 // GalleryId appends a random non-negative int to the trimmed name, so "Trips" with
                 // 12345 gives "Trips12345".
-                g = new GalleryVo
+                newGallery = new GalleryVo
                 {
                     GalleryId = gName.Text.Trim() + new Random().Next(),
                     Name = gName.Text.Trim(),
@@ -115,15 +113,15 @@ namespace XForms
                     LocalFiles = new List<FileVo>(),
                     CloudSynSchedule = TimeSpan.Zero
                 };
-                resVo.Galleries.Add(g);
-                var G = dataService.AddGallery(g);
-                LocalService.SetResourceVo(resVo);
+                resourceVo.Galleries.Add(newGallery);
+                var addedGallery = dataService.AddGallery(newGallery);
+                LocalService.SetResourceVo(resourceVo);
                 // The schedule is keyed by the id that AddGallery returns and starts at today's
                 // date.
-                dataService.SetGallerySchedule(G.GalleryId, DateTime.Today);
-                galleryListPage.AddGalleryList(g);
+                dataService.SetGallerySchedule(addedGallery.GalleryId, DateTime.Today);
+                galleryListPage.AddGalleryList(newGallery);
 
-                FI.GoogleAccountSelection(g.Name);
+                FI.GoogleAccountSelection(newGallery.Name);
                 PG.showDialog("Test", "Please wait...Preparing Cloud folder...");
             }
         }
