@@ -32,7 +32,7 @@ namespace XForms
         }
         #endregion
 
-        #region Varaibles
+        #region Variables
         private ICloudInterface CL = DependencyService.Get<ICloudInterface>();
         private readonly object syncLock = new object();
         #endregion
@@ -47,22 +47,22 @@ namespace XForms
             LoadData();
             MessagingCenter.Subscribe<NewCloudSettingAccountPage, GalleryVo>(this, "UpdateGalleryList", (sender, arg) =>
             {
-                var GalleryModel = GalleryModels.FirstOrDefault(x => x.Name == arg.Name && x.Id == arg.GalleryId);
-                if (GalleryModel != null)
+                var model = GalleryModels.FirstOrDefault(x => x.Name == arg.Name && x.Id == arg.GalleryId);
+                if (model != null)
                 {
-                    GalleryModel.Id = arg.GalleryId;
-                    GalleryModel.Name = arg.Name;
-                    GalleryModel.FolderId = arg.FolderId;
+                    model.Id = arg.GalleryId;
+                    model.Name = arg.Name;
+                    model.FolderId = arg.FolderId;
                 }
             });
             MessagingCenter.Subscribe<CloudSettingAccountPage, GalleryVo>(this, "UpdateGalleryList", (sender, arg) =>
             {
-                var GalleryModel = GalleryModels.FirstOrDefault(x => x.Name == arg.Name && x.Id == arg.GalleryId);
-                if (GalleryModel != null)
+                var model = GalleryModels.FirstOrDefault(x => x.Name == arg.Name && x.Id == arg.GalleryId);
+                if (model != null)
                 {
-                    GalleryModel.Id = arg.GalleryId;
-                    GalleryModel.Name = arg.Name;
-                    GalleryModel.FolderId = arg.FolderId;
+                    model.Id = arg.GalleryId;
+                    model.Name = arg.Name;
+                    model.FolderId = arg.FolderId;
                 }
             });
 
@@ -72,9 +72,9 @@ namespace XForms
                 {
                     lock (syncLock)
                     {
-                        var GalleryModel = GalleryModels.FirstOrDefault(x => x.Id == arg.GalleryId && x.Name == arg.Name);
-                        if (GalleryModel != null)
-                            GalleryModels.Remove(GalleryModel);
+                        var model = GalleryModels.FirstOrDefault(x => x.Id == arg.GalleryId && x.Name == arg.Name);
+                        if (model != null)
+                            GalleryModels.Remove(model);
                     }
                 }
                 catch (Exception ex)
@@ -98,32 +98,32 @@ namespace XForms
         private async Task LoadCloudInfo()
         {
             var vo = App.ResourceVo;
-            var CloudAccountList = vo.Galleries.Where(x => x.Cloud != null).Select(x => x.Cloud).Distinct().ToList();
-            foreach (var cloudaccount in CloudAccountList)
+            var cloudAccounts = vo.Galleries.Where(x => x.Cloud != null).Select(x => x.Cloud).Distinct().ToList();
+            foreach (var cloudAccount in cloudAccounts)
             {
                 var cloudInfo = new Cloud.Classes.CloudServicev2(new Cloud.Classes.CloudAccountVo
                 {
                     accountType = Cloud.Classes.CloudAccountType.Google,
-                    accountName = cloudaccount.accountName,
-                    accountEmail = cloudaccount.accountEmail,
-                    accountNote = cloudaccount.accountNote,
-                    r_token = cloudaccount.r_token,
-                    a_token = cloudaccount.a_token
+                    accountName = cloudAccount.accountName,
+                    accountEmail = cloudAccount.accountEmail,
+                    accountNote = cloudAccount.accountNote,
+                    r_token = cloudAccount.r_token,
+                    a_token = cloudAccount.a_token
                 }).GetAccountInfo();
-                cloudaccount.CloudBytesTotal = cloudInfo.CloudBytesTotal.HasValue?(double)cloudInfo.CloudBytesTotal.Value:0;
-                cloudaccount.CloudBytesUsed = cloudInfo.CloudBytesUsed.HasValue?(double)cloudInfo.CloudBytesUsed.Value:0;
+                cloudAccount.CloudBytesTotal = cloudInfo.CloudBytesTotal.HasValue?(double)cloudInfo.CloudBytesTotal.Value:0;
+                cloudAccount.CloudBytesUsed = cloudInfo.CloudBytesUsed.HasValue?(double)cloudInfo.CloudBytesUsed.Value:0;
             }
             Device.BeginInvokeOnMainThread(() => {
             foreach (var model in GalleryModels)
             {
                 var gallery = vo.Galleries.FirstOrDefault(x => x.Name == model.Name);
-                var acc = CloudAccountList.FirstOrDefault(x => x.accountEmail == gallery?.Cloud?.accountEmail);
+                var acc = cloudAccounts.FirstOrDefault(x => x.accountEmail == gallery?.Cloud?.accountEmail);
                 if (acc != null)
                 {
                     model.CloudBytesTotal = acc.CloudBytesTotal.HasValue?acc.CloudBytesTotal:0;
                     model.CloudBytesUsed = acc.CloudBytesUsed.HasValue ? acc.CloudBytesUsed : 0;
-                    model.CloudPercentUsage = acc.CloudBytesTotal > 0 ? (double) model.CloudBytesUsed.Value/
-                                              (double) model.CloudBytesTotal.Value : 0;
+                    model.CloudPercentUsage = acc.CloudBytesTotal > 0 ? model.CloudBytesUsed.Value/
+                                              model.CloudBytesTotal.Value : 0;
                     model.AccountInfo = (model.CloudPercentUsage*100).ToString("##.##") + "% Used of " + (decimal)acc.CloudBytesTotal.Value / 1073741824 +" GB";
                 }
             }
@@ -175,8 +175,7 @@ namespace XForms
         private async void FileManager_OnClicked(object sender, EventArgs e)
         {
             var PG = DependencyService.Get<IProgressInterface>();
-            FolderSettingPageManager NFP = new FolderSettingPageManager(DeviceStorageType.SD);
-            await App.NavPage.PushAsync(NFP,false);
+            await App.NavPage.PushAsync(new FolderSettingPageManager(DeviceStorageType.SD),false);
         }
 
         public new event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;

@@ -102,9 +102,9 @@ namespace XForms
                 {
                     lock (syncLock)
                     {
-                        var _gallery = GalleryModels.FirstOrDefault(x => x.Id == arg.GalleryId && x.Name == arg.Name);
-                        if (_gallery != null)
-                            GalleryModels.Remove(_gallery);
+                        var gallery = GalleryModels.FirstOrDefault(x => x.Id == arg.GalleryId && x.Name == arg.Name);
+                        if (gallery != null)
+                            GalleryModels.Remove(gallery);
                     }
                 }catch(Exception ex)
                 {
@@ -156,22 +156,22 @@ namespace XForms
 
 
             Device.BeginInvokeOnMainThread(() => {
-            foreach(var g in GalleryModels)
+            foreach(var model in GalleryModels)
             {
                 // Each model is matched back to its gallery by name alone, and then to a queried
                 // account by email.
-                var gallery = resourceVo.Galleries.FirstOrDefault(x => x.Name == g.Name);
-                var _cloud = cloudAccounts.FirstOrDefault(x => x.accountEmail == gallery?.Cloud?.accountEmail);
-                if (_cloud != null)
+                var gallery = resourceVo.Galleries.FirstOrDefault(x => x.Name == model.Name);
+                var account = cloudAccounts.FirstOrDefault(x => x.accountEmail == gallery?.Cloud?.accountEmail);
+                if (account != null)
                 {
-                    g.CloudBytesTotal = _cloud.CloudBytesTotal.HasValue ? _cloud.CloudBytesTotal : 0;
-                    g.CloudBytesUsed = _cloud.CloudBytesUsed.HasValue ? _cloud.CloudBytesUsed : 0;
+                    model.CloudBytesTotal = account.CloudBytesTotal.HasValue ? account.CloudBytesTotal : 0;
+                    model.CloudBytesUsed = account.CloudBytesUsed.HasValue ? account.CloudBytesUsed : 0;
                     // Gives a fraction, not a percentage: 5 GB used of 15 GB gives 0.3333.
-                    g.CloudPercentUsage = _cloud.CloudBytesTotal > 0 ? 
-                        (double)g.CloudBytesUsed.Value / (double)g.CloudBytesTotal.Value : 0;  
+                    model.CloudPercentUsage = account.CloudBytesTotal > 0 ? 
+                        model.CloudBytesUsed.Value / model.CloudBytesTotal.Value : 0;  
                     // With the numbers above this reads "33.33% Used of 15 GB", since 16106127360
                     // bytes divided by 1024³ is 15.
-                    g.AccountInfo = (g.CloudPercentUsage * 100).ToString("##.##") + "% Used of " +  (decimal)_cloud.CloudBytesTotal.Value / (1024 * 1024 * 1024)  + " GB";
+                    model.AccountInfo = (model.CloudPercentUsage * 100).ToString("##.##") + "% Used of " +  (decimal)account.CloudBytesTotal.Value / (1024 * 1024 * 1024)  + " GB";
                 }
             }
             });
@@ -182,17 +182,17 @@ namespace XForms
             // Every gallery starts with the default image and no usage figures; LoadCloudInfo
             // fills these in later.
             var galleries = App.ResourceVo.Galleries;
-            foreach (var g in galleries)
+            foreach (var gallery in galleries)
             {
-                var gallery = new GalleryModel
+                var model = new GalleryModel
                 {
-                    Name = g.Name,
-                    Id = g.GalleryId,
-                    FolderId = g.FolderId,
-                    Start = g.Start,
+                    Name = gallery.Name,
+                    Id = gallery.GalleryId,
+                    FolderId = gallery.FolderId,
+                    Start = gallery.Start,
                     ImgUrl = "cloudStorage.png"
                 };
-                GalleryModels.Add(gallery);
+                GalleryModels.Add(model);
             }
 
             // Not awaited, so the page appears at once and the usage figures arrive afterwards.
