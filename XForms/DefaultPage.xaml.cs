@@ -30,10 +30,10 @@ namespace XForms
 			this.BindingContext = this;
 
             DeviceInformation di = DependencyService.Get<IFileInterface>().DeviceInfo();
-            double userstorage = (di.TotalExternalStorage - di.FreeExternalStorage) / 1073741824L;
+            double usedStorage = (di.TotalExternalStorage - di.FreeExternalStorage) / 1073741824L;
             double total = di.TotalExternalStorage / 1073741824L;
-            double usedPer = ((double)(userstorage / total)) * 100;
-            fm.Text = "device storage(sd) " + usedPer.ToString("##.##") + "% used of " + total + " GB";
+            double usedPercent = (usedStorage / total) * 100;
+            fm.Text = "device storage(sd) " + usedPercent.ToString("##.##") + "% used of " + total + " GB";
 
             var resourceVo = XForms.Classes.LocalService.GetResourceVo();
             Credit.Text = "+" + resourceVo.Credit.ToString();
@@ -328,9 +328,9 @@ namespace XForms
                 }
                 try
                 {
-                    GalleryListPage PG = new GalleryListPage();
+                    GalleryListPage page = new GalleryListPage();
                     useCredit();
-                    await App.NavPage.PushAsync(PG, true);
+                    await App.NavPage.PushAsync(page, true);
                 }
                 finally
                 {

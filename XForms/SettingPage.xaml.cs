@@ -27,9 +27,9 @@ namespace XForms
             SetStatus(status);
         }
 
-        public void SetStatus(bool arg)
+        public void SetStatus(bool started)
         {
-            if (arg == true)
+            if (started)
                 Status.Text = "Started";
             else
                 Status.Text = "Stopped";
@@ -42,55 +42,55 @@ namespace XForms
         /// </summary>
         void requiresWIFI_Toggled(object sender, System.EventArgs e)
         {
-            IFileInterface ff = DependencyService.Get<IFileInterface>();
-            ff.StopSyncJob();
-            ff.ScheduleJob(requiresIdle.IsToggled, requiresCharging.IsToggled, requiresWIFI.IsToggled);
+            IFileInterface fileInterface = DependencyService.Get<IFileInterface>();
+            fileInterface.StopSyncJob();
+            fileInterface.ScheduleJob(requiresIdle.IsToggled, requiresCharging.IsToggled, requiresWIFI.IsToggled);
             refresh();
         }
 
         void requiresIdle_Toggled(object sender, System.EventArgs e)
         {
-            IFileInterface ff = DependencyService.Get<IFileInterface>();
-            ff.StopSyncJob();
-            ff.ScheduleJob(requiresIdle.IsToggled, requiresCharging.IsToggled, requiresWIFI.IsToggled);
+            IFileInterface fileInterface = DependencyService.Get<IFileInterface>();
+            fileInterface.StopSyncJob();
+            fileInterface.ScheduleJob(requiresIdle.IsToggled, requiresCharging.IsToggled, requiresWIFI.IsToggled);
             refresh();
         }
 
         void requiresCharging_Toggled(object sender, System.EventArgs e)
         {
-            IFileInterface ff = DependencyService.Get<IFileInterface>();
-            ff.StopSyncJob();
-            ff.ScheduleJob(requiresIdle.IsToggled, requiresCharging.IsToggled, requiresWIFI.IsToggled);
+            IFileInterface fileInterface = DependencyService.Get<IFileInterface>();
+            fileInterface.StopSyncJob();
+            fileInterface.ScheduleJob(requiresIdle.IsToggled, requiresCharging.IsToggled, requiresWIFI.IsToggled);
             refresh();
         }
 
         async void RestartJob_OnClicked(object sender, EventArgs e)
         {
-            IFileInterface ff = DependencyService.Get<IFileInterface>();
-            ff.StopSyncJob();
-            ff.ScheduleJob();
+            IFileInterface fileInterface = DependencyService.Get<IFileInterface>();
+            fileInterface.StopSyncJob();
+            fileInterface.ScheduleJob();
             refresh();
         }
 
         async void CancelAllSchedule_OnClicked(object sender, EventArgs e)
         {
-            IFileInterface ff = DependencyService.Get<IFileInterface>();
-            ff.CancelAllJobs();
+            IFileInterface fileInterface = DependencyService.Get<IFileInterface>();
+            fileInterface.CancelAllJobs();
             refresh();
         }
 
         async void Schedule_OnClicked(object sender, EventArgs e)
         {
-            IFileInterface ff = DependencyService.Get<IFileInterface>();
-            ff.StopSyncJob(); //To check if any Schedule task exists and stop it
-            ff.ScheduleJob();
+            IFileInterface fileInterface = DependencyService.Get<IFileInterface>();
+            fileInterface.StopSyncJob(); //To check if any Schedule task exists and stop it
+            fileInterface.ScheduleJob();
             refresh();
         }
 
         async void StopJob_OnClicked(object sender, EventArgs e)
         {
-            IFileInterface ff = DependencyService.Get<IFileInterface>();
-            ff.StopSyncJob();
+            IFileInterface fileInterface = DependencyService.Get<IFileInterface>();
+            fileInterface.StopSyncJob();
             refresh();
         }
     }
