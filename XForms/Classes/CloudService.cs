@@ -96,8 +96,7 @@ namespace XForms.Classes
         /// <returns>token</returns>
         private async Task<Token> ExtractAccessToken(string input)
         {
-            Token token = Newtonsoft.Json.JsonConvert.DeserializeObject<Token>(input);
-            return token;
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<Token>(input);
             
         }
 
@@ -118,9 +117,9 @@ namespace XForms.Classes
             _file.Name = _name;
             _file.Description = _description;
             _file.MimeType = "application/vnd.google-apps.folder";
-            List<string> pmt = new List<string>();
-            pmt.Add(_parent);
-            _file.Parents = pmt;
+            List<string> parents = new List<string>();
+            parents.Add(_parent);
+            _file.Parents = parents;
             try
             {
                 file = service.Files.Create(_file).Execute();
@@ -142,8 +141,7 @@ namespace XForms.Classes
                 list.Fields = "files(id, name)";
                
                   
-                string query = "trashed=false and mimeType = 'application/vnd.google-apps.folder' and '"+ EscapeQuery(_parent) + "' in parents and name = '"+ EscapeQuery(_name) + "'";
-                list.Q = query;
+                list.Q = "trashed=false and mimeType = 'application/vnd.google-apps.folder' and '"+ EscapeQuery(_parent) + "' in parents and name = '"+ EscapeQuery(_name) + "'";
                 FileList filesList = list.Execute();
                 if (filesList.Files.Count > 0)
                 {
@@ -168,8 +166,7 @@ namespace XForms.Classes
                 list.Fields = "files(id, name)";
 
 
-                string query = "trashed=false and mimeType = 'application/vnd.google-apps.folder' and '" + EscapeQuery(_parent) + "' in parents and name = '" + EscapeQuery(_name) + "'";
-                list.Q = query;
+                list.Q = "trashed=false and mimeType = 'application/vnd.google-apps.folder' and '" + EscapeQuery(_parent) + "' in parents and name = '" + EscapeQuery(_name) + "'";
                 FileList filesList = list.Execute();
                 if (filesList.Files.Count > 0)
                 {
@@ -218,7 +215,7 @@ namespace XForms.Classes
             request.Download(stream);
             stream.Position = 0;
             byte[] bytes = new byte[stream.Length];
-            stream.Read(bytes, 0, (int)stream.Length); ;
+            stream.Read(bytes, 0, (int)stream.Length);
             stream.Position = 0;
 
             return stream;
@@ -258,7 +255,7 @@ namespace XForms.Classes
             return stream;
         }
 
-        public Google.Apis.Drive.v3.Data.File IsFileExists(string _name, string _description, string _parent)
+        public Google.Apis.Drive.v3.Data.File FindFile(string _name, string _description, string _parent)
         {
             try
             {
@@ -267,8 +264,7 @@ namespace XForms.Classes
                 list.Fields = "files(id, name,modifiedTime)";
 
 
-                string query = "trashed=false and mimeType != 'application/vnd.google-apps.folder' and '" + EscapeQuery(_parent) + "' in parents and name = '" + EscapeQuery(_name) + "'";
-                list.Q = query;
+                list.Q = "trashed=false and mimeType != 'application/vnd.google-apps.folder' and '" + EscapeQuery(_parent) + "' in parents and name = '" + EscapeQuery(_name) + "'";
                 FileList filesList = list.Execute();
                 if (filesList.Files.Count > 0)
                 {
@@ -285,19 +281,19 @@ namespace XForms.Classes
         }
         public Google.Apis.Drive.v3.Data.File CreateDirectory(string _name, string _description, string _parent, string _parentName)
         {
-            Google.Apis.Drive.v3.Data.File fileId = FindDirectory(_name, _description, _parent);
-            if(fileId != null)
+            Google.Apis.Drive.v3.Data.File existing = FindDirectory(_name, _description, _parent);
+            if(existing != null)
             {
-                return fileId;
+                return existing;
             }
             Google.Apis.Drive.v3.Data.File file = null;
             Google.Apis.Drive.v3.Data.File _file = new Google.Apis.Drive.v3.Data.File();
             _file.Name = _name;
             _file.Description = _description;
             _file.MimeType = "application/vnd.google-apps.folder";
-            List<string> pmt = new List<string>();
-            pmt.Add(_parent);
-            _file.Parents = pmt;
+            List<string> parents = new List<string>();
+            parents.Add(_parent);
+            _file.Parents = parents;
             try
             {
                 file = service.Files.Create(_file).Execute();
@@ -318,8 +314,7 @@ namespace XForms.Classes
                 list.Fields = "files(id, name,thumbnailLink,iconLink,webContentLink,webViewLink,modifiedTime,mimeType,description,trashed)";
 
 
-                string query = "trashed=false and mimeType = 'application/vnd.google-apps.folder' and 'root' in parents";
-                list.Q = query;
+                list.Q = "trashed=false and mimeType = 'application/vnd.google-apps.folder' and 'root' in parents";
                 FileList filesList = list.Execute();
                 foreach (var x in filesList.Files)
                 {
@@ -355,22 +350,22 @@ namespace XForms.Classes
         {
 
 
-            Google.Apis.Drive.v3.Data.File fileCreated = IsFileExists(_name, _description, _parent);
-            if(fileCreated != null)
+            Google.Apis.Drive.v3.Data.File existingFile = FindFile(_name, _description, _parent);
+            if(existingFile != null)
             {
-                if(fileCreated.ModifiedTime <LastModified )
+                if(existingFile.ModifiedTime <LastModified )
                 {
-                    return UpdateFile(_name, _description, fileCreated.Id, _parent, byteArray); 
+                    return UpdateFile(_name, _description, existingFile.Id, _parent, byteArray); 
                 }
-                else { return fileCreated.Id; }
+                else { return existingFile.Id; }
                  
             }
             Google.Apis.Drive.v3.Data.File body = new Google.Apis.Drive.v3.Data.File();
             body.Name = _name;
             body.Description = _description;
-            List<string> pmt = new List<string>();
-            pmt.Add(_parent);
-            body.Parents = pmt;
+            List<string> parents = new List<string>();
+            parents.Add(_parent);
+            body.Parents = parents;
             try
             {
                 var request = service.Files.Create(body, new MemoryStream(byteArray),"");
@@ -403,13 +398,12 @@ namespace XForms.Classes
                 {
                 if (x.isFolder)
                 {
-                    var lstTmp = GetFiles("", x.Id, FileType.ALL).Select(g => new FileVo
+                    DeleteFiles(GetFiles("", x.Id, FileType.ALL).Select(g => new FileVo
                     {
                         isFolder = g.MimeType == "application/vnd.google-apps.folder",
                         Name = g.Name,
                         Id = g.Id
-                    });
-                    DeleteFiles(lstTmp.ToList());
+                    }).ToList());
                    
                 }
                 service.Files.Delete(x.Id).Execute();
@@ -437,8 +431,7 @@ namespace XForms.Classes
             bool sync = false;
             DAL.DataService db = new DAL.DataService();
             Google.Apis.Drive.v3.Data.File folderGallery = CreateGallery(gallery.Name, gallery.Name);
-            IFileInterface fileppt = DependencyService.Get<IFileInterface>();
-            var root =fileppt.GetRoot();
+            var root =DependencyService.Get<IFileInterface>().GetRoot();
             try
             {
                 
@@ -446,24 +439,24 @@ namespace XForms.Classes
                 {
                     
                
-                    Google.Apis.Drive.v3.Data.File foldertmp = folderGallery;
-                    string foldpath = root;
+                    Google.Apis.Drive.v3.Data.File parentFolder = folderGallery;
+                    string folderPath = root;
                     if(!string.IsNullOrEmpty(x.Path))
                     {
-                        string[] arspath = x.Path.Split('/');
-                        foldertmp = folderGallery;
-                        foreach (string ss in arspath)
+                        string[] pathParts = x.Path.Split('/');
+                        parentFolder = folderGallery;
+                        foreach (string part in pathParts)
                         {
-                            foldertmp = CreateDirectory(ss, ss, foldertmp.Id, foldertmp.Name);
-                            foldpath = foldpath + "/" + ss;
-                            db.UpdateUploadedSelectedFolder_Gallery(gallery, foldpath,foldertmp.Name,foldertmp.Id);
+                            parentFolder = CreateDirectory(part, part, parentFolder.Id, parentFolder.Name);
+                            folderPath = folderPath + "/" + part;
+                            db.UpdateUploadedSelectedFolder_Gallery(gallery, folderPath,parentFolder.Name,parentFolder.Id);
 
                         }
                         
                     }
-                    var foldertmp1 = CreateDirectory(x.Name, x.Name, foldertmp.Id,foldertmp.Name);
-                    foldpath = foldpath + "/" + x.Name;
-                    db.UpdateUploadedSelectedFolder_Gallery(gallery, foldpath, foldertmp1.Name, foldertmp1.Id);
+                    var newFolder = CreateDirectory(x.Name, x.Name, parentFolder.Id,parentFolder.Name);
+                    folderPath = folderPath + "/" + x.Name;
+                    db.UpdateUploadedSelectedFolder_Gallery(gallery, folderPath, newFolder.Name, newFolder.Id);
                 }
 
 
@@ -471,45 +464,45 @@ namespace XForms.Classes
                 {
 
 
-                    Google.Apis.Drive.v3.Data.File foldertmp = folderGallery;
-                    string foldpath = root;
+                    Google.Apis.Drive.v3.Data.File parentFolder = folderGallery;
+                    string folderPath = root;
                     if (!string.IsNullOrEmpty(x.Path))
                     {
-                        string[] arspath = x.Path.Split('/');
-                        foldertmp = folderGallery;
-                        foreach (string ss in arspath)
+                        string[] pathParts = x.Path.Split('/');
+                        parentFolder = folderGallery;
+                        foreach (string part in pathParts)
                         {
-                            foldertmp = CreateDirectory(ss, ss, foldertmp.Id, foldertmp.Name);
-                            foldpath = foldpath + "/" + ss;
-                            db.UpdateUploadedSelectedFolder_Gallery(gallery, foldpath, foldertmp.Name, foldertmp.Id);
+                            parentFolder = CreateDirectory(part, part, parentFolder.Id, parentFolder.Name);
+                            folderPath = folderPath + "/" + part;
+                            db.UpdateUploadedSelectedFolder_Gallery(gallery, folderPath, parentFolder.Name, parentFolder.Id);
                         }
                     }
-                    var foldertmp1 = CreateDirectory(x.GroupName, x.GroupName, foldertmp.Id, foldertmp.Name);
-                    foldpath = foldpath + "/" + x.GroupName;
-                    db.UpdateUploadedSelectedFolder_Gallery(gallery, foldpath, foldertmp1.Name, foldertmp1.Id);
+                    var newFolder = CreateDirectory(x.GroupName, x.GroupName, parentFolder.Id, parentFolder.Name);
+                    folderPath = folderPath + "/" + x.GroupName;
+                    db.UpdateUploadedSelectedFolder_Gallery(gallery, folderPath, newFolder.Name, newFolder.Id);
                 }
                 // file
                 foreach (var f in gallery.SelectedFiles.Where(x => x.isFolder == false && x.LastUploaded < x.LastModified).Take(10).OrderBy(x => x.Path))
                 {
-                    Google.Apis.Drive.v3.Data.File foldertmp = folderGallery;
+                    Google.Apis.Drive.v3.Data.File parentFolder = folderGallery;
                     if (!string.IsNullOrEmpty(f.Path))
                     {
-                        string[] arspath = f.Path.Split('/');
-                        foreach (string ss in arspath)
+                        string[] pathParts = f.Path.Split('/');
+                        foreach (string part in pathParts)
                         {
-                            foldertmp = CreateDirectory(ss, ss, foldertmp.Id, foldertmp.Name);
+                            parentFolder = CreateDirectory(part, part, parentFolder.Id, parentFolder.Name);
                         }
                     }
                    
                     if (!string.IsNullOrEmpty(f.GroupName))
                     {
-                        foldertmp = CreateDirectory(f.GroupName, f.GroupName, foldertmp.Id, foldertmp.Name);
+                        parentFolder = CreateDirectory(f.GroupName, f.GroupName, parentFolder.Id, parentFolder.Name);
                        
                     }
 
 
 
-                    string id = CreateFile(f.Name, f.Name, foldertmp.Id, f.byteArray, f.LastModified);
+                    string id = CreateFile(f.Name, f.Name, parentFolder.Id, f.byteArray, f.LastModified);
                     if (!string.IsNullOrEmpty(id))
                     {
                         f.cId = id;
@@ -588,8 +581,7 @@ namespace XForms.Classes
                 FilesResource.ListRequest list = service.Files.List();
                 list.PageSize = 100;
                 list.Fields = "nextPageToken, files(id, name,thumbnailLink,iconLink,webContentLink,webViewLink,modifiedTime,mimeType,description,trashed)";
-                string query = "trashed=false and mimeType = 'application/vnd.google-apps.folder' and 'root' in parents and name ='" + EscapeQuery(FolderName) + "'";
-                list.Q = query;
+                list.Q = "trashed=false and mimeType = 'application/vnd.google-apps.folder' and 'root' in parents and name ='" + EscapeQuery(FolderName) + "'";
                 FileList filesList = list.Execute();
                 if (filesList != null)
                 {
@@ -659,8 +651,7 @@ namespace XForms.Classes
                 using HttpResponseMessage tokenResponse = await httpclient.PostAsync(Cloud.Classes.GoogleHosts.Url("https://accounts.google.com/o/oauth2/token"), content);
                 //HTTP POST
                 var stringResponse = await tokenResponse.Content.ReadAsStringAsync();
-                var token = await ExtractAccessToken(stringResponse);
-            return token;
+                return await ExtractAccessToken(stringResponse);
         }
         public void UpdateAccount(CloudAccountVo cloudAccount)
         {
