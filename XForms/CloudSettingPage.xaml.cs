@@ -19,19 +19,19 @@ namespace XForms
 		private GalleryVo gallery;
 		private DataService DAL;
 	    private CloudService cloudService;
-	    private object chosenOne;
-	    private ObservableCollection<object> dataList;
+	    private object selectedAccount;
+	    private ObservableCollection<object> accountList;
 	    private Action<CloudService, CloudAccountVo> updateAccount;
 
 
 	    public CloudSettingPage(string GalleryName, string GalleryId, bool NewGallery)
 		{
 			
-			var CloudAccount = CloudService.GetCloudAccountByGallery(GalleryId, GalleryName);
+			var galleryAccount = CloudService.GetCloudAccountByGallery(GalleryId, GalleryName);
 			var CloudAccountList = cloundAccountList = new ObservableCollection<object>(CloudService.GetCloudAccountList());
 
-			if (CloudAccount != null)
-				cloudService = new CloudService(CloudAccount);
+			if (galleryAccount != null)
+				cloudService = new CloudService(galleryAccount);
 			InitializeComponent();
 			BindingContext = this;
 
@@ -92,41 +92,41 @@ namespace XForms
 		
 		public object SelectedcloundAccount
 		{
-			get { return chosenOne; }
+			get { return selectedAccount; }
 			set
 			{
-				if (chosenOne == value)
+				if (selectedAccount == value)
 					return;
-				chosenOne = value;
+				selectedAccount = value;
 
 
-				SwitchCloudAccount((cloudAccount)chosenOne);
+				SwitchCloudAccount((cloudAccount)selectedAccount);
 				OnPropertyChanged("SelectedcloundAccount");
 			}
 		}
 
 		public ObservableCollection<object> cloundAccountList
 		{
-			get { return dataList; }
+			get { return accountList; }
 			set
 			{
-				dataList = value;
+				accountList = value;
 				OnPropertyChanged("cloundAccountList");
 			}
 		}
-		private void SwitchCloudAccount(cloudAccount CloudAcccount)
+		private void SwitchCloudAccount(cloudAccount account)
 		{
-			if (CloudAcccount == null)
+			if (account == null)
 				return;
 			var resourceVo = App.ResourceVo;
 			var galleries = resourceVo.Galleries;
 			var gallery = galleries.FirstOrDefault(x => x.Name == _GalleryName && x.GalleryId == _GalleryId);
 
-			if (gallery.Cloud != null && gallery.Cloud.accountEmail == CloudAcccount.accountEmail)
+			if (gallery.Cloud != null && gallery.Cloud.accountEmail == account.accountEmail)
 				return;
 			foreach (var gV in galleries)
 			{
-				if (gV.Cloud != null && gV.Cloud.accountEmail == CloudAcccount.accountEmail)
+				if (gV.Cloud != null && gV.Cloud.accountEmail == account.accountEmail)
 				{
 					gallery.Cloud = gV.Cloud;
 					gallery.FolderId = new CloudService(gV.Cloud).CreateGallery(_GalleryName, _GalleryName)?.Id;
@@ -151,7 +151,7 @@ namespace XForms
 			return resourceVo.Galleries.FirstOrDefault(x => x.Name == _GalleryName && x.GalleryId == _GalleryId);
 		}
 
-		private GalleryVo SetCloudAccount(CloudAccountVo CloudAcccount, File cfolder)
+		private GalleryVo SetCloudAccount(CloudAccountVo account, File cfolder)
 		{
 			var resourceVo = App.ResourceVo;
 			LocalService.GetResourceVo();
@@ -160,16 +160,16 @@ namespace XForms
 
 			if (gallery != null)
 			{
-				gallery.Cloud = CloudAcccount;
+				gallery.Cloud = account;
 				gallery.FolderId = cfolder.Id;
 			}
-			DAL.UpdateGalleryCloudAccount(gallery, CloudAcccount);
+			DAL.UpdateGalleryCloudAccount(gallery, account);
 			foreach (var gV in galleries)
 			{
-				if (gV.Cloud != null && gV.Cloud.accountEmail == CloudAcccount.accountEmail)
+				if (gV.Cloud != null && gV.Cloud.accountEmail == account.accountEmail)
 				{
-					gV.Cloud = CloudAcccount;
-					DAL.UpdateGalleryCloudAccount(gV, CloudAcccount);
+					gV.Cloud = account;
+					DAL.UpdateGalleryCloudAccount(gV, account);
 				}
 			}
 			LocalService.SetResourceVo(resourceVo);
