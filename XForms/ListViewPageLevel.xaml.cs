@@ -116,10 +116,10 @@ namespace XForms
             Device.BeginInvokeOnMainThread(() =>
             {
                 ResourceVo vo = App.ResourceVo;
-                int c = vo.SelectedCloudFiles != null ? vo.SelectedCloudFiles.Where(x => x.Cut).Count() : 0;
-                int cc = vo.SelectedCloudFiles != null ? vo.SelectedCloudFiles.Where(x => x.Copied).Count() : 0;
-                btnCut.Text = c != 0 ? c.ToString() : "";
-                btnCopy.Text = cc != 0 ? cc.ToString() : "";
+                int cutCount = vo.SelectedCloudFiles != null ? vo.SelectedCloudFiles.Where(x => x.Cut).Count() : 0;
+                int copyCount = vo.SelectedCloudFiles != null ? vo.SelectedCloudFiles.Where(x => x.Copied).Count() : 0;
+                btnCut.Text = cutCount != 0 ? cutCount.ToString() : "";
+                btnCopy.Text = copyCount != 0 ? copyCount.ToString() : "";
             });
             MessagingCenter.Subscribe<ListViewPageLevel, string>(this, "reloadCloud", (sender, arg) =>
              {
@@ -143,10 +143,10 @@ namespace XForms
             MessagingCenter.Subscribe<ListViewPageLevel, string>(this, "setCutCopyCountCloudMgr", (sender, arg) =>
             {
                 ResourceVo vo = App.ResourceVo;
-                int c = vo.SelectedCloudFiles.Where(x => x.Cut).Count();
-                int cc = vo.SelectedCloudFiles.Where(x => x.Copied).Count();
-                btnCut.Text = c != 0 ? c.ToString() : "";
-                btnCopy.Text = cc != 0 ? cc.ToString() : "";
+                int cutCount = vo.SelectedCloudFiles.Where(x => x.Cut).Count();
+                int copyCount = vo.SelectedCloudFiles.Where(x => x.Copied).Count();
+                btnCut.Text = cutCount != 0 ? cutCount.ToString() : "";
+                btnCopy.Text = copyCount != 0 ? copyCount.ToString() : "";
             });
 
             MessagingCenter.Subscribe<FileOrFolder, FileOrFolder>(this, "previewFile", (sender, arg) =>
@@ -180,11 +180,11 @@ namespace XForms
             // if there is already a refresh going on or not
             var grid = Sender as FlowListView;
 
-            var isEnd = grid.ItemsSource as System.Collections.IList;
+            var items = grid.ItemsSource as System.Collections.IList;
 
-            if (!_IsLoading && !filter && isEnd != null)
+            if (!_IsLoading && !filter && items != null)
             {
-                if (e.Item == isEnd[Math.Max(isEnd.Count - 1, 0)])
+                if (e.Item == items[Math.Max(items.Count - 1, 0)])
                 {
                     if (LoadItemCount >= TotalFilesCount)
                     {
@@ -265,7 +265,6 @@ namespace XForms
                     lst = CL.GetFiles("", _FolderId, FileType.ALL);
                 TotalFilesCount = lst.Count();
                 LoadItemCount = 0;
-                _ = LoadItemCount;
                 _disappearing = false;
                 Device.BeginInvokeOnMainThread(() =>
                 {
@@ -795,8 +794,8 @@ namespace XForms
                 f.Copied = false;
                 f.Cut = true;
             }
-            int c = vo.SelectedCloudFiles.Where(x => x.Cut).Count();
-            btnCut.Text = c != 0 ? c.ToString() : "";
+            int cutCount = vo.SelectedCloudFiles.Where(x => x.Cut).Count();
+            btnCut.Text = cutCount != 0 ? cutCount.ToString() : "";
             btnCopy.Text = "";
             MessagingCenter.Send<ListViewPageLevel, string>(this, "setCutCopyCountCloudMgr", "setCutCopyCount");
         }
@@ -808,8 +807,8 @@ namespace XForms
                 f.Copied = true;
                 f.Cut = false;
             }
-            int c = vo.SelectedCloudFiles.Where(x => x.Copied).Count();
-            btnCopy.Text = c != 0 ? c.ToString() : "";
+            int copyCount = vo.SelectedCloudFiles.Where(x => x.Copied).Count();
+            btnCopy.Text = copyCount != 0 ? copyCount.ToString() : "";
             btnCut.Text = "";
             MessagingCenter.Send<ListViewPageLevel, string>(this, "setCutCopyCountCloudMgr", "setCutCopyCount");
         }
