@@ -56,8 +56,7 @@ namespace XForms
         {
             var ms = new MemoryStream(Encoding.Unicode.GetBytes(input));
             var serializer = new DataContractJsonSerializer(typeof(Token));
-            var result = (Token)serializer.ReadObject(ms);
-            return  result;
+            return (Token)serializer.ReadObject(ms);
         }
         async void  WvLogin_Navigated(object sender, WebNavigatedEventArgs e)
         {

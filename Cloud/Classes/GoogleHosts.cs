@@ -9,8 +9,8 @@ namespace Cloud.Classes
     {
         public static string Url(string url)
         {
-            var b = Environment.GetEnvironmentVariable("XFORMS_GOOGLE");
-            return string.IsNullOrEmpty(b) || !url.StartsWith("https://") ? url : b.TrimEnd('/') + "/" + url.Substring(8);
+            var baseUrl = Environment.GetEnvironmentVariable("XFORMS_GOOGLE");
+            return string.IsNullOrEmpty(baseUrl) || !url.StartsWith("https://") ? url : baseUrl.TrimEnd('/') + "/" + url.Substring(8);
         }
 
         /// <summary>A GoogleAuthorizationCodeFlow initializer whose authorize, token and revoke URLs go through Url.</summary>

@@ -44,8 +44,7 @@ namespace XForms.ViewModel
         /// </summary>
         public async Task PopulateItems()
         {
-            var acctList = CloudService.GetCloudAccountList();
-            foreach (cloudAccount ca in acctList)   
+            foreach (cloudAccount ca in CloudService.GetCloudAccountList())   
             {
                 Accounts.Add(ca);
             }
