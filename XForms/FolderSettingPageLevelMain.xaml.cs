@@ -91,8 +91,7 @@ namespace XForms
 
             TotalFilesCount = AllFiles.Count();
 
-            int startLoadItemCount = LoadItemCount;
-            PG.showDialog("Test", "Please wait...Loading your page....", startLoadItemCount, TotalFilesCount);
+            PG.showDialog("Test", "Please wait...Loading your page....", LoadItemCount, TotalFilesCount);
 
             _IsBusy = true;
 
@@ -134,14 +133,14 @@ namespace XForms
             var MonthsGrouping = AllFiles.GroupBy(e => new { e.LastModified.Year, e.LastModified.Month }).OrderByDescending(g => g.Key.Year);
 
 
-            foreach (var gpk in MonthsGrouping)
+            foreach (var monthGroup in MonthsGrouping)
             {
 
-                int year = gpk.Key.Year;
-                int month = gpk.Key.Month;
+                int year = monthGroup.Key.Year;
+                int month = monthGroup.Key.Month;
 
-                string gid = CurrentRootPath + "/" + month + ", " + year;
-                bool Selected = GalleryVo.SelectedFiles.Any(x => x.Id == gid && x.isGroup);
+                string groupId = CurrentRootPath + "/" + month + ", " + year;
+                bool Selected = GalleryVo.SelectedFiles.Any(x => x.Id == groupId && x.isGroup);
 
 
 
@@ -166,7 +165,7 @@ namespace XForms
                  FileOrFolderSetting.thumbnail= Service.GetGroupThumb(FileInterface.GetDirectory(this.PathList.Take(_Index).ToList(), DeviceStorageType.SD, ""), year, month);
                  if (FileOrFolderSetting.thumbnail==null)
                  {
-                        foreach (FileVo FileVo in gpk.Take(9))
+                        foreach (FileVo FileVo in monthGroup.Take(9))
                         {
                         FileVo.thumbnail = FileInterface.GetThumbnailBytes(FileVo.Path, 100, 100);
                         FileOrFolderSetting.Images.Add(FileVo);
@@ -207,11 +206,11 @@ namespace XForms
 
         protected async void OnTapGestureRecognizerTappedForGroup(object sender, EventArgs args)
         {
-            FileOrFolderSetting _FileOrFolderSetting = (FileOrFolderSetting)((CachedImage)sender).BindingContext;
-            string id = _FileOrFolderSetting.Id;
-            if (_FileOrFolderSetting.Folder)
+            FileOrFolderSetting setting = (FileOrFolderSetting)((CachedImage)sender).BindingContext;
+            string id = setting.Id;
+            if (setting.Folder)
             {
-                _FileOrFolderSetting.ShowFolderCommand.Execute(null);
+                setting.ShowFolderCommand.Execute(null);
                 return;
             }
 
@@ -219,18 +218,18 @@ namespace XForms
             Device.BeginInvokeOnMainThread(
                 async () =>
                 {
-                    await LoadMonthBetween(id);
+                    await OpenMonthGroup(id);
                 }
             );
         }
 
         protected async void OnLabelTapGestureRecognizerTappedForGroup(object sender, EventArgs args)
         {
-            FileOrFolderSetting _FileOrFolderSetting = (FileOrFolderSetting)((Label)sender).BindingContext;
-            string id = _FileOrFolderSetting.Id;
-            if (_FileOrFolderSetting.Folder)
+            FileOrFolderSetting setting = (FileOrFolderSetting)((Label)sender).BindingContext;
+            string id = setting.Id;
+            if (setting.Folder)
             {
-                _FileOrFolderSetting.ShowFolderCommand.Execute(null);
+                setting.ShowFolderCommand.Execute(null);
                 return;
             }
 
@@ -238,28 +237,28 @@ namespace XForms
             Device.BeginInvokeOnMainThread(
               async () =>
               {
-                  await LoadMonthBetween(id);
+                  await OpenMonthGroup(id);
               }
           );
 
 
         }
 
-        private async Task LoadMonthBetween(string id)
+        private async Task OpenMonthGroup(string id)
         {
             IFileInterface FileInterface = DependencyService.Get<IFileInterface>();
             string RootFolderPath = FileInterface.GetDirectory(this.PathList, DeviceStorageType.SD, "") + "/";
             id = id.Replace(RootFolderPath, "");
 
-            int year = Int32.Parse(id.Split(',').First());
-            int month = Int32.Parse(id.Split(',').Last());
+            int month = Int32.Parse(id.Split(',').First());
+            int year = Int32.Parse(id.Split(',').Last());
 
             if (month != 0 && year != 0)
             {
                 if (_Index==0)
                   await App.NavPage.PushAsync(new FolderSettingPage(_GalleryId, _GalleryName), false);
                 else
-                    await App.NavPage.PushAsync(new FolderSettingPageLevel(_GalleryId, _GalleryName, this.PathList.Take(_Index).ToList(), _Index + 1, month, year), false);
+                    await App.NavPage.PushAsync(new FolderSettingPageLevel(_GalleryId, _GalleryName, this.PathList.Take(_Index).ToList(), _Index + 1, year, month), false);
             }
 
 
@@ -291,9 +290,9 @@ namespace XForms
 
             var MonthsGrouping = files.GroupBy(e => e.CreationTime.Month).Select(g => g);
 
-            foreach (var gpk in MonthsGrouping)
+            foreach (var monthGroup in MonthsGrouping)
             {
-                int month = gpk.Key;
+                int month = monthGroup.Key;
 
 
                 FileOrFolderSetting FileOrFolderSetting = new FileOrFolderSetting
@@ -312,7 +311,7 @@ namespace XForms
                     ItemWidth = this.ItemWidth
                 };
 
-                foreach (FileVo FileVo in gpk.Take(100))
+                foreach (FileVo FileVo in monthGroup.Take(100))
                 {
 
                     FileVo.thumbnail = FileInterface.GetThumbnailBytes(FileVo.Path, 100, 100);
@@ -320,8 +319,7 @@ namespace XForms
 
                 }
 
-                byte[] image = FileInterface.mergeMultiple(FileOrFolderSetting.Images.Select(x => x.thumbnail).ToList(), 12);
-                FileOrFolderSetting.thumbnail = image;
+                FileOrFolderSetting.thumbnail = FileInterface.mergeMultiple(FileOrFolderSetting.Images.Select(x => x.thumbnail).ToList(), 12);
 
                 Device.BeginInvokeOnMainThread(
                     () =>
