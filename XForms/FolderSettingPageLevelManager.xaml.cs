@@ -153,10 +153,10 @@ namespace XForms
             }
 
             ResourceVo ResourceVo = LocalService.GetResourceVo();
-            int copycount = ResourceVo.SelectedFiles.Where(x => x.Cut).Count();
-            int cutcount = ResourceVo.SelectedFiles.Where(x => x.Copied).Count();
-            btnCut.Text = copycount > 0 ? copycount.ToString() : "";
-            btnCopy.Text = cutcount > 0 ? cutcount.ToString() : "";
+            int cutCount = ResourceVo.SelectedFiles.Where(x => x.Cut).Count();
+            int copyCount = ResourceVo.SelectedFiles.Where(x => x.Copied).Count();
+            btnCut.Text = cutCount > 0 ? cutCount.ToString() : "";
+            btnCopy.Text = copyCount > 0 ? copyCount.ToString() : "";
 
             cameraOps = new XForms.ViewModel.CameraViewModel();
         }
@@ -180,10 +180,10 @@ namespace XForms
             MessagingCenter.Subscribe<FolderSettingPageLevelManager, string>(this, "setCutCopyCountDeviceMgr", (sender, arg) =>
             {
                 ResourceVo ResourceVo = LocalService.GetResourceVo();
-                int copycount = ResourceVo.SelectedFiles.Where(x => x.Cut).Count();
-                int cutcount = ResourceVo.SelectedFiles.Where(x => x.Copied).Count();
-                btnCut.Text = copycount > 0 ? copycount.ToString() : "";
-                btnCopy.Text = cutcount > 0 ? cutcount.ToString() : "";
+                int cutCount = ResourceVo.SelectedFiles.Where(x => x.Cut).Count();
+                int copyCount = ResourceVo.SelectedFiles.Where(x => x.Copied).Count();
+                btnCut.Text = cutCount > 0 ? cutCount.ToString() : "";
+                btnCopy.Text = copyCount > 0 ? copyCount.ToString() : "";
             });
             MessagingCenter.Subscribe<FileOrFolderSetting, FileOrFolderSetting>(this, "popRenameDeviceMgr", (sender, arg) =>
             {
@@ -237,8 +237,7 @@ namespace XForms
             var lst = ((FlowListView)Sender).ItemsSource as IList;
             if (!this._IsBusy && lst != null)
             {
-                var LastItem = lst[Math.Max(lst.Count - 1, 0)];
-                if (e.Item == LastItem)
+                if (e.Item == lst[Math.Max(lst.Count - 1, 0)])
                 {
                     if (this.refreshing || LoadItemCount >= TotalFilesCount)
                         return;
@@ -260,14 +259,14 @@ namespace XForms
             DataService DS = new DataService();
             IFileInterface FI = DependencyService.Get<IFileInterface>();
             IProgressInterface PG = DependencyService.Get<IProgressInterface>();
-            string[] _Directories;
+            string[] directories;
             if (_deviceStorageType == DeviceStorageType.FlashDrive)
             {
-                _Directories = FI.GetDirectories(PathList, driveRoot);
+                directories = FI.GetDirectories(PathList, driveRoot);
             }
             else
             {
-                _Directories = FI.GetDirectories(PathList);
+                directories = FI.GetDirectories(PathList);
             }
             if (_CurrentYear != 0 && _CurrentMonth != 0)
             {
@@ -308,7 +307,7 @@ namespace XForms
                FileOrFolderSettings.Clear();
            });
 
-            foreach (var d in _Directories)
+            foreach (var d in directories)
             {
                 bool isSelected = Resource.SelectedFiles.Any(x => x.Id == d && x.isFolder && x.Index == Index);
                 var FileOrFolderSetting = new FileOrFolderSetting
@@ -436,14 +435,14 @@ namespace XForms
             DataService DS = new DataService();
             IFileInterface FI = DependencyService.Get<IFileInterface>();
             IProgressInterface PG = DependencyService.Get<IProgressInterface>();
-            string[] _Directories;
+            string[] directories;
             if (_deviceStorageType == DeviceStorageType.FlashDrive)
             {
-                _Directories = FI.GetDirectories(PathList, driveRoot);
+                directories = FI.GetDirectories(PathList, driveRoot);
             }
             else
             {
-                _Directories = FI.GetDirectories(PathList);
+                directories = FI.GetDirectories(PathList);
             }
             if (_CurrentYear != 0 && _CurrentMonth != 0)
             {
@@ -482,7 +481,7 @@ namespace XForms
                 FileOrFolderSettings.Clear();
             });
 
-            foreach (var d in _Directories)
+            foreach (var d in directories)
             {
                 bool isSelected = Resource.SelectedFiles.Any(x => x.Id == d && x.isFolder && x.Index == Index);
                 var FileOrFolderSetting = new FileOrFolderSetting
@@ -584,10 +583,8 @@ namespace XForms
 
         private void Button_OnClicked(object sender, EventArgs e)
         {
-            var item = this.FileOrFolderSettings[0];
-            item.ItemWidth = "300";
-            var item1 = this.FileOrFolderSettings[1];
-            item1.ItemWidth = "300";
+            this.FileOrFolderSettings[0].ItemWidth = "300";
+            this.FileOrFolderSettings[1].ItemWidth = "300";
         }
         void cut_OnClicked(object sender, EventArgs e)
         {
@@ -598,8 +595,8 @@ namespace XForms
                 f.Copied = false;
                 f.Cut = true;
             }
-            int copycount = ResourceVo.SelectedFiles.Where(x => x.Cut).Count();
-            btnCut.Text = copycount > 0 ? copycount.ToString() : "";
+            int cutCount = ResourceVo.SelectedFiles.Where(x => x.Cut).Count();
+            btnCut.Text = cutCount > 0 ? cutCount.ToString() : "";
             btnCopy.Text = "";
 
             LocalService.SetResourceVo(ResourceVo);
@@ -615,8 +612,8 @@ namespace XForms
                 f.Copied = true;
                 f.Cut = false;
             }
-            int copycount = ResourceVo.SelectedFiles.Where(x => x.Copied).Count();
-            btnCopy.Text = copycount > 0 ? copycount.ToString() : "";
+            int copyCount = ResourceVo.SelectedFiles.Where(x => x.Copied).Count();
+            btnCopy.Text = copyCount > 0 ? copyCount.ToString() : "";
             btnCut.Text = "";
             LocalService.SetResourceVo(ResourceVo);
             MessagingCenter.Send<FolderSettingPageLevelManager, string>(this, "setCutCopyCountDeviceMgr", "setCutCopyCount");
@@ -939,12 +936,10 @@ namespace XForms
             if (ResourceVo.SelectedFiles.Count() > 0)
             {
                 List<string> FilesList = new List<string>();
-                IEnumerable<string> ds = ResourceVo.SelectedFiles.Where(x => !x.isFolder).Select(x => x.Id);
-                FilesList.AddRange(ds);
-                foreach (string dd in ResourceVo.SelectedFiles.Where(x => x.isFolder).Select(x => x.Id))
+                FilesList.AddRange(ResourceVo.SelectedFiles.Where(x => !x.isFolder).Select(x => x.Id));
+                foreach (string folderId in ResourceVo.SelectedFiles.Where(x => x.isFolder).Select(x => x.Id))
                 {
-                    List<FileVo> allfils = FI.GetAllFilesFromDirectory(dd);
-                    FilesList.AddRange(allfils.Select(x => x.Id));
+                    FilesList.AddRange(FI.GetAllFilesFromDirectory(folderId).Select(x => x.Id));
                 }
 
                 FI.ZipFile(FilesList.ToArray(), FI.GetDirectory(PathList, _deviceStorageType, driveRoot), zipname);
@@ -1048,10 +1043,10 @@ namespace XForms
             }
             if (action == "Take Picture")
             {
-                MediaFile ss = await cameraOps.TakePicture();
-                if (ss != null)
+                MediaFile photo = await cameraOps.TakePicture();
+                if (photo != null)
                 {
-                    FI.MoveFile(ss.Path, PathList, _deviceStorageType, driveRoot);
+                    FI.MoveFile(photo.Path, PathList, _deviceStorageType, driveRoot);
                     FI.ShowMessage("done sucessfully");
                     LoadData();
                 }
