@@ -42,7 +42,7 @@ namespace XForms
             cameraOps = new XForms.ViewModel.CameraViewModel();
            
              LoadData();
-              initial();
+              SubscribeMessages();
         }
         public FolderSettingPageManager(XForms.Classes.Resources.DeviceStorageType deviceStorageType,bool task)
         {
@@ -69,7 +69,7 @@ namespace XForms
                 cameraOps = new XForms.ViewModel.CameraViewModel();
 
                 LoadTask();
-                initial();
+                SubscribeMessages();
             });
           
         }
@@ -77,7 +77,7 @@ namespace XForms
         protected override void OnAppearing()
         {
             if (_disappearing)
-                initial();
+                SubscribeMessages();
             _disappearing = false;
         }
         protected override void OnDisappearing()
@@ -94,15 +94,15 @@ namespace XForms
         {
             return path.Split(new string[] { "/" }, StringSplitOptions.None).Last();
         }
-        private async void Initial()
+        private async void SubscribeMessagesAsync()
         {
            await Task.Run(() =>
             {
-                initial();
+                SubscribeMessages();
             });
             
         }
-        private void initial()
+        private void SubscribeMessages()
         {
             //-----------------FOLDER Delete------------
             Xamarin.Forms.MessagingCenter.Subscribe<Model.FileOrFolderSetting,Model.FileOrFolderSetting>(this, "deleteDeviceMgr", async (sender, arg) =>
@@ -208,16 +208,16 @@ namespace XForms
 
                     if (matches.Count() != 0)
                     {
-                        foreach (string a in matches)
+                        foreach (string directory in matches)
                         {
 
                             Model.FileOrFolderSetting fileOrFolder = new Model.FileOrFolderSetting
                             {
                                 Index = 1,
                                 Folder = true,
-                                Name = GetNameFromPath(a),
-                                Id = a,
-                                ImgUrl = XForms.Classes.Utils.GetImageUrlFromName(GetNameFromPath(a)),
+                                Name = GetNameFromPath(directory),
+                                Id = directory,
+                                ImgUrl = XForms.Classes.Utils.GetImageUrlFromName(GetNameFromPath(directory)),
                                 PathList = new List<string>(),
                                 ItemWidth = "80",
                                 ItemHeight = "120",
@@ -234,9 +234,7 @@ namespace XForms
 
                     }
 
-                    var removeMatchList = AllDirectories.Except(matches);
-
-                    foreach (string a in removeMatchList)
+                    foreach (string directory in AllDirectories.Except(matches))
                     {
                         if (_disappearing)
                         {
@@ -247,9 +245,9 @@ namespace XForms
                         {
                             Index = 1,
                             Folder = true,
-                            Name = GetNameFromPath(a),
-                            Id = a,
-                            ImgUrl = XForms.Classes.Utils.GetImageUrlFromName(GetNameFromPath(a)),
+                            Name = GetNameFromPath(directory),
+                            Id = directory,
+                            ImgUrl = XForms.Classes.Utils.GetImageUrlFromName(GetNameFromPath(directory)),
                             PathList = new List<string>(),
                             ItemWidth = "80",
                             ItemHeight = "120",
@@ -264,7 +262,7 @@ namespace XForms
                 }
                 else if (_deviceStorageType == Classes.Resources.DeviceStorageType.Internal)
                 {
-                    foreach (string a in AllDirectories)
+                    foreach (string directory in AllDirectories)
                     {
                         if (_disappearing)
                         {
@@ -275,9 +273,9 @@ namespace XForms
                         {
                             Index = 1,
                             Folder = true,
-                            Name = GetNameFromPath(a),
-                            Id = a,
-                            ImgUrl = XForms.Classes.Utils.GetImageUrlFromName(GetNameFromPath(a)),
+                            Name = GetNameFromPath(directory),
+                            Id = directory,
+                            ImgUrl = XForms.Classes.Utils.GetImageUrlFromName(GetNameFromPath(directory)),
                             PathList = new List<string>(),
                             ItemWidth = "80",
                             ItemHeight = "120",
@@ -290,8 +288,6 @@ namespace XForms
 
                     }
                 }
-                var n = LoadItemCount;
-                var b = TotalFilesCount;
 
             });
             _IsBusy = false;
