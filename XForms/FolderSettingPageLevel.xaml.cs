@@ -89,11 +89,11 @@ namespace XForms {
         }
 
 
-        async void OnItemAppearing(object Sender, ItemVisibilityEventArgs e) {
+        async void OnItemAppearing(object sender, ItemVisibilityEventArgs e) {
             var item = e.Item;
 
             // Obtain the selectable items in the FlowListView
-            var items = (Sender as FlowListView).ItemsSource as IList;
+            var items = (sender as FlowListView).ItemsSource as IList;
 
             if (!_IsBusy && items != null && item == items[Math.Max(items.Count - 1, 0)]) {
                 if (refreshing || LoadItemCount >= TotalFilesCount)
@@ -137,7 +137,7 @@ namespace XForms {
                 var fileinstance = DependencyService.Get<IFileInterface>();
 
 
-                GalleryVo Gallery = App.ResourceVo.Galleries.FirstOrDefault(x => x.Name == _GalleryName);
+                GalleryVo gallery = App.ResourceVo.Galleries.FirstOrDefault(x => x.Name == _GalleryName);
                 var startLoadItemCount = LoadItemCount;
 
                 Device.BeginInvokeOnMainThread(() => {
@@ -149,7 +149,7 @@ namespace XForms {
                         }
 
 
-                        bool isSelected = Gallery.SelectedFiles.Any(x => x.Id == f.Id && x.isFolder == false && x.Index == Index);
+                        bool isSelected = gallery.SelectedFiles.Any(x => x.Id == f.Id && x.isFolder == false && x.Index == Index);
                         var FileOrFolderSetting = new FileOrFolderSetting {
                             GalleryId = _GalleryId,
                             GalleryName = _GalleryName,
@@ -201,7 +201,7 @@ namespace XForms {
 
 
             //Load SelectedFiles
-            GalleryVo Gallery = App.ResourceVo.Galleries.FirstOrDefault(x => x.Name == _GalleryName);
+            GalleryVo gallery = App.ResourceVo.Galleries.FirstOrDefault(x => x.Name == _GalleryName);
 
             TotalFilesCount = AllFiles.Count();
             var startLoadItemCount = LoadItemCount;
@@ -214,7 +214,7 @@ namespace XForms {
 
 
             foreach (var folder in folders) {
-                bool isSelected = Gallery.SelectedFiles.Any(x => x.Id == folder && x.isFolder == true && x.Index == Index);
+                bool isSelected = gallery.SelectedFiles.Any(x => x.Id == folder && x.isFolder == true && x.Index == Index);
                 var FileOrFolderSetting = new FileOrFolderSetting {
                     GalleryId = _GalleryId,
                     GalleryName = _GalleryName,
@@ -250,7 +250,7 @@ namespace XForms {
                     }
 
 
-                    bool isSelected = Gallery.SelectedFiles.Any(x => x.Id == f.Id && x.isFolder == false && x.Index == Index);
+                    bool isSelected = gallery.SelectedFiles.Any(x => x.Id == f.Id && x.isFolder == false && x.Index == Index);
                     var FileOrFolderSetting = new FileOrFolderSetting {
                         GalleryId = _GalleryId,
                         GalleryName = _GalleryName,
@@ -300,12 +300,11 @@ namespace XForms {
 
 
             //Load SelectedFiles
-            GalleryVo Gallery = App.ResourceVo.Galleries.FirstOrDefault(x => x.Name == _GalleryName);
+            GalleryVo gallery = App.ResourceVo.Galleries.FirstOrDefault(x => x.Name == _GalleryName);
 
             TotalFilesCount = AllFiles.Count();
             LoadItemCount = 0;
-            var startLoadItemCount = LoadItemCount;
-            PG.showDialog("Test", "Please wait...Loading your page....", startLoadItemCount, TotalFilesCount);
+            PG.showDialog("Test", "Please wait...Loading your page....", LoadItemCount, TotalFilesCount);
 
 
 
@@ -316,7 +315,7 @@ namespace XForms {
 
 
             foreach (var folder in folders) {
-                bool isSelected = Gallery.SelectedFiles.Any(x => x.Id == folder && x.isFolder == true && x.Index == Index);
+                bool isSelected = gallery.SelectedFiles.Any(x => x.Id == folder && x.isFolder == true && x.Index == Index);
                 var FileOrFolderSetting = new FileOrFolderSetting {
                     GalleryId = _GalleryId,
                     GalleryName = _GalleryName,
@@ -352,7 +351,7 @@ namespace XForms {
                     }
 
 
-                    bool isSelected = Gallery.SelectedFiles.Any(x => x.Id == f.Id && x.isFolder == false && x.Index == Index);
+                    bool isSelected = gallery.SelectedFiles.Any(x => x.Id == f.Id && x.isFolder == false && x.Index == Index);
                     var FileOrFolderSetting = new FileOrFolderSetting {
                         GalleryId = _GalleryId,
                         GalleryName = _GalleryName,
@@ -395,19 +394,19 @@ namespace XForms {
 
             MessagingCenter.Subscribe<FileOrFolderSetting, FileOrFolderSetting>(this, "popinfoDeviceMgr", (sender, arg) => {
                 var fileinstance = DependencyService.Get<IFileInterface>();
-                FileVo fVos;
+                FileVo info;
                 if (arg.Folder) {
-                    fVos = fileinstance.GetDirectoryInfo(arg.Id);
+                    info = fileinstance.GetDirectoryInfo(arg.Id);
                 } else {
-                    fVos = fileinstance.GetFileInfo(arg.Id);
+                    info = fileinstance.GetFileInfo(arg.Id);
                 }
 
 
                 if (arg.Index == Index) {
-                    info_Name.Text = fVos.Name;
-                    info_Size.Text = arg.Folder ? "" : fVos.Size + " bytes";
-                    info_Lastmodified.Text = fVos.LastModified.ToString();
-                    info_Path.Text = fVos.Id;
+                    info_Name.Text = info.Name;
+                    info_Size.Text = arg.Folder ? "" : info.Size + " bytes";
+                    info_Lastmodified.Text = info.LastModified.ToString();
+                    info_Path.Text = info.Id;
                     Device.BeginInvokeOnMainThread(() => {
                         popup3.Show();
                     });
@@ -433,21 +432,21 @@ namespace XForms {
                 Device.BeginInvokeOnMainThread(() => {
                     popup2.Hide();
                 });
-                FileVo fVos = fileinstance.GetDirectoryInfo(folderNameEntry_.Text.Trim(), PathList, "");
-                var t = FileOrFolderSettings.FirstOrDefault(x => x.Name == fName.Text && x.Folder == true);
-                if (t != null) {
-                    t.Id = fVos.Id;
-                    t.Name = folderNameEntry_.Text.Trim();
+                FileVo info = fileinstance.GetDirectoryInfo(folderNameEntry_.Text.Trim(), PathList, "");
+                var renamedItem = FileOrFolderSettings.FirstOrDefault(x => x.Name == fName.Text && x.Folder == true);
+                if (renamedItem != null) {
+                    renamedItem.Id = info.Id;
+                    renamedItem.Name = folderNameEntry_.Text.Trim();
                 }
             } else if (isFolder.Text == false.ToString() && fileinstance.RenameFile(fName.Text, folderNameEntry_.Text.Trim(), PathList, XForms.Classes.Resources.DeviceStorageType.SD, "")) {
                 Device.BeginInvokeOnMainThread(() => {
                     popup2.Hide();
                 });
-                FileVo fVos = fileinstance.GetFileInfo(folderNameEntry_.Text.Trim(), PathList);
-                var t = FileOrFolderSettings.FirstOrDefault(x => x.Name == fName.Text && x.Folder == false);
-                if (t != null) {
-                    t.Id = fVos.Id;
-                    t.Name = folderNameEntry_.Text.Trim();
+                FileVo info = fileinstance.GetFileInfo(folderNameEntry_.Text.Trim(), PathList);
+                var renamedItem = FileOrFolderSettings.FirstOrDefault(x => x.Name == fName.Text && x.Folder == false);
+                if (renamedItem != null) {
+                    renamedItem.Id = info.Id;
+                    renamedItem.Name = folderNameEntry_.Text.Trim();
                 }
             } else {
                 messageLabel_.Text = "Rename failed.";

@@ -269,10 +269,7 @@ namespace XForms
 		}
 		private byte[] FetchImage(FileOrFolderSetting item)
 		{
-			IFileInterface fileservice;
-			fileservice = DependencyService.Get<IFileInterface>();
-			byte[] thumbnail = fileservice.GetThumbnailBytes(item.Id, item.Name);
-			return thumbnail;
+			return DependencyService.Get<IFileInterface>().GetThumbnailBytes(item.Id, item.Name);
 		}
 
 		void Button_OnClicked(object sender, EventArgs e)
@@ -330,13 +327,11 @@ namespace XForms
 				foreach (FileVo f in Resource.SelectedFiles){
 					
 					if (f.isFolder){
-						bool Result =  FileService.DeleteFolder(f.Id , true);
-						if (Result == true){
+						if (FileService.DeleteFolder(f.Id , true)){
 							FileOrFolderSettings.Remove(FileOrFolderSettings.FirstOrDefault(x => x.Id == f.Id && x.Folder == true));
 						}
 					}else{
-						bool Result = FileService.DeleteFile(f.Id , true);
-						if (Result == true){
+						if (FileService.DeleteFile(f.Id , true)){
 							FileOrFolderSettings.Remove(FileOrFolderSettings.FirstOrDefault(x => x.Id == f.Id && x.Folder == false));
 						}
 					}
@@ -347,13 +342,11 @@ namespace XForms
 			else if (action == "Move it to Recycle Bin"){
 				foreach (FileVo f in Resource.SelectedFiles){
 					if (f.isFolder){
-						bool Result = FileService.DeleteFolder(f.Id ,  false);
-						if (Result == true){
+						if (FileService.DeleteFolder(f.Id ,  false)){
 							FileOrFolderSettings.Remove(FileOrFolderSettings.FirstOrDefault(x => x.Id == f.Id && x.Folder == true));
 						}
 					}else{
-						bool Result =FileService.DeleteFile(f.Id ,  false);
-						if (Result == true){
+						if (FileService.DeleteFile(f.Id ,  false)){
 							FileOrFolderSettings.Remove(FileOrFolderSettings.FirstOrDefault(x => x.Id == f.Id && x.Folder == false));
 						}
 					}
