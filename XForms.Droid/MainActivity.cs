@@ -313,12 +313,12 @@ namespace XForms.Droid
             }, null);
         }
 
-        void da(object senderAlert, DialogClickEventArgs args)
+        void OnCanceledClick(object senderAlert, DialogClickEventArgs args)
         {
             Android.Widget.Toast.MakeText(this, "Canceled!", Android.Widget.ToastLength.Short).Show();
         }
 
-        void dc(object senderAlert, DialogClickEventArgs args)
+        void OnErrorClick(object senderAlert, DialogClickEventArgs args)
         {
             Android.Widget.Toast.MakeText(this, "Error!", Android.Widget.ToastLength.Short).Show();
         }

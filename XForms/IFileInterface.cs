@@ -104,7 +104,7 @@ namespace XForms
         bool CombinePdf(List<string> srcFiles, string dstFile);
         DeviceInformation DeviceInfo();
         List<FileVo> SearchStorageFiles(string query, DateTime dtFrom, DateTime dtTo, bool Image, bool Movie, bool Document, bool Cache);
-        bool CreateThumb(List<string> lst, FileVo destinationFolder);
+        bool CreateThumb(List<string> imagePaths, FileVo destinationFolder);
         void InitialThumb();
         void openSKProInStore();
     }

@@ -81,8 +81,8 @@ namespace XForms
                     _Token = await ExtractAccessToken(response_string);
 
                     string info_url = Cloud.Classes.GoogleHosts.Url("https://www.googleapis.com/oauth2/v1/userinfo?access_token=" + _Token.AccessToken);
-                    var str = await client.GetStringAsync(info_url);
-                    var user = ExtractUser(str);
+                    var userJson = await client.GetStringAsync(info_url);
+                    var user = ExtractUser(userJson);
                     CloudAccountVo cloudaccountvo = new CloudAccountVo {
                         accountType = CloudAccountType.Google,
                         accountName = user.Email,

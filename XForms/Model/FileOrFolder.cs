@@ -428,10 +428,10 @@ namespace XForms.Model
 		/// </summary>
 		protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
 		{
-			PropertyChangedEventHandler propertyChangedEventHandler = this.PropertyChanged;
-			if (propertyChangedEventHandler != null)
+			PropertyChangedEventHandler handler = this.PropertyChanged;
+			if (handler != null)
 			{
-				propertyChangedEventHandler(this, new PropertyChangedEventArgs(propertyName));
+				handler(this, new PropertyChangedEventArgs(propertyName));
 				if (propertyName == "Selected")
 				{
 					ResourceVo resourceVo = App.ResourceVo;

@@ -263,10 +263,10 @@ namespace XForms.Model
 
 		protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
 		{
-			PropertyChangedEventHandler propertyChangedEventHandler = this.PropertyChanged;
-			if (propertyChangedEventHandler != null)
+			PropertyChangedEventHandler handler = this.PropertyChanged;
+			if (handler != null)
 			{
-				propertyChangedEventHandler(this, new PropertyChangedEventArgs(propertyName));
+				handler(this, new PropertyChangedEventArgs(propertyName));
 				if (propertyName == "Selected")
 				{
 					if (string.IsNullOrEmpty(this.GalleryId))
